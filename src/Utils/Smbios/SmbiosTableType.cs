@@ -1,0 +1,63 @@
+namespace HPGraphicsAnalytics.Utils.Smbios {
+  public enum SmbiosTableType : uint {
+    BIOS_INFO_TYPE = 0,
+    SYSTEM_INFO_TYPE = 1,
+    BASEBOARD_INFO_TYPE = 2,
+    /// <summary>
+    /// Shares value 2 with BASEBOARD_INFO_TYPE, so the two compare equal, cannot both be case
+    /// labels in one switch, and ToString on 2 may return either name.
+    /// </summary>
+    MODULE_INFO_TYPE = 2,
+    SYSTEM_ENCLOSURE_TYPE = 3,
+    /// <summary>
+    /// Same value as SYSTEM_ENCLOSURE_TYPE, so the same duplicate-value rules apply.
+    /// </summary>
+    SYSTEM_CHASSIS_TYPE = 3,
+    PROCESSOR_INFO_TYPE = 4,
+    MEMORY_CONTROLLER_INFO_TYPE = 5,
+    MEMORY_MODULE_INFO_TYPE = 6,
+    CACHE_INFO_TYPE = 7,
+    PORT_CONNECTOR_INFO_TYPE = 8,
+    SYSTEM_SLOTS_TYPE = 9,
+    ONBOARD_DEVICE_INFO_TYPE = 10,
+    OEM_STRINGS_TYPE = 11,
+    SYSTEM_CONFIG_OPTIONS_TYPE = 12,
+    LANGUAGE_INFO_TYPE = 13,
+    GROUP_ASSOCIATIONS_TYPE = 14,
+    SYSTEM_EVENT_LOG_TYPE = 15,
+    MEMORY_ARRAY_TYPE = 16,
+    MEMORY_DEVICE_TYPE = 17,
+    MEMORY_ERROR_INFO_32BIT_TYPE = 18,
+    MEMORY_ARRAY_MAPPED_ADDR_TYPE = 19,
+    MEMORY_DEVICE_MAPPED_ADDR_TYPE = 20,
+    BUILTIN_POINTING_DEVICE_TYPE = 21,
+    PORTABLE_BATTERY_TYPE = 22,
+    SYSTEM_RESET_TYPE = 23,
+    HARDWARE_SECURITY_TYPE = 24,
+    SYSTEM_POWER_CONTROLS_TYPE = 25,
+    VOLTAGE_PROBE_TYPE = 26,
+    COOLING_DEVICE_TYPE = 27,
+    TEMPERATURE_PROBE_TYPE = 28,
+    ELECTRICAL_CURRENT_PROBE_TYPE = 29,
+    OUT_OF_BAND_REMOTE_ACCESS_TYPE = 30,
+    BIS_ENTRY_POINT_TYPE = 31,
+    SYSTEM_BOOT_INFO_TYPE = 32,
+    MEMORY_ERROR_INFO_64BIT_TYPE = 33,
+    MANAGEMENT_DEVICE_TYPE = 34,
+    MANAGEMENT_DEVICE_COMPONENT_TYPE = 35,
+    MANAGEMENT_DEVICE_THRESHOLD_TYPE = 36,
+    MEMORY_CHANNEL_TYPE = 37,
+    IPMI_DEVICE_INFO_TYPE = 38,
+    SYSTEM_POWER_SUPPLY_TYPE = 39,
+    ADDITIONAL_INFO_TYPE = 40,
+    ONBOARD_DEVICE_EXTINFO_TYPE = 41,
+    MANAGEMENT_CONTROLLER_HOST_TYPE = 42,
+    INACTIVE_TYPE = 126,
+    END_OF_TABLE_TYPE = 127,
+    /// <summary>
+    /// Types from 128 upward are OEM-defined under SMBIOS, so their layout is vendor specific.
+    /// </summary>
+    INTEL_MANAGMENT_ENGINE = 131,
+    HP_SPD_TABLE_TYPE = 235
+  }
+}
