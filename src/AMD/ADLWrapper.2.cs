@@ -293,4 +293,99 @@ namespace HPGraphicsAnalytics.AMD
         PLX,
         HOTSPOT
     } ;
+
+    /// <summary>
+    /// An AMD GPU as ADLWrapper keeps it: the adapter's identity from ADL and its overdrive
+    /// version.
+    /// </summary>
+    internal class AMDGpu
+    {
+        public string AdapterName { get; set; }
+        public string VendorId { get; set; }
+        public string DeviceId { get; set; }
+        public string SubsystemId { get; set; }
+        public int BusId { get; set; }
+        public int AdapterIndex { get; set; }
+        public int OverDriveVersion { get; set; }
+
+        /// <summary>
+        /// One-line summary of every field, as ADLWrapper logs it.
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Format("AdapterName: {0}, VendorId: {1}, DeviceId: {2}, SubsystemId: {3}, BusId: {4}, AdapterIndex: {5}, OverDriveVersion: {6}",
+                AdapterName, VendorId, DeviceId, SubsystemId, BusId, AdapterIndex, OverDriveVersion);
+        }
+    }
+
+    /// <summary>
+    /// ADL_MAIN_MALLOC_CALLBACK: ADL calls it to allocate the memory it hands back. adl_sdk.h
+    /// declares it __stdcall, unlike the cdecl exports.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    internal delegate IntPtr ADL_Main_Memory_Alloc_Delegate(int size);
+
+    // ADL exports (cdecl); the parameters follow adl_sdk.h, passed as ADLWrapper passes them.
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Main_Control_Create_Delegate(ADL_Main_Memory_Alloc_Delegate callback, int enumConnectedAdapters);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL2_Main_Control_Create_Delegate(ADL_Main_Memory_Alloc_Delegate callback, int enumConnectedAdapters, out ADL_CONTEXT_HANDLE context);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Adapter_NumberOfAdapters_Get_Delegate(ref int numAdapters);
+
+    /// <summary>
+    /// info points to inputSize bytes of AdapterInfo entries for ADL to fill.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Adapter_AdapterInfo_Get_Delegate(IntPtr info, int inputSize);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Overdrive_Caps_Delegate(int adapterIndex, out int supported, out int enabled, out int version);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Overdrive5_ODParameters_Get_Delegate(int adapterIndex, ref ADLODParameters odParameters);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Overdrive5_ODPerformanceLevels_Get_Delegate(int adapterIndex, int isDefault, ref ADLODPerformanceLevels odPerformanceLevels);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL2_Adapter_Graphic_Core_Info_Get_Delegate(ADL_CONTEXT_HANDLE context, int adapterIndex, ref ADLGraphicCoreInfo graphicCoreInfo);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Overdrive5_CurrentActivity_Get_Delegate(int adapterIndex, ref ADLPMActivity activity);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Overdrive6_StateEx_Get_Delegate(int adapterIndex, ADLStateInfo stateType, ref ADLOD6StateEx odState);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Adapter_ObservedClockInfo_Get_Delegate(int adapterIndex, ref int coreClock, ref int memoryClock);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Adapter_MemoryInfo_Get_Delegate(int adapterIndex, ref ADLMemoryInfo memoryInfo);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Graphics_Versions_Get_Delegate(ref ADLVersionsInfo versionsInfo);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL2_OverdriveN_Temperature_Get_Delegate(ADL_CONTEXT_HANDLE context, int adapterIndex, AdlOdnTemperatureType temperatureType, out int temperature);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Overdrive5_Temperature_Get_Delegate(int adapterIndex, int thermalControllerIndex, ref ADLTemperature temperature);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Adapter_VideoBiosInfo_Get_Delegate(int adapterIndex, ref ADLBiosInfo biosInfo);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL_Adapter_CrossFire_Get_Delegate(int adapterIndex, ref ADLCrossfireComb crossfireComb, ref ADLCrossfireInfo crossfireInfo);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL2_Workstation_ECC_Caps_Delegate(ADL_CONTEXT_HANDLE context, int adapterIndex, out int supported);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL2_Workstation_ECC_Get_Delegate(ADL_CONTEXT_HANDLE context, int adapterIndex, out int defaultMode, out int currentMode, out int desiredMode);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate ADLResult ADL2_Workstation_ECCData_Get_Delegate(ADL_CONTEXT_HANDLE context, int adapterIndex, ref ADLECCData eccData);
 }

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Management;
 using System.Diagnostics;
 using HPGraphicsAnalytics.Utils;
-using HPGraphicsAnalytics.Utils.Privileged;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 using HPGraphicsAnalytics.Utils.OpenCL;
 using HPGraphicsAnalytics.Utils.Smbios;

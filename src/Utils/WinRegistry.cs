@@ -28,7 +28,7 @@ namespace HPGraphicsAnalytics.Utils
         /// <returns>
         /// The field declared in 'fieldName' field in the first Video registry found
         /// </returns>
-        public static object GetRegistryVideoInfo<T>(string fieldName, string vendorId = "", string deviceId = "")
+        public static dynamic GetRegistryVideoInfo<T>(string fieldName, string vendorId = "", string deviceId = "")
         {
             string result = null;
 

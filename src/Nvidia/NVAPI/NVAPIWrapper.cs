@@ -591,14 +591,14 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             }
         }
 
-        public dynamic GetMemoryClock<T>(NvPhysicalGpuHandle gpuHandle, bool boostClock = false, NvClockType clockType = NvClockType.BaseClock)
+        public dynamic GetMemoryClock<T>(NvPhysicalGpuHandle gpuHandle, bool memoryBoostClock = false, NvClockType clockType = NvClockType.BaseClock)
         {
             // A zero result from NvAPI_GPU_GetAllClockFrequencies arrives here as 0, not null, so
             // the null checks below only matter if that method's return type changes.
             double? currentMemoryClock = NvAPI_GPU_GetAllClockFrequencies<double?>(gpuHandle, clockType, NvClockDomain.Memory);
 
 
-            if (boostClock)
+            if (memoryBoostClock)
             {
                 if (currentMemoryClock != null && currentMemoryClock >= 0)
                 {
@@ -615,7 +615,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                 if (currentMemoryClock != null && currentMemoryClock > 0)
                 {
                     // The reported memory clock is divided by the bits moved per clock, so 3500 on
-                    // a double-rate type becomes 1750. With boostClock set this division is
+                    // a double-rate type becomes 1750. With memoryBoostClock set this division is
                     // skipped and the raw value is returned.
                     currentMemoryClock /= MemoryBitsPerClock;
 
@@ -628,11 +628,11 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             return null;
         }
 
-        public dynamic GetMemoryBandwidth<T>(NvPhysicalGpuHandle gpuHandle, bool isMonitor = false)
+        public dynamic GetMemoryBandwidth<T>(NvPhysicalGpuHandle gpuHandle, bool curBandwidth = false)
         {
             double memoryClock = 0;
 
-            if (isMonitor)
+            if (curBandwidth)
                 memoryClock = this.GetMemoryClock<double>(gpuHandle, false, NvClockType.CurrentClock);
             else
                 memoryClock = this.GetMemoryClock<double>(gpuHandle, false, NvClockType.BaseClock);

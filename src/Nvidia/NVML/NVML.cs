@@ -1,4 +1,3 @@
-using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 using HPGraphicsAnalytics.Utils;
 using System;
@@ -72,7 +71,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             static NVML()
             {
                 LOG.Debug("Loading NVML dll.");
-                DllPath = GraphicsDllHelper.NvmlPath;
+                DllPath = GraphicsConstants.NvmlPath;
                 CreateDelegates();
             }
 
@@ -540,7 +539,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
                     string name = nvmlDeviceGetName(device);
                     // The OpenCL device is matched on the bus number from the PCI info together
                     // with the NVML name. Any non-empty version list marks OpenCL as supported.
-                    string[] openCLVersion = Utils.OpenCL.OpenCLWrapper.GetOpenCLSupportedVersion(busId, Utils.OpenCL.CLDeviceInfo.NVIDIA_PCI_BUS_ID, name, "");
+                    string openCLVersion = Utils.OpenCL.OpenCLWrapper.GetOpenCLSupportedVersion(busId, Utils.OpenCL.CLDeviceInfo.NVIDIA_PCI_BUS_ID, name, "");
                     if (openCLVersion.Length > 0)
                     {
                         computingTechnology = computingTechnology + "OpenCL;";

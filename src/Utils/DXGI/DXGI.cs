@@ -1,5 +1,4 @@
 using IXVEVO.TouchpointAnalyticsClient.Commons;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 using System;
 using System.Runtime.InteropServices;
@@ -17,7 +16,7 @@ namespace HPGraphicsAnalytics.Utils.DXGI
         /// <param name="riid">Interface identifier.</param>
         /// <param name="factory">Pointer to DXGI factory.</param>
         /// <returns>Result of the operation.</returns>
-        internal delegate DXGIReturn CreateDXGIFactory_Delegate(Guid riid, [MarshalAs(UnmanagedType.Interface)] ref IDXGIFactory factory);
+        internal delegate DXGIReturn CreateDXGIFactory_Delegate(Guid riid, [MarshalAs(UnmanagedType.Interface)] out IDXGIFactory factory);
 
         // The DXGI library path.
         public static readonly string dll = string.Empty;
@@ -43,7 +42,7 @@ namespace HPGraphicsAnalytics.Utils.DXGI
             LOG.Debug("Loading DXGI dll.");
 
             // Get the path for the DXGI shared library in the manifest.
-            dll = IXVEVO.TouchpointAnalyticsClient.Commons.Helper.GraphicsDllHelper.DxgiPath;
+            dll = GraphicsConstants.DxgiPath;
 
             // Create all function pointers
             CreateDelegates();

@@ -42,7 +42,7 @@ namespace HPGraphicsAnalytics.Utils.DXGI
             try
             {
                 // Create the DXGI data source.
-                DXGI.CreateDXGIFactory(riid, ref dxgiFactory);
+                DXGI.CreateDXGIFactory(riid, out dxgiFactory);
 
                 // The adapter list is built only once, at type load. Adapters added after that are
                 // not seen.

@@ -16,6 +16,11 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
         protected ISmbiosTable Smbiostable { get; private set; }
 
         /// <summary>
+        /// The SPD data blocks of the table, keyed by their SPD starting offset.
+        /// </summary>
+        private readonly Dictionary<int, List<byte>> spdDataBlocks = new Dictionary<int, List<byte>>();
+
+        /// <summary>
         /// Offsets of the fields contained in the SMBIOS table.
         /// </summary>
         public enum FIELD_OFFSET
@@ -43,6 +48,7 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
         public MemorySpdTable(ISmbiosTable pSmbiosTable)
         {
             Smbiostable = pSmbiosTable;
+            Init();
         }
 
         #endregion
@@ -54,6 +60,25 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
         public override ushort GetMemoryDeviceHandle()
         {
             return Smbiostable.GetFieldU16((int)FIELD_OFFSET.MEMORY_DEVICE_HANDLE);
+        }
+
+        /// <summary>
+        /// Returns the SPD starting offsets of the data blocks, in table order.
+        /// </summary>
+        /// <returns>SPD starting offsets.</returns>
+        public override List<int> GetSpdDataBlockStartingOffsets()
+        {
+            return new List<int>(spdDataBlocks.Keys);
+        }
+
+        /// <summary>
+        /// Returns the data block that starts at the given SPD offset, or null if none does.
+        /// </summary>
+        /// <returns>SPD data block.</returns>
+        public override List<byte> GetSpdDataByStartingOffset(int offset)
+        {
+            List<byte> block;
+            return spdDataBlocks.TryGetValue(offset, out block) ? block : null;
         }
 
         /// <summary>
@@ -72,7 +97,6 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
                 spdDataStartingOffset           = Smbiostable.GetFieldU16((int)FIELD_OFFSET.SPD_DATA_STARTING_OFFSET_1);
                 spdDataLength                   = Smbiostable.GetFieldU8((int)FIELD_OFFSET.SPD_DATA_LENGTH_1);
                 byte storedRawData              = 0;
-                Dictionary<int, List<byte>> spdDataBlocks = new Dictionary<int, List<byte>>();
 
                 // Block headers are read one after another until the pointer reaches the table
                 // length.

@@ -1,0 +1,85 @@
+using HPGraphicsAnalytics.Intel;
+using IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicDataModel;
+using System;
+using Xunit;
+
+namespace GraphicsAnalytics.Tests
+{
+    /// <summary>
+    /// Intel data from WMI, the registry and the SMBIOS tables of the tests' machine (World).
+    /// </summary>
+    public class IntelTests
+    {
+        public IntelTests()
+        {
+            World.Enter();
+        }
+
+        [Fact]
+        public void CardHasIdentityFromWmiAndRegistryAndMemoryFromSmbios()
+        {
+            var card = (GraphicsCardModel)Assert.Single(new Intel().CollectGraphicsData<GraphicsCardModel>());
+
+            Assert.Equal("8086", card.ManufacturerId);
+            Assert.Equal("Intel(R) HD Graphics 530", card.CardName);
+            Assert.Equal("1912", card.DeviceId);
+            Assert.Equal("2212-8086", card.SubsystemId);
+            Assert.Equal(1, card.BusId);
+            Assert.Equal("HD Graphics 530", card.ChipName);
+            Assert.Equal("TESTSERIAL42", card.GraphicsCardSN);
+            Assert.Equal("Internal", card.GPUType);
+            Assert.Equal(1024, card.MemorySize);
+            Assert.Equal(64, card.MemoryBusWidth);
+            Assert.Equal(1066.5, card.MemoryClockMax);
+            Assert.Equal("DDR4", card.MemoryType);
+            // 1066.5 MHz * 64 bits / 8 * 2 transfers per clock = 17064 MB/s.
+            Assert.Equal(17.064, card.MemoryBandwidth.Value, 6);
+        }
+
+        [Fact]
+        public void SettingsComeFromTheVideoKeyAndWmi()
+        {
+            var settings = (GraphicsSettingsModel)Assert.Single(new Intel().CollectGraphicsData<GraphicsSettingsModel>());
+
+            Assert.Equal("27.20.100.8681", settings.DriverVersion);
+            Assert.Equal(new DateTime(2020, 9, 15), settings.DriverReleaseDate);
+            Assert.Equal("Intel Video BIOS", settings.BIOSVersion);
+            Assert.Equal("RunningFullPower", settings.Status);
+            Assert.Equal("2560x1440", settings.CurrentResolution);
+            Assert.Equal(75, settings.CurrentRefreshRate);
+            Assert.Equal(0, settings.ConfigError);
+            Assert.True(settings.UserConfig);
+        }
+
+        [Fact]
+        public void MonitorHasIdentityAndNoCappedReasonAndThereAreNoTemperatures()
+        {
+            var monitor = (GraphicsMonitorModel)Assert.Single(new Intel().CollectGraphicsData<GraphicsMonitorModel>());
+
+            Assert.Equal("Intel(R) HD Graphics 530", monitor.CardName);
+            Assert.Equal(1, monitor.BusId);
+            Assert.Equal(string.Empty, monitor.PerformanceCappedReason);
+            Assert.Empty(new Intel().CollectGraphicsData<GraphicsTemperaturesModel>());
+        }
+
+        [Fact]
+        public void ModelTypeOtherThanTheFourGivesAnEmptyArray()
+        {
+            Assert.Empty(new Intel().CollectGraphicsData<GraphicsBaseModel>());
+            Assert.Empty(new Intel().CollectGraphicsData<DerivedCardModel>());
+        }
+
+        [Theory]
+        [InlineData("Intel(R) UHD Graphics 620", "UHD Graphics 620")]
+        [InlineData("INTEL HD Graphics 4000", "HD Graphics 4000")]
+        [InlineData("Intel(R) Iris(R) Xe Graphics", "Intel(R) Iris(R) Xe Graphics")]
+        public void GpuNameLosesTheVendorWordsOnlyWhenItEndsInANumber(string name, string chip)
+        {
+            Assert.Equal(chip, new IntelWrapper().ParseGPUName(name));
+        }
+
+        private class DerivedCardModel : GraphicsCardModel
+        {
+        }
+    }
+}
