@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml.Linq;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper;
@@ -25,9 +26,7 @@ namespace GraphicsAnalytics.Tests
     /// </summary>
     internal static class World
     {
-        public static readonly string Folder = Path.GetDirectoryName(typeof(World).Assembly.Location);
-
-        public static readonly string StandInLibrary = Path.Combine(Folder, "libgpustandin.so");
+        public static readonly string Folder = StandIn.Folder;
 
         private static readonly string TempFolder = Path.Combine(Path.GetTempPath(), "graphics-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -58,7 +57,15 @@ namespace GraphicsAnalytics.Tests
                 "LocationInformation", "@System32\\drivers\\pci.sys,#65536;PCI bus %1, device %2, function %3;(1,0,0)");
 
             new GPUInfoPowerForm();
+            StandIn.PointLibraryPaths();
             BindStandIn();
+
+            // These read WMI or DXGI once, when they load: load them now, from this world, whatever
+            // a test later points the stand-ins at.
+            foreach (string className in new[] { "Intel.IntelWrapper", "Utils.Smbios.Smbios", "Utils.DXGI.DXGIWrapper" })
+            {
+                RuntimeHelpers.RunClassConstructor(typeof(GraphicsConstants).Assembly.GetType("HPGraphicsAnalytics." + className, true).TypeHandle);
+            }
         }
 
         /// <summary>
@@ -136,7 +143,8 @@ namespace GraphicsAnalytics.Tests
         /// <summary>
         /// Binds every delegate field of the vendor library classes from the GPU stand-in, the
         /// field's name naming the export (OpenCL's "...2" fields bind the same export without the
-        /// 2). The library itself never does this: it refuses the unsigned stand-in.
+        /// 2). The library itself never does this: when a class loads, it refuses the unsigned
+        /// stand-in first.
         /// </summary>
         private static void BindStandIn()
         {
@@ -144,11 +152,12 @@ namespace GraphicsAnalytics.Tests
             foreach (string className in new[] { "Nvidia.NVML.NVML", "Nvidia.NVAPI.NVAPI", "AMD.ADL", "Utils.OpenCL.OpenCL", "Utils.DXGI.DXGI" })
             {
                 Type type = typeof(GraphicsConstants).Assembly.GetType("HPGraphicsAnalytics." + className, true);
+                RuntimeHelpers.RunClassConstructor(type.TypeHandle);
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                     .Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
                 {
                     string export = type.Name == "OpenCL" ? field.Name.TrimEnd('2') : field.Name;
-                    object[] arguments = { export, null, StandInLibrary };
+                    object[] arguments = { export, null, StandIn.Library };
                     factory.MakeGenericMethod(field.FieldType).Invoke(null, arguments);
                     if (arguments[1] != null)
                     {
