@@ -37,6 +37,23 @@ namespace GraphicsAnalytics.Tests
         }
 
         [Fact]
+        public void CardTakesFillRatesCoresAndClocksFromOpenClAndSharedMemoryFromDxgi()
+        {
+            var card = (GraphicsCardModel)Assert.Single(new Intel().CollectGraphicsData<GraphicsCardModel>());
+
+            // OpenCL: 1150 MHz, 24 compute units, 8 constant args; SMBIOS: 64-bit DDR4. Pixel pipes
+            // 64 / 8 = 8: 1150 MHz * 8 = 9.2 GPixel/s; texels twice that (DDR4: 2 per clock).
+            Assert.Equal(9.2, card.PixelFillRate.Value, 9);
+            Assert.Equal(18.4, card.TextureFillRate.Value, 9);
+            Assert.Equal(24, card.Cores);
+            Assert.Equal(24, card.Shaders);
+            Assert.Equal(1150, card.GPUClockMax);
+            Assert.Equal(1150, card.MemoryBoostClock);
+            // DXGI: 4240809984 B shared = 3.95 GB, truncated.
+            Assert.Equal(3, card.MemorySharedSize);
+        }
+
+        [Fact]
         public void SettingsComeFromTheVideoKeyAndWmi()
         {
             var settings = (GraphicsSettingsModel)Assert.Single(new Intel().CollectGraphicsData<GraphicsSettingsModel>());

@@ -95,7 +95,8 @@ int standin_int(int gpu, const char *key, long long *value)
     const char *text = standin_str(gpu, key);
     char *end;
     if (text == NULL || *text == '\0') return 0;
-    *value = strtoll(text, &end, 0);
+    /* Base 0 would read a leading zero as octal; the format has decimal and 0x hex only. */
+    *value = strtoll(text, &end, text[0] == '0' && (text[1] == 'x' || text[1] == 'X') ? 16 : 10);
     return *end == '\0';
 }
 
