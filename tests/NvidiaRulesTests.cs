@@ -1,0 +1,157 @@
+using HPGraphicsAnalytics.Nvidia;
+using HPGraphicsAnalytics.Nvidia.NVAPI;
+using HPGraphicsAnalytics.Nvidia.NVML;
+using IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicDataModel;
+using System;
+using System.Linq;
+using Xunit;
+
+namespace GraphicsAnalytics.Tests
+{
+    /// <summary>
+    /// The rules the Nvidia collectors rest on: pairing NVML handles with NVAPI handles by bus,
+    /// GPU counts that differ, NVAPIWrapper's conversions and formulas, NVMLWrapper's answers when
+    /// a call fails. Each test describes its own GPUs.
+    /// </summary>
+    public class NvidiaRulesTests
+    {
+        public NvidiaRulesTests()
+        {
+            World.Enter();
+        }
+
+        [Theory]
+        // NVML lists buses 3, 1, 2: two swaps put each NVML handle beside the NVAPI one of its bus.
+        [InlineData("1 2 3", "3 1 2", "GPU-1 GPU-2 GPU-3")]
+        // No NVML GPU on bus 1: index 0 keeps bus 2's handle; at index 1 the search starts at 1,
+        // past bus 2's handle, so bus 9's stays.
+        [InlineData("1 2", "2 9", "GPU-2 GPU-9")]
+        public void NvmlHandlesAreMovedBesideTheNvapiHandleOfTheSameBus(string nvapiBuses, string nvmlBuses, string serials)
+        {
+            Assert.Equal(serials, Serials(nvapiBuses, nvmlBuses));
+        }
+
+        [Theory]
+        // Nothing is paired: the one NVAPI GPU (bus 1) takes NVML's first handle (bus 2).
+        [InlineData("1", "2 1", "GPU-2")]
+        // NVAPI's second GPU has no NVML handle at its index: its slot stays empty.
+        [InlineData("1 2", "1", "GPU-1 null")]
+        public void WhenTheCountsDifferModelsFollowNvapiAndTakeTheNvmlHandleAtTheirIndex(string nvapiBuses, string nvmlBuses, string serials)
+        {
+            Assert.Equal(serials, Serials(nvapiBuses, nvmlBuses));
+        }
+
+        [Fact]
+        public void SdramMemoryClockIsNotDividedAndAnUnnamedMemoryTypeThrows()
+        {
+            var nvapi = Nvapi("ram_type = 1\nram_bus_width_bits = 128\nclock_base_memory_khz = 3500000", out var gpu);
+            // SDRAM moves one word a clock and multiplies by 1: 3500 MHz; 3500 * 128 / 8 * 1 / 1000 = 56.
+            Assert.Equal(3500.0, (double)nvapi.GetMemoryClock<double>(gpu));
+            Assert.Equal(56.0, (double)nvapi.GetMemoryBandwidth<double>(gpu), 6);
+
+            // NV_GPU_RAM_TYPE 11 has no name in NvRamType.
+            nvapi = Nvapi("ram_type = 11\nclock_base_memory_khz = 3500000", out gpu);
+            Assert.Throws<ArgumentOutOfRangeException>(() => { nvapi.GetMemoryClock<double>(gpu); });
+        }
+
+        [Fact]
+        public void FillRatesNeedTheRopCountAndTheTextureFillRateAlsoThePartitions()
+        {
+            // No ROP count: -1 ROPs make both products negative.
+            var nvapi = Nvapi("clock_boost_graphics_khz = 1500000\npartition_count = 4", out var gpu);
+            Assert.Null(nvapi.GetPixelFillRateMax(gpu));
+            Assert.Null(nvapi.GetTextureFillRateMax(gpu));
+
+            // No partitions: 1500 MHz * 64 ROPs / 1000 = 96 for pixels, nothing for texels.
+            nvapi = Nvapi("clock_boost_graphics_khz = 1500000\nrop_count = 64", out gpu);
+            Assert.Equal(96.0, nvapi.GetPixelFillRateMax(gpu).Value, 6);
+            Assert.Null(nvapi.GetTextureFillRateMax(gpu));
+        }
+
+        [Fact]
+        public void ConversionsGiveNeutralValuesForAbsentOrUnlistedAnswers()
+        {
+            var nvapi = Nvapi("clock_base_graphics_khz = 1500000\n"
+                + "pcie_transfer_rate_mts = 16000\npcie_version = 1\npcie_lanes = 16\npcie_generation = 4\n"
+                + "memory_dedicated_kb = 0\nmemory_available_dedicated_kb = 0\nmemory_system_kb = 0\nmemory_shared_system_kb = 0\n"
+                + "memory_current_available_dedicated_kb = 0\nmemory_evictions_size_kb = 0\nmemory_eviction_count = 0\n"
+                + "driver_version = 0\ndriver_branch = r0", out var gpu);
+
+            // The memory clock domain is not present: 0 MHz.
+            Assert.Equal(0.0, (double)nvapi.NvAPI_GPU_GetAllClockFrequencies<double>(gpu, NvClockType.BaseClock, NvClockDomain.Memory));
+            // PCIe 4 is not among the generations the wrapper names.
+            Assert.Null(nvapi.NvAPI_GPU_GetPCIEInfo<double?>(gpu, PCIeInfoField.Generation));
+            // 0 KB of dedicated memory stays 0 MB; no shared memory is no size at all.
+            Assert.Equal(0, nvapi.NvAPI_GPU_GetMemoryInfo(gpu, MemoryInfoField.DedicatedVideoMemory));
+            Assert.Null(nvapi.NvAPI_GPU_GetSharedMemorySize(gpu));
+            Assert.Equal(string.Empty, nvapi.NvAPI_SYS_GetDriverAndBranchVersion());
+        }
+
+        [Fact]
+        public void NvmlCallsThatFailGiveEmptyZeroOrNull()
+        {
+            // A GPU that reports nothing but two throttle reasons at once.
+            NVMLWrapper nvml;
+            using (World.Use("GPU_STANDIN", "[gpu]\nnvml_index = 0\nclocks_throttle_reasons = 0x5\n"))
+            {
+                nvml = new NVMLWrapper();
+            }
+            nvmlDevice_t gpu = NVMLWrapper.NVMLHandles[0];
+
+            Assert.Equal(string.Empty, nvml.nvmlDeviceGetUUID(gpu));
+            Assert.Null(nvml.nvmlDeviceGetCudaComputeCapability(gpu));
+            Assert.Null(nvml.nvmlDeviceGetTemperatureThreshold(gpu, nvmlTemperatureThresholds_t.NVML_TEMPERATURE_THRESHOLD_GPU_MAX));
+            Assert.Equal(0, nvml.nvmlDeviceGetTemperature(gpu));
+            Assert.Equal(0.0, nvml.nvmlDeviceGetUtilizationRates(gpu));
+            Assert.Equal(0.0, nvml.GetMemoryUse(gpu));
+            Assert.Equal(0.0, nvml.nvmlDeviceGetEncoderUtilization(gpu));
+            Assert.Equal(0.0, nvml.nvmlDeviceGetDecoderUtilization(gpu));
+            // 0x5 reads "ReasonGpuIdle, ReasonSwPowerCap": the comma fails the pattern.
+            Assert.Equal(string.Empty, nvml.nvmlDeviceGetCurrentClocksThrottleReasons(gpu));
+
+            // A UUID call that throws gives way to the BIOS serial number from WMI.
+            var getUuid = NVML.nvmlDeviceGetUUID;
+            NVML.nvmlDeviceGetUUID = null;
+            try
+            {
+                Assert.Equal("TESTSERIAL42", nvml.nvmlDeviceGetUUID(gpu));
+            }
+            finally
+            {
+                NVML.nvmlDeviceGetUUID = getUuid;
+            }
+        }
+
+        /// <summary>
+        /// Describes GPUs on the given buses, listed by NVAPI and NVML in the given bus orders, each
+        /// named after its bus (UUID "GPU-bus"), and returns the UUIDs of the temperature models
+        /// in order ("null" for an empty slot).
+        /// </summary>
+        private static string Serials(string nvapiBuses, string nvmlBuses)
+        {
+            string[] nvapi = nvapiBuses.Split(' '), nvml = nvmlBuses.Split(' ');
+            string gpus = string.Concat(nvapi.Union(nvml).Select(bus => "[gpu]\nbus = " + bus + "\nname = GPU on bus " + bus
+                + "\nuuid = GPU-" + bus + "\npci_domain = 0\npci_device = 0\npci_device_id = 0x1\npci_subsystem_id = 0x1\n"
+                + (nvapi.Contains(bus) ? "nvapi_index = " + Array.IndexOf(nvapi, bus) + "\n" : "")
+                + (nvml.Contains(bus) ? "nvml_index = " + Array.IndexOf(nvml, bus) + "\n" : "")));
+            using (World.Use("GPU_STANDIN", gpus))
+            {
+                var models = new Nvidia().CollectGraphicsData<GraphicsTemperaturesModel>();
+                return string.Join(" ", models.Select(m => m?.GraphicsCardSN ?? "null"));
+            }
+        }
+
+        /// <summary>
+        /// Describes one GPU that only NVAPI lists, with the given keys, and enumerates it.
+        /// </summary>
+        private static NVAPIWrapper Nvapi(string keys, out NvPhysicalGpuHandle gpu)
+        {
+            using (World.Use("GPU_STANDIN", "[gpu]\nnvapi_index = 0\n" + keys + "\n"))
+            {
+                var nvapi = new NVAPIWrapper();
+                gpu = NVAPIWrapper.NVAPIHandles[0];
+                return nvapi;
+            }
+        }
+    }
+}
