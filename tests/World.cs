@@ -44,7 +44,7 @@ namespace GraphicsAnalytics.Tests
             var repository = new XElement("repository", Directory.GetFiles(Path.Combine(Folder, "data"), "wmi-*.xml").OrderBy(f => f)
                 .SelectMany(f => XDocument.Load(f).Root.Elements("instance")));
             Environment.SetEnvironmentVariable("WMI_STANDIN", WriteFile("wmi.xml", repository.ToString()));
-            Environment.SetEnvironmentVariable("GPU_STANDIN", WriteFile("gpus.txt", string.Concat(
+            Environment.SetEnvironmentVariable("GPU_STANDIN", WriteFile("gpus.txt", string.Join("\n",
                 Directory.GetFiles(Path.Combine(Folder, "data"), "gpus-*.txt").OrderBy(f => f).Select(File.ReadAllText))));
 
             // Intel: the display driver's Video key and the PCI location of the adapter.
