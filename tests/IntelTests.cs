@@ -80,6 +80,23 @@ namespace GraphicsAnalytics.Tests
         }
 
         [Fact]
+        public void NoIntelAdapterGivesEmptyArrays()
+        {
+            using (World.UseWmi(string.Empty))
+            {
+                // A fresh domain, so that IntelWrapper looks for adapters in the empty repository.
+                var counts = (int[])StandIn.InFreshDomain(() =>
+                {
+                    var intel = new Intel();
+                    StandIn.Result(new[] { intel.CollectGraphicsData<GraphicsCardModel>().Length,
+                        intel.CollectGraphicsData<GraphicsSettingsModel>().Length, intel.CollectGraphicsData<GraphicsMonitorModel>().Length });
+                });
+
+                Assert.Equal(new[] { 0, 0, 0 }, counts);
+            }
+        }
+
+        [Fact]
         public void ModelTypeOtherThanTheFourGivesAnEmptyArray()
         {
             Assert.Empty(new Intel().CollectGraphicsData<GraphicsBaseModel>());

@@ -15,7 +15,7 @@ namespace HPGraphicsAnalytics.Intel
     class IntelWrapper
     {
 
-        public static IntelIntegratedGraphics[] IntelHandles;
+        public static IntelIntegratedGraphics[] IntelHandles = new IntelIntegratedGraphics[0];
         private static readonly ILog LOG = LogManager.GetLogger(typeof(IntelWrapper));
 
         static IntelWrapper()
@@ -30,8 +30,7 @@ namespace HPGraphicsAnalytics.Intel
             LOG.Debug("Getting Intel device handles.");
 
             ManagementObjectCollection moc = WMI.RunWMIQuery(@"SELECT Name, PNPDeviceID FROM Win32_VideoController WHERE PNPDeviceID LIKE 'PCI%VEN_8086%'");
-            // When the query finds no Intel PCI device, IntelHandles stays null, so callers must
-            // check for null before indexing.
+            // When the query finds no Intel PCI device, IntelHandles stays empty.
             if (moc.Count >= 1)
             {
                 IntelHandles = new IntelIntegratedGraphics[moc.Count];
