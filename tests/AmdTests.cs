@@ -4,7 +4,6 @@ using HPGraphicsAnalytics.Utils.OpenCL;
 using IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicDataModel;
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using Xunit;
 
@@ -106,10 +105,8 @@ namespace GraphicsAnalytics.Tests
                     + amd.CollectGraphicsData<GraphicsMonitorModel>().Length + amd.CollectGraphicsData<GraphicsTemperaturesModel>().Length;
                 int? shared = DXGIWrapper.GetSharedMemorySize("1002", "67DF", "E387-1DA2");
                 RuntimeHelpers.RunClassConstructor(typeof(OpenCL).TypeHandle);
-                var bound = new[] { typeof(ADL), typeof(OpenCL), typeof(DXGI) }
-                    .SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-                    .Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType) && !f.IsInitOnly && f.GetValue(null) != null)
-                    .Select(f => f.Name);
+                var bound = StandIn.DelegateFields(typeof(ADL), typeof(OpenCL), typeof(DXGI))
+                    .Where(f => f.GetValue(null) != null).Select(f => f.Name);
                 StandIn.Result(new[] { "models " + models, "shared " + shared }.Concat(bound).ToArray());
             });
 

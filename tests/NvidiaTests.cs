@@ -4,7 +4,6 @@ using HPGraphicsAnalytics.Nvidia.NVML;
 using IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicDataModel;
 using System;
 using System.Linq;
-using System.Reflection;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using Xunit;
@@ -160,9 +159,7 @@ namespace GraphicsAnalytics.Tests
             {
                 StandIn.PointLibraryPaths();
                 int[] collected = Counts(new Nvidia());
-                int bound = new[] { typeof(NVML), typeof(NVAPI) }
-                    .SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-                    .Count(f => typeof(Delegate).IsAssignableFrom(f.FieldType) && f.GetValue(null) != null);
+                int bound = StandIn.DelegateFields(typeof(NVML), typeof(NVAPI)).Count(f => f.GetValue(null) != null);
                 StandIn.Result(collected.Concat(new[] { bound }).ToArray());
             });
 

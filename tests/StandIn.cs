@@ -1,6 +1,9 @@
 using HPGraphicsAnalytics.Utils;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 
 namespace GraphicsAnalytics.Tests
 {
@@ -24,6 +27,16 @@ namespace GraphicsAnalytics.Tests
             GraphicsConstants.NvapiPath = Library;
             GraphicsConstants.AdlDllPath = Library;
             GraphicsConstants.DxgiPath = Library;
+        }
+
+        /// <summary>
+        /// The static delegate fields of the given classes that bind native functions (a readonly
+        /// one is the library's own callback, not a binding).
+        /// </summary>
+        public static IEnumerable<FieldInfo> DelegateFields(params Type[] types)
+        {
+            return types.SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+                .Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType) && !f.IsInitOnly);
         }
 
         /// <summary>

@@ -26,8 +26,6 @@ namespace GraphicsAnalytics.Tests
     /// </summary>
     internal static class World
     {
-        public static readonly string Folder = StandIn.Folder;
-
         private static readonly string TempFolder = Path.Combine(Path.GetTempPath(), "graphics-tests-" + Guid.NewGuid().ToString("N"));
 
         private static readonly List<string> CreatedKeys = new List<string>();
@@ -41,11 +39,12 @@ namespace GraphicsAnalytics.Tests
             Directory.CreateDirectory(TempFolder);
             AppDomain.CurrentDomain.DomainUnload += (sender, e) => Clean();
 
-            var repository = new XElement("repository", Directory.GetFiles(Path.Combine(Folder, "data"), "wmi-*.xml").OrderBy(f => f)
+            string data = Path.Combine(StandIn.Folder, "data");
+            var repository = new XElement("repository", Directory.GetFiles(data, "wmi-*.xml").OrderBy(f => f)
                 .SelectMany(f => XDocument.Load(f).Root.Elements("instance")));
             Environment.SetEnvironmentVariable("WMI_STANDIN", WriteFile("wmi.xml", repository.ToString()));
             Environment.SetEnvironmentVariable("GPU_STANDIN", WriteFile("gpus.txt", string.Join("\n",
-                Directory.GetFiles(Path.Combine(Folder, "data"), "gpus-*.txt").OrderBy(f => f).Select(File.ReadAllText))));
+                Directory.GetFiles(data, "gpus-*.txt").OrderBy(f => f).Select(File.ReadAllText))));
 
             // Intel: the display driver's Video key and the PCI location of the adapter.
             SetValues(VideoKey + @"{5A4E1F22-0000-4000-8000-000000008086}\0000",
@@ -78,7 +77,7 @@ namespace GraphicsAnalytics.Tests
         /// <summary>
         /// Writes a file into the tests' temporary folder and returns its path.
         /// </summary>
-        public static string WriteFile(string name, string text)
+        private static string WriteFile(string name, string text)
         {
             string path = Path.Combine(TempFolder, name);
             File.WriteAllText(path, text);
@@ -153,8 +152,7 @@ namespace GraphicsAnalytics.Tests
             {
                 Type type = typeof(GraphicsConstants).Assembly.GetType("HPGraphicsAnalytics." + className, true);
                 RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
-                    .Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType)))
+                foreach (FieldInfo field in StandIn.DelegateFields(type))
                 {
                     string export = type.Name == "OpenCL" ? field.Name.TrimEnd('2') : field.Name;
                     object[] arguments = { export, null, StandIn.Library };
