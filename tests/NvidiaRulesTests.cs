@@ -28,7 +28,7 @@ namespace GraphicsAnalytics.Tests
         [InlineData("1 2", "2 9", "GPU-2 GPU-9")]
         public void NvmlHandlesAreMovedBesideTheNvapiHandleOfTheSameBus(string nvapiBuses, string nvmlBuses, string serials)
         {
-            Assert.Equal(serials, Serials(nvapiBuses, nvmlBuses));
+            Assert.Equal(serials, Serials<GraphicsTemperaturesModel>(nvapiBuses, nvmlBuses));
         }
 
         [Theory]
@@ -38,7 +38,8 @@ namespace GraphicsAnalytics.Tests
         [InlineData("1 2", "1", "GPU-1 null")]
         public void WhenTheCountsDifferModelsFollowNvapiAndTakeTheNvmlHandleAtTheirIndex(string nvapiBuses, string nvmlBuses, string serials)
         {
-            Assert.Equal(serials, Serials(nvapiBuses, nvmlBuses));
+            Assert.Equal(serials, Serials<GraphicsTemperaturesModel>(nvapiBuses, nvmlBuses));
+            Assert.Equal(serials, Serials<GraphicsCardModel>(nvapiBuses, nvmlBuses));
         }
 
         [Fact]
@@ -124,10 +125,10 @@ namespace GraphicsAnalytics.Tests
 
         /// <summary>
         /// Describes GPUs on the given buses, listed by NVAPI and NVML in the given bus orders, each
-        /// named after its bus (UUID "GPU-bus"), and returns the UUIDs of the temperature models
-        /// in order ("null" for an empty slot).
+        /// named after its bus (UUID "GPU-bus"), and returns the UUIDs of the models of the given
+        /// type in order ("null" for an empty slot).
         /// </summary>
-        private static string Serials(string nvapiBuses, string nvmlBuses)
+        private static string Serials<TModel>(string nvapiBuses, string nvmlBuses)
         {
             string[] nvapi = nvapiBuses.Split(' '), nvml = nvmlBuses.Split(' ');
             string gpus = string.Concat(nvapi.Union(nvml).Select(bus => "[gpu]\nbus = " + bus + "\nname = GPU on bus " + bus
@@ -136,7 +137,7 @@ namespace GraphicsAnalytics.Tests
                 + (nvml.Contains(bus) ? "nvml_index = " + Array.IndexOf(nvml, bus) + "\n" : "")));
             using (World.Use("GPU_STANDIN", gpus))
             {
-                var models = new Nvidia().CollectGraphicsData<GraphicsTemperaturesModel>();
+                var models = new Nvidia().CollectGraphicsData<TModel>();
                 return string.Join(" ", models.Select(m => m?.GraphicsCardSN ?? "null"));
             }
         }

@@ -204,11 +204,11 @@ namespace HPGraphicsAnalytics.Nvidia
             {
                 GraphicsCardModel currentCard = new GraphicsCardModel();
 
-                NvPhysicalGpuHandle nvapiGpuHandle = NVAPIWrapper.NVAPIHandles[i];
-                nvmlDevice_t nvmlDeviceHandle = NVMLWrapper.NVMLHandles[i];
-
                 try
                 {
+                    NvPhysicalGpuHandle nvapiGpuHandle = NVAPIWrapper.NVAPIHandles[i];
+                    nvmlDevice_t nvmlDeviceHandle = NVMLWrapper.NVMLHandles[i];
+
                     // The mandatory fields come first because that method rethrows. A failure
                     // there skips the whole card before the optional sources are queried. The two
                     // later methods swallow their own errors, so a card with only partial data is
