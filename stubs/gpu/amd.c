@@ -106,23 +106,12 @@ static int adl_adapter(int index)
     return -1;
 }
 
-/* Reads the keys into the ints (NULL-terminated key list); 0 when any is missing. */
-static int adl_ints(int gpu, const char *const *keys, int *values)
-{
-    long long value;
-    for (; *keys != NULL; keys++, values++) {
-        if (!standin_int(gpu, *keys, &value)) return 0;
-        *values = (int)value;
-    }
-    return 1;
-}
-
 /* Looks up the adapter and its keys: ADL_OK, or the error the call returns. */
-static int adl_read(int index, const char *const *keys, int *values)
+static int adl_read(int index, const char *const *keys, long long *values)
 {
     int gpu = adl_adapter(index);
     if (gpu < 0) return ADL_ERR_INVALID_ADL_IDX;
-    return adl_ints(gpu, keys, values) ? ADL_OK : ADL_ERR_NOT_SUPPORTED;
+    return standin_ints(gpu, keys, values) ? ADL_OK : ADL_ERR_NOT_SUPPORTED;
 }
 
 int ADL_Adapter_NumberOfAdapters_Get(int *count)
@@ -137,21 +126,22 @@ int ADL_Adapter_NumberOfAdapters_Get(int *count)
 int ADL_Adapter_AdapterInfo_Get(AdapterInfo *info, int size)
 {
     static const char *const keys[] = { "adl_index", "adl_vendor_id", "adl_bus", NULL };
-    int gpus[ADL_MAX_ADAPTERS], count = standin_list("adl_index", gpus, ADL_MAX_ADAPTERS), i, values[3];
+    int gpus[ADL_MAX_ADAPTERS], count = standin_list("adl_index", gpus, ADL_MAX_ADAPTERS), i;
+    long long values[3];
     if (info == NULL) return ADL_ERR_NULL_POINTER;
     if (size < 0) return ADL_ERR_INVALID_PARAM;
     if (count > size / (int)sizeof(AdapterInfo)) count = size / (int)sizeof(AdapterInfo);
     /* Every entry is checked before any is written. */
     for (i = 0; i < count; i++) {
         if (standin_str(gpus[i], "adl_adapter_name") == NULL || standin_str(gpus[i], "adl_pnp") == NULL
-            || !adl_ints(gpus[i], keys, values)) return ADL_ERR_NOT_SUPPORTED;
+            || !standin_ints(gpus[i], keys, values)) return ADL_ERR_NOT_SUPPORTED;
     }
     /* The whole buffer is cleared: entries past the adapters read as blank, as the library's
      * blank array would on .NET (Mono's marshaller leaves the buffer of a null array unwritten). */
     memset(info, 0, size);
     for (i = 0; i < count; i++) {
         AdapterInfo *entry = &info[i];
-        adl_ints(gpus[i], keys, values);
+        standin_ints(gpus[i], keys, values);
         entry->iSize = sizeof *entry;
         entry->iAdapterIndex = values[0];
         entry->iVendorID = values[1];
@@ -165,7 +155,8 @@ int ADL_Adapter_AdapterInfo_Get(AdapterInfo *info, int size)
 int ADL_Overdrive_Caps(int index, int *supported, int *enabled, int *version)
 {
     static const char *const keys[] = { "adl_od_version", NULL };
-    int values[1], result;
+    long long values[1];
+    int result;
     if (supported == NULL || enabled == NULL || version == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
     *supported = 0;
@@ -177,7 +168,8 @@ int ADL_Overdrive_Caps(int index, int *supported, int *enabled, int *version)
 int ADL2_Adapter_Graphic_Core_Info_Get(void *context, int index, ADLGraphicCoreInfo *info)
 {
     static const char *const keys[] = { "adl_num_cus", "adl_num_pes_per_cu", "adl_num_rops", NULL };
-    int values[3], result;
+    long long values[3];
+    int result;
     (void)context;
     if (info == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
@@ -191,7 +183,8 @@ int ADL2_Adapter_Graphic_Core_Info_Get(void *context, int index, ADLGraphicCoreI
 int ADL_Overdrive5_CurrentActivity_Get(int index, ADLPMActivity *activity)
 {
     static const char *const keys[] = { "adl_engine_clock", "adl_memory_clock", "adl_activity_percent", "adl_max_bus_lanes", NULL };
-    int values[4], result, size;
+    long long values[4];
+    int result, size;
     if (activity == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
     size = activity->iSize;
@@ -207,7 +200,8 @@ int ADL_Overdrive5_CurrentActivity_Get(int index, ADLPMActivity *activity)
 int ADL_Overdrive6_StateEx_Get(int index, int stateType, ADLOD6StateEx *state)
 {
     static const char *const keys[] = { "adl_od6_engine_clock_percent", "adl_od6_memory_clock_percent", NULL };
-    int values[2], result;
+    long long values[2];
+    int result;
     if (state == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
     if (stateType != ADL_OD6_GETSTATEINFO_CURRENT) return ADL_ERR_NOT_SUPPORTED;
@@ -220,7 +214,8 @@ int ADL_Overdrive6_StateEx_Get(int index, int stateType, ADLOD6StateEx *state)
 int ADL_Adapter_ObservedClockInfo_Get(int index, int *coreClock, int *memoryClock)
 {
     static const char *const keys[] = { "adl_observed_core_clock", "adl_observed_memory_clock", NULL };
-    int values[2], result;
+    long long values[2];
+    int result;
     if (coreClock == NULL || memoryClock == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
     *coreClock = values[0];
@@ -256,7 +251,8 @@ int ADL_Graphics_Versions_Get(ADLVersionsInfo *info)
 int ADL2_OverdriveN_Temperature_Get(void *context, int index, int temperatureType, int *temperature)
 {
     static const char *const keys[] = { "adl_odn_temperature", NULL };
-    int values[1], result;
+    long long values[1];
+    int result;
     (void)context;
     if (temperature == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
@@ -268,7 +264,8 @@ int ADL2_OverdriveN_Temperature_Get(void *context, int index, int temperatureTyp
 int ADL_Overdrive5_Temperature_Get(int index, int thermalControllerIndex, ADLTemperature *temperature)
 {
     static const char *const keys[] = { "adl_od5_temperature", NULL };
-    int values[1], result;
+    long long values[1];
+    int result;
     if (temperature == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
     if (thermalControllerIndex != 0) return ADL_ERR_NOT_SUPPORTED;
@@ -290,7 +287,8 @@ int ADL_Adapter_VideoBiosInfo_Get(int index, ADLBiosInfo *info)
 int ADL_Adapter_CrossFire_Get(int index, ADLCrossfireComb *combination, ADLCrossfireInfo *info)
 {
     static const char *const keys[] = { "adl_crossfire_supported", NULL };
-    int values[1], result;
+    long long values[1];
+    int result;
     if (combination == NULL || info == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
     memset(combination, 0, sizeof *combination);
@@ -302,7 +300,8 @@ int ADL_Adapter_CrossFire_Get(int index, ADLCrossfireComb *combination, ADLCross
 int ADL2_Workstation_ECC_Caps(void *context, int index, int *supported)
 {
     static const char *const keys[] = { "adl_ecc_supported", NULL };
-    int values[1], result;
+    long long values[1];
+    int result;
     (void)context;
     if (supported == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
@@ -313,7 +312,8 @@ int ADL2_Workstation_ECC_Caps(void *context, int index, int *supported)
 int ADL2_Workstation_ECC_Get(void *context, int index, int *defaultMode, int *currentMode, int *desiredMode)
 {
     static const char *const keys[] = { "adl_ecc_current_mode", NULL };
-    int values[1], result;
+    long long values[1];
+    int result;
     (void)context;
     if (defaultMode == NULL || currentMode == NULL || desiredMode == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;
@@ -326,7 +326,8 @@ int ADL2_Workstation_ECC_Get(void *context, int index, int *defaultMode, int *cu
 int ADL2_Workstation_ECCData_Get(void *context, int index, ADLECCData *data)
 {
     static const char *const keys[] = { "adl_ecc_sec", "adl_ecc_ded", NULL };
-    int values[2], result;
+    long long values[2];
+    int result;
     (void)context;
     if (data == NULL) return ADL_ERR_NULL_POINTER;
     if ((result = adl_read(index, keys, values)) != ADL_OK) return result;

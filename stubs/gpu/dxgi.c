@@ -152,17 +152,17 @@ static const dxgi_slot dxgi_factory_vtable[] = {
 /* Fills what GetDesc answers for section gpu. */
 static void dxgi_read_adapter(int gpu, struct dxgi_adapter_data *data)
 {
-    long long vendor, device, subsystem, shared;
+    static const char *const keys[] = { "dxgi_vendor_id", "dxgi_device_id", "dxgi_subsys_id", "dxgi_shared_system_memory", NULL };
+    long long values[4];
     memset(data, 0, sizeof *data);
-    if (!standin_int(gpu, "dxgi_vendor_id", &vendor) || !standin_int(gpu, "dxgi_device_id", &device)
-        || !standin_int(gpu, "dxgi_subsys_id", &subsystem) || !standin_int(gpu, "dxgi_shared_system_memory", &shared)) {
+    if (!standin_ints(gpu, keys, values)) {
         data->status = DXGI_ERROR_UNSUPPORTED;
         return;
     }
-    data->desc.VendorId = (uint32_t)vendor;
-    data->desc.DeviceId = (uint32_t)device;
-    data->desc.SubSysId = (uint32_t)subsystem;
-    data->desc.SharedSystemMemory = (size_t)shared;
+    data->desc.VendorId = (uint32_t)values[0];
+    data->desc.DeviceId = (uint32_t)values[1];
+    data->desc.SubSysId = (uint32_t)values[2];
+    data->desc.SharedSystemMemory = (size_t)values[3];
 }
 
 /* riid is passed by value, as the library's delegate passes its Guid. */

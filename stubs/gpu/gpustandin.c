@@ -100,6 +100,14 @@ int standin_int(int gpu, const char *key, long long *value)
     return *end == '\0';
 }
 
+int standin_ints(int gpu, const char *const *keys, long long *values)
+{
+    for (; *keys != NULL; keys++, values++) {
+        if (!standin_int(gpu, *keys, values)) return 0;
+    }
+    return 1;
+}
+
 int standin_copy(int gpu, const char *key, char *buf, size_t size)
 {
     const char *text = standin_str(gpu, key);

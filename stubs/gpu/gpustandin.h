@@ -13,6 +13,9 @@ const char *standin_str(int gpu, const char *key);
 /* Parses the value of key (decimal, or hex with 0x) into *value; 0 when absent or not a number. */
 int standin_int(int gpu, const char *key, long long *value);
 
+/* Parses the values of the keys (a NULL-terminated list) into values; 0 when any is absent. */
+int standin_ints(int gpu, const char *const *keys, long long *values);
+
 /* Copies the value of key into buf (cut to size - 1, NUL-terminated); 0 when absent. */
 int standin_copy(int gpu, const char *key, char *buf, size_t size);
 

@@ -109,16 +109,6 @@ _Static_assert(sizeof(nvmlMemory_t) == 24, "nvmlMemory_t is 24 bytes");
 
 #define MAX_LIST 64
 
-/* Reads all keys into values; 1 when every key is there. */
-static int read_ints(int gpu, const char *const *keys, long long *values, int count)
-{
-    int i;
-    for (i = 0; i < count; i++) {
-        if (!standin_int(gpu, keys[i], &values[i])) return 0;
-    }
-    return 1;
-}
-
 /* The section of a handle when it is listed by the API whose index key is given, else -1. */
 static int listed_gpu(const void *handle, const char *index_key)
 {
@@ -131,11 +121,11 @@ static int listed_gpu(const void *handle, const char *index_key)
 static nvmlReturn_t nvml_uints(nvmlDevice_t device, const char *key1, unsigned int *value1,
                                const char *key2, unsigned int *value2)
 {
-    const char *keys[2] = { key1, key2 };
+    const char *keys[3] = { key1, key2, NULL };
     long long values[2];
     int gpu = listed_gpu(device, "nvml_index");
     if (gpu < 0 || value1 == NULL || (key2 != NULL && value2 == NULL)) return NVML_ERROR_INVALID_ARGUMENT;
-    if (!read_ints(gpu, keys, values, key2 != NULL ? 2 : 1)) return NVML_ERROR_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVML_ERROR_NOT_SUPPORTED;
     *value1 = (unsigned int)values[0];
     if (key2 != NULL) *value2 = (unsigned int)values[1];
     return NVML_SUCCESS;
@@ -166,11 +156,11 @@ nvmlReturn_t nvmlDeviceGetHandleByIndex(unsigned int index, nvmlDevice_t *device
 
 nvmlReturn_t nvmlDeviceGetPciInfo(nvmlDevice_t device, nvmlPciInfo_t *pci)
 {
-    static const char *const keys[] = { "pci_domain", "bus", "pci_device", "pci_device_id", "pci_subsystem_id" };
+    static const char *const keys[] = { "pci_domain", "bus", "pci_device", "pci_device_id", "pci_subsystem_id", NULL };
     long long values[5];
     int gpu = listed_gpu(device, "nvml_index");
     if (gpu < 0 || pci == NULL) return NVML_ERROR_INVALID_ARGUMENT;
-    if (!read_ints(gpu, keys, values, 5)) return NVML_ERROR_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVML_ERROR_NOT_SUPPORTED;
     pci->domain = (unsigned int)values[0];
     pci->bus = (unsigned int)values[1];
     pci->device = (unsigned int)values[2];
@@ -220,11 +210,11 @@ nvmlReturn_t nvmlDeviceGetUtilizationRates(nvmlDevice_t device, nvmlUtilization_
 
 nvmlReturn_t nvmlDeviceGetMemoryInfo(nvmlDevice_t device, nvmlMemory_t *memory)
 {
-    static const char *const keys[] = { "memory_total_bytes", "memory_free_bytes", "memory_used_bytes" };
+    static const char *const keys[] = { "memory_total_bytes", "memory_free_bytes", "memory_used_bytes", NULL };
     long long values[3];
     int gpu = listed_gpu(device, "nvml_index");
     if (gpu < 0 || memory == NULL) return NVML_ERROR_INVALID_ARGUMENT;
-    if (!read_ints(gpu, keys, values, 3)) return NVML_ERROR_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVML_ERROR_NOT_SUPPORTED;
     memory->total = (unsigned long long)values[0];
     memory->free = (unsigned long long)values[1];
     memory->used = (unsigned long long)values[2];
@@ -404,12 +394,12 @@ NvAPI_Status NvAPI_GPU_GetBusId(NvPhysicalGpuHandle handle, NvU32 *busId)
 NvAPI_Status NvAPI_GPU_GetPCIIdentifiers(NvPhysicalGpuHandle handle, NvU32 *deviceId, NvU32 *subSystemId,
                                          NvU32 *revisionId, NvU32 *extDeviceId)
 {
-    static const char *const keys[] = { "pci_device_id", "pci_subsystem_id", "pci_revision_id", "pci_ext_device_id" };
+    static const char *const keys[] = { "pci_device_id", "pci_subsystem_id", "pci_revision_id", "pci_ext_device_id", NULL };
     long long values[4];
     int gpu = NVAPI_GPU(handle);
     if (gpu < 0) return NVAPI_EXPECTED_PHYSICAL_GPU_HANDLE;
     if (deviceId == NULL || subSystemId == NULL || revisionId == NULL || extDeviceId == NULL) return NVAPI_INVALID_ARGUMENT;
-    if (!read_ints(gpu, keys, values, 4)) return NVAPI_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVAPI_NOT_SUPPORTED;
     *deviceId = (NvU32)values[0];
     *subSystemId = (NvU32)values[1];
     *revisionId = (NvU32)values[2];
@@ -469,13 +459,13 @@ NvAPI_Status NvAPI_GPU_GetPartitionCount(NvPhysicalGpuHandle handle, NvU32 *coun
 
 NvAPI_Status NvAPI_GPU_GetPCIEInfo(NvPhysicalGpuHandle handle, NV_PCIE_INFO *info)
 {
-    static const char *const keys[] = { "pcie_transfer_rate_mts", "pcie_version", "pcie_lanes", "pcie_generation" };
+    static const char *const keys[] = { "pcie_transfer_rate_mts", "pcie_version", "pcie_lanes", "pcie_generation", NULL };
     long long values[4];
     int gpu = NVAPI_GPU(handle);
     if (gpu < 0) return NVAPI_EXPECTED_PHYSICAL_GPU_HANDLE;
     if (info == NULL) return NVAPI_INVALID_ARGUMENT;
     if (info->version != NV_PCIE_INFO_VER_2) return NVAPI_INCOMPATIBLE_STRUCT_VERSION;
-    if (!read_ints(gpu, keys, values, 4)) return NVAPI_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVAPI_NOT_SUPPORTED;
     memset((char *)info + sizeof info->version, 0, sizeof *info - sizeof info->version);
     info->pstates[0].transferRate = (NvU32)values[0];
     info->pstates[0].version = (NvU32)values[1];
@@ -513,14 +503,14 @@ NvAPI_Status NvAPI_GPU_GetMemoryInfo(NvPhysicalGpuHandle handle, NV_DISPLAY_DRIV
 {
     static const char *const keys[] = {
         "memory_dedicated_kb", "memory_available_dedicated_kb", "memory_system_kb", "memory_shared_system_kb",
-        "memory_current_available_dedicated_kb", "memory_evictions_size_kb", "memory_eviction_count"
+        "memory_current_available_dedicated_kb", "memory_evictions_size_kb", "memory_eviction_count", NULL
     };
     long long values[7];
     int gpu = NVAPI_GPU(handle);
     if (gpu < 0) return NVAPI_EXPECTED_PHYSICAL_GPU_HANDLE;
     if (info == NULL) return NVAPI_INVALID_ARGUMENT;
     if (info->version != NV_DISPLAY_DRIVER_MEMORY_INFO_VER_3) return NVAPI_INCOMPATIBLE_STRUCT_VERSION;
-    if (!read_ints(gpu, keys, values, 7)) return NVAPI_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVAPI_NOT_SUPPORTED;
     info->dedicatedVideoMemory = (NvU32)values[0];
     info->availableDedicatedVideoMemory = (NvU32)values[1];
     info->systemVideoMemory = (NvU32)values[2];
@@ -533,13 +523,13 @@ NvAPI_Status NvAPI_GPU_GetMemoryInfo(NvPhysicalGpuHandle handle, NV_DISPLAY_DRIV
 
 NvAPI_Status NvAPI_GPU_GetECCStatusInfo(NvPhysicalGpuHandle handle, NV_GPU_ECC_STATUS_INFO *info)
 {
-    static const char *const keys[] = { "ecc_supported", "ecc_configuration", "ecc_enabled" };
+    static const char *const keys[] = { "ecc_supported", "ecc_configuration", "ecc_enabled", NULL };
     long long values[3];
     int gpu = NVAPI_GPU(handle);
     if (gpu < 0) return NVAPI_EXPECTED_PHYSICAL_GPU_HANDLE;
     if (info == NULL) return NVAPI_INVALID_ARGUMENT;
     if (info->version != NV_GPU_ECC_STATUS_INFO_VER) return NVAPI_INCOMPATIBLE_STRUCT_VERSION;
-    if (!read_ints(gpu, keys, values, 3)) return NVAPI_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVAPI_NOT_SUPPORTED;
     info->isSupported = values[0] != 0;
     info->configurationOptions = (NV_ECC_CONFIGURATION)values[1];
     info->isEnabled = values[2] != 0;
@@ -550,14 +540,14 @@ NvAPI_Status NvAPI_GPU_GetECCErrorInfo(NvPhysicalGpuHandle handle, NV_GPU_ECC_ER
 {
     static const char *const keys[] = {
         "ecc_current_single_bit_errors", "ecc_current_double_bit_errors",
-        "ecc_aggregate_single_bit_errors", "ecc_aggregate_double_bit_errors"
+        "ecc_aggregate_single_bit_errors", "ecc_aggregate_double_bit_errors", NULL
     };
     long long values[4];
     int gpu = NVAPI_GPU(handle);
     if (gpu < 0) return NVAPI_EXPECTED_PHYSICAL_GPU_HANDLE;
     if (info == NULL) return NVAPI_INVALID_ARGUMENT;
     if (info->version != NV_GPU_ECC_ERROR_INFO_VER) return NVAPI_INCOMPATIBLE_STRUCT_VERSION;
-    if (!read_ints(gpu, keys, values, 4)) return NVAPI_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVAPI_NOT_SUPPORTED;
     info->current.singleBitErrors = (uint64_t)values[0];
     info->current.doubleBitErrors = (uint64_t)values[1];
     info->aggregate.singleBitErrors = (uint64_t)values[2];
@@ -600,13 +590,13 @@ NvAPI_Status NvAPI_SYS_GetDriverAndBranchVersion(NvU32 *driverVersion, char *bui
 
 NvAPI_Status NvAPI_D3D11_MultiGPU_GetCaps(NV_MULTIGPU_CAPS_V0 *caps)
 {
-    static const char *const keys[] = { "multigpu_version", "multigpu_total_gpus", "multigpu_sli_gpus", "multigpu_video_bridge" };
+    static const char *const keys[] = { "multigpu_version", "multigpu_total_gpus", "multigpu_sli_gpus", "multigpu_video_bridge", NULL };
     long long values[4];
     int gpu = first_nvapi_gpu();
     if (caps == NULL) return NVAPI_INVALID_ARGUMENT;
     if (caps->reserved != 0) return NVAPI_INCOMPATIBLE_STRUCT_VERSION;
     if (gpu < 0) return NVAPI_NVIDIA_DEVICE_NOT_FOUND;
-    if (!read_ints(gpu, keys, values, 4)) return NVAPI_NOT_SUPPORTED;
+    if (!standin_ints(gpu, keys, values)) return NVAPI_NOT_SUPPORTED;
     caps->multiGPUVersion = (NvU32)values[0];
     caps->nTotalGPUs = (NvU32)values[1];
     caps->nSLIGPUs = (NvU32)values[2];
