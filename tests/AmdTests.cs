@@ -100,9 +100,7 @@ namespace GraphicsAnalytics.Tests
             var result = (string[])StandIn.InFreshDomain(() =>
             {
                 StandIn.PointLibraryPaths();
-                var amd = new AMD();
-                int models = amd.CollectGraphicsData<GraphicsCardModel>().Length + amd.CollectGraphicsData<GraphicsSettingsModel>().Length
-                    + amd.CollectGraphicsData<GraphicsMonitorModel>().Length + amd.CollectGraphicsData<GraphicsTemperaturesModel>().Length;
+                int models = StandIn.Counts(new AMD()).Sum();
                 int? shared = DXGIWrapper.GetSharedMemorySize("1002", "67DF", "E387-1DA2");
                 RuntimeHelpers.RunClassConstructor(typeof(OpenCL).TypeHandle);
                 var bound = StandIn.DelegateFields(typeof(ADL), typeof(OpenCL), typeof(DXGI))

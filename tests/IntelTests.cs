@@ -85,14 +85,9 @@ namespace GraphicsAnalytics.Tests
             using (World.UseWmi(string.Empty))
             {
                 // A fresh domain, so that IntelWrapper looks for adapters in the empty repository.
-                var counts = (int[])StandIn.InFreshDomain(() =>
-                {
-                    var intel = new Intel();
-                    StandIn.Result(new[] { intel.CollectGraphicsData<GraphicsCardModel>().Length,
-                        intel.CollectGraphicsData<GraphicsSettingsModel>().Length, intel.CollectGraphicsData<GraphicsMonitorModel>().Length });
-                });
+                var counts = (int[])StandIn.InFreshDomain(() => StandIn.Result(StandIn.Counts(new Intel())));
 
-                Assert.Equal(new[] { 0, 0, 0 }, counts);
+                Assert.Equal(new[] { 0, 0, 0, 0 }, counts);
             }
         }
 

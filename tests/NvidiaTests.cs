@@ -141,15 +141,15 @@ namespace GraphicsAnalytics.Tests
             {
                 helper.OnMonitorStateChanged(MonitorStates.MONITOR_OFF);
                 createdWhileOff = new Nvidia();
-                Assert.Equal(new[] { 0, 0, 0, 0 }, Counts(running));
-                Assert.Equal(new[] { 0, 0, 0, 0 }, Counts(createdWhileOff));
+                Assert.Equal(new[] { 0, 0, 0, 0 }, StandIn.Counts(running));
+                Assert.Equal(new[] { 0, 0, 0, 0 }, StandIn.Counts(createdWhileOff));
             }
             finally
             {
                 helper.OnMonitorStateChanged(MonitorStates.MONITOR_ON);
             }
-            Assert.Equal(new[] { 2, 2, 2, 2 }, Counts(running));
-            Assert.Equal(new[] { 2, 2, 2, 2 }, Counts(createdWhileOff));
+            Assert.Equal(new[] { 2, 2, 2, 2 }, StandIn.Counts(running));
+            Assert.Equal(new[] { 2, 2, 2, 2 }, StandIn.Counts(createdWhileOff));
         }
 
         [Fact]
@@ -158,24 +158,13 @@ namespace GraphicsAnalytics.Tests
             var counts = (int[])StandIn.InFreshDomain(() =>
             {
                 StandIn.PointLibraryPaths();
-                int[] collected = Counts(new Nvidia());
+                int[] collected = StandIn.Counts(new Nvidia());
                 int bound = StandIn.DelegateFields(typeof(NVML), typeof(NVAPI)).Count(f => f.GetValue(null) != null);
                 StandIn.Result(collected.Concat(new[] { bound }).ToArray());
             });
 
             // Four empty collections, no delegate bound.
             Assert.Equal(new[] { 0, 0, 0, 0, 0 }, counts);
-        }
-
-        private static int[] Counts(Nvidia nvidia)
-        {
-            return new[]
-            {
-                nvidia.CollectGraphicsData<GraphicsCardModel>().Length,
-                nvidia.CollectGraphicsData<GraphicsSettingsModel>().Length,
-                nvidia.CollectGraphicsData<GraphicsMonitorModel>().Length,
-                nvidia.CollectGraphicsData<GraphicsTemperaturesModel>().Length,
-            };
         }
     }
 }

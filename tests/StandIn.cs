@@ -1,4 +1,5 @@
 using HPGraphicsAnalytics.Utils;
+using IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicDataModel;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,20 @@ namespace GraphicsAnalytics.Tests
         {
             return types.SelectMany(t => t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
                 .Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType) && !f.IsInitOnly);
+        }
+
+        /// <summary>
+        /// How many models each collector gives: cards, settings, monitors, temperatures.
+        /// </summary>
+        public static int[] Counts(HPGraphicsAnalytics.GraphicsAnalytics analytics)
+        {
+            return new[]
+            {
+                analytics.CollectGraphicsData<GraphicsCardModel>().Length,
+                analytics.CollectGraphicsData<GraphicsSettingsModel>().Length,
+                analytics.CollectGraphicsData<GraphicsMonitorModel>().Length,
+                analytics.CollectGraphicsData<GraphicsTemperaturesModel>().Length,
+            };
         }
 
         /// <summary>
