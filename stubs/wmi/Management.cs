@@ -62,9 +62,9 @@ namespace System.Management
     public class ManagementObjectSearcher
     {
         /// <summary>
-        /// Namespace searched when none is given, as with real WMI.
+        /// Namespace searched when none is given, as with real WMI, and that of an instance without one.
         /// </summary>
-        private const string DefaultScope = @"root\cimv2";
+        internal const string DefaultScope = @"root\cimv2";
 
         private readonly string scope;
         private readonly string queryString;

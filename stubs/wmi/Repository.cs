@@ -57,7 +57,7 @@ namespace System.Management
             {
                 RepositoryInstance instance = new RepositoryInstance();
                 // An instance without a namespace lives in root\cimv2, where most classes are.
-                instance.Namespace = element.HasAttribute("namespace") ? element.GetAttribute("namespace") : @"root\cimv2";
+                instance.Namespace = element.HasAttribute("namespace") ? element.GetAttribute("namespace") : ManagementObjectSearcher.DefaultScope;
                 instance.ClassName = element.GetAttribute("class");
                 if (instance.ClassName.Length == 0)
                 {
