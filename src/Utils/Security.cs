@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace HPGraphicsAnalytics.Utils
@@ -19,6 +21,43 @@ namespace HPGraphicsAnalytics.Utils
         private static readonly ILog LOG = LogManager.GetLogger(typeof(Security));
 
         private static string SecurityName { get { return "Security"; } }
+
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        private const uint WTD_UI_NONE = 2;
+        private const uint WTD_REVOKE_NONE = 0;
+        private const uint WTD_CHOICE_FILE = 1;
+        private const uint WTD_HASH_ONLY_FLAG = 0x200;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
 
         /// <summary>
         /// Returns false for a missing file, which is only logged, and for any exception, such as a
@@ -36,8 +75,10 @@ namespace HPGraphicsAnalytics.Utils
                     return false;
                 }
 
-                // Revocation is requested online here; VerifyCertificate then reruns offline and
-                // returns that result.
+                // The signature must match the file's contents before its certificate is checked;
+                // revocation is requested online, and VerifyCertificate reruns offline only when
+                // the revocation status could not be had.
+                VerifyFileHash(fi.FullName);
                 return Security.VerifyCertificate(X509Certificate.CreateFromSignedFile(fi.FullName), true);
             }
             catch (Exception)
@@ -51,6 +92,39 @@ namespace HPGraphicsAnalytics.Utils
         }
 
         /// <summary>
+        /// Throws unless the file's Authenticode signature is intact, i.e. the file's hash is the
+        /// signed one; the certificate chain is left to VerifyCertificate.
+        /// </summary>
+        private static void VerifyFileHash(string filePath)
+        {
+            var fileInfo = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)), pcwszFilePath = filePath };
+            IntPtr file = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            Marshal.StructureToPtr(fileInfo, file, false);
+            try
+            {
+                var data = new WINTRUST_DATA
+                {
+                    cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)),
+                    dwUIChoice = WTD_UI_NONE,
+                    fdwRevocationChecks = WTD_REVOKE_NONE,
+                    dwUnionChoice = WTD_CHOICE_FILE,
+                    pFile = file,
+                    dwProvFlags = WTD_HASH_ONLY_FLAG
+                };
+                int result = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data);
+                if (result != 0)
+                {
+                    throw new CryptographicException(result);
+                }
+            }
+            finally
+            {
+                Marshal.DestroyStructure(file, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(file);
+            }
+        }
+
+        /// <summary>
         /// Check if certificate is valid
         /// </summary>
         /// <param name="certificate">Certificate with information about the file</param>
@@ -59,6 +133,7 @@ namespace HPGraphicsAnalytics.Utils
         public static bool VerifyCertificate(X509Certificate certificate, bool? online)
         {
             bool isValid = true;
+            bool revocationUnknown = false;
             X509Chain chain = new X509Chain();
 
             // EntireChain applies revocation checks to intermediates and root as well as the
@@ -117,6 +192,7 @@ namespace HPGraphicsAnalytics.Utils
                         }
                         statuses.ForEach(e => LOG.ErrorFormat("Certificate element status: [{0}]; Error message: [{1}]", e.Status, e.StatusInformation));
                         isValid = false;
+                        revocationUnknown = statuses.All(e => e.Status == X509ChainStatusFlags.RevocationStatusUnknown || e.Status == X509ChainStatusFlags.OfflineRevocation);
                     }
                 }
             }
@@ -128,11 +204,11 @@ namespace HPGraphicsAnalytics.Utils
                 isValid = false;
             }
             //If CRL is not available, re-run check without online to validate the certificate
-            if (online.HasValue && online.Value)
+            if (revocationUnknown && online.HasValue && online.Value)
             {
-                // With online true, this offline rerun overwrites the online outcome, so the
-                // online pass only contributes log lines; the rerun passes false, which ends the
-                // recursion.
+                // Only an online check that failed for want of revocation data is rerun, so a
+                // revocation or any other fault found online stands; the rerun passes false, which
+                // ends the recursion.
                 isValid = VerifyCertificate(certificate, false);
             }
 
