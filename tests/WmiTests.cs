@@ -64,6 +64,18 @@ namespace GraphicsAnalytics.Tests
         }
 
         [Fact]
+        public void ManufacturerIsTakenFromTheRowAtTheIndexOnTheBus()
+        {
+            const string driver = "<instance class='Win32_PnPSignedDriver'><property name='DeviceClass'>DISPLAY</property>"
+                + "<property name='Location'>PCI bus 1, device 0, function {0}</property><property name='Manufacturer'>{1}</property></instance>";
+            using (World.UseWmi(string.Format(driver, 0, "First") + string.Format(driver, 1, "Second")))
+            {
+                Assert.Equal("First", WMI.GetManufacturer(1));
+                Assert.Equal("Second", WMI.GetManufacturer(1, resultIndex: 1));
+            }
+        }
+
+        [Fact]
         public void AnotherDeviceIdGivesNullOrTheEmptyDefault()
         {
             using (World.UseWmi(Controllers))

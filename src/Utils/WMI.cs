@@ -446,15 +446,15 @@ namespace HPGraphicsAnalytics.Utils
         public static string GetManufacturer(int busId, string vendorId = "", string deviceId = "", int resultIndex = 0)
         {
             // busId is an int, so it is formatted into the query without escaping.
-            ManagementObjectCollection resultCollection = RunWMIQuery(String.Format("SELECT * FROM Win32_PnPSignedDriver WHERE DeviceClass = 'DISPLAY' AND Location LIKE '%PCI bus {0}%'", busId));
+            ManagementObjectCollection resultCollection = RunWMIQuery(String.Format("SELECT * FROM Win32_PnPSignedDriver WHERE DeviceClass = 'DISPLAY' AND Location LIKE '%PCI bus {0},%'", busId));
             if (resultCollection.Count > 0)
             {
                 int index = 0;
                 foreach (ManagementObject obj in resultCollection)
                 {
-                    // With resultIndex 0 or more the first row always decides: it returns either
-                    // its manufacturer or, on a mismatch, an empty string.
-                    if (index <= resultIndex)
+                    // The row at resultIndex decides: it returns either its manufacturer or, on a
+                    // mismatch, an empty string.
+                    if (index++ == resultIndex)
                     {
                         if (vendorId != "")
                         {
