@@ -61,7 +61,7 @@ namespace GraphicsAnalytics.Tests
                 Assert.Equal("first", WinRegistry.GetRegistryValueString(key, "TestMulti"));
                 Assert.Equal("bios", WinRegistry.GetRegistryValueString(key, "TestBinary"));
                 Assert.Equal("Ünï", WinRegistry.GetRegistryValueString(key, "TestText"));
-                Assert.Null(WinRegistry.GetRegistryValueString(key, "TestNumber"));
+                Assert.Equal("42", WinRegistry.GetRegistryValueString(key, "TestNumber"));
                 Assert.Null(WinRegistry.GetRegistryValueString(key, "Missing"));
             }
         }

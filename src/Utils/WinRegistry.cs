@@ -40,12 +40,14 @@ namespace HPGraphicsAnalytics.Utils
             {
                 #region Only VideoID exists
                 /* Loop through '\' */
-                foreach (string _subKeyId in Registry.LocalMachine.OpenSubKey(_driverKey).GetSubKeyNames())
+                using RegistryKey videoKey = Registry.LocalMachine.OpenSubKey(_driverKey);
+                foreach (string _subKeyId in videoKey.GetSubKeyNames())
                 {
                     /* Loop through '\0000' */
-                    foreach (string _subKey in Registry.LocalMachine.OpenSubKey(_driverKey + _subKeyId).GetSubKeyNames())
+                    using RegistryKey adapterKey = Registry.LocalMachine.OpenSubKey(_driverKey + _subKeyId);
+                    foreach (string _subKey in adapterKey.GetSubKeyNames())
                     {
-                        RegistryKey key = Registry.LocalMachine.OpenSubKey(_driverKey + _subKeyId + @"\" + _subKey);
+                        using RegistryKey key = Registry.LocalMachine.OpenSubKey(_driverKey + _subKeyId + @"\" + _subKey);
                         if (key != null)
                         {
                             #region Searching for the FieldName - DriverVersion, HardwareInformation.MemorySize, etc.. and Vendor ID and Device ID
@@ -59,10 +61,10 @@ namespace HPGraphicsAnalytics.Utils
                                  * MatchingDeviceId is the key to search for encoded 'VEN_XXXX&DEV_XXXX' pair 
                                  * Example: VEN_10DE&DEV_0FEB
                                  */
-                                string vendorAndDeviceIds = GetRegistryValueString(key, "MatchingDeviceId").ToUpper();
+                                string vendorAndDeviceIds = GetRegistryValueString(key, "MatchingDeviceId")?.ToUpper();
 
-                                //Break if we searched for specific vendor and it is not in the value
-                                if (!string.IsNullOrEmpty(vendorId) && !vendorId.Equals(vendorAndDeviceIds.Substring(8, 4)))
+                                //Break if we searched for specific vendor and it is not in the value (or there is no value)
+                                if (!string.IsNullOrEmpty(vendorId) && !vendorId.Equals(vendorAndDeviceIds?.Substring(8, 4)))
                                 {
                                     key.Close();
                                     // break leaves only the inner loop: remaining siblings under
@@ -72,7 +74,7 @@ namespace HPGraphicsAnalytics.Utils
                                 }
 
                                 //Break if we searched for specific device and it is not in the value
-                                if (!string.IsNullOrEmpty(deviceId) && !deviceId.Equals(vendorAndDeviceIds.Substring(17, 4)))
+                                if (!string.IsNullOrEmpty(deviceId) && !deviceId.Equals(vendorAndDeviceIds?.Substring(17, 4)))
                                 {
                                     key.Close();
                                     break;
@@ -119,8 +121,8 @@ namespace HPGraphicsAnalytics.Utils
             }
             catch (Exception ex)
             {
-                // Reached on a missing Video key, a missing or too short MatchingDeviceId, or a
-                // registry access failure; the whole lookup then yields null.
+                // Reached on a missing Video key, a too short MatchingDeviceId, or a registry
+                // access failure; the whole lookup then yields null.
                 LOG.Debug("GetRegistryVideoInfo: Fail.");
                 LOG.Debug(ex.Message);
                 result = null;
@@ -141,12 +143,14 @@ namespace HPGraphicsAnalytics.Utils
 
                 // Names are matched by substring, so an empty vendorId or deviceId matches every
                 // PCI device.
-                var deviceKeys = Registry.LocalMachine.OpenSubKey(_deviceKey).GetSubKeyNames().ToList().FindAll(key => key.Contains(vendorId) && key.Contains(deviceId));
+                using RegistryKey pciKey = Registry.LocalMachine.OpenSubKey(_deviceKey);
+                var deviceKeys = pciKey.GetSubKeyNames().ToList().FindAll(key => key.Contains(vendorId) && key.Contains(deviceId));
                 foreach (string _subKeyId in deviceKeys)
                 {
-                    foreach (string _subKey in Registry.LocalMachine.OpenSubKey(_deviceKey + _subKeyId).GetSubKeyNames())
+                    using RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(_deviceKey + _subKeyId);
+                    foreach (string _subKey in deviceKey.GetSubKeyNames())
                     {
-                        RegistryKey key = Registry.LocalMachine.OpenSubKey(_deviceKey + _subKeyId + @"\" + _subKey);
+                        using RegistryKey key = Registry.LocalMachine.OpenSubKey(_deviceKey + _subKeyId + @"\" + _subKey);
                         if (key != null)
                         {
                             if (!key.GetValueNames().Contains(locationKey))
@@ -205,15 +209,24 @@ namespace HPGraphicsAnalytics.Utils
                 try
                 {
                     // A missing value makes GetValueKind throw, which the catch turns into null.
-                    // Only String, Binary and MultiString are converted; any other kind leaves
-                    // value null, the filter below then throws, and the result is null.
+                    // Only String, ExpandString, DWord, QWord, Binary and MultiString are
+                    // converted; any other kind leaves value null, the filter below then throws,
+                    // and the result is null.
                     switch (regKey.GetValueKind(valueName))
                     {
                         #region StringCase
                         case RegistryValueKind.String:
+                        case RegistryValueKind.ExpandString:
                             value = (string)regKey.GetValue(valueName);
                             break;
                         #endregion StringCase
+
+                        #region NumberCase
+                        case RegistryValueKind.DWord:
+                        case RegistryValueKind.QWord:
+                            value = Convert.ToString(regKey.GetValue(valueName), CultureInfo.InvariantCulture);
+                            break;
+                        #endregion NumberCase
 
                         #region BinaryCase
                         case RegistryValueKind.Binary:
