@@ -51,7 +51,7 @@ namespace GraphicsAnalytics.Tests
         }
 
         [Fact]
-        public void FailedCallsThrowTheirErrorAndNoGpuDeviceFailsTheSearch()
+        public void FailedCallsThrowTheirErrorAndNoGpuOnAnyPlatformFailsTheSearch()
         {
             using (World.Use("GPU_STANDIN", Device(0, "opencl_name = Card\n")))
             {
@@ -62,6 +62,12 @@ namespace GraphicsAnalytics.Tests
             using (World.Use("GPU_STANDIN", "[gpu]\nadl_index = 0\n"))
             {
                 Assert.Equal(CLError.DeviceNotFound, Assert.Throws<OpenCLException>(() => OpenCLWrapper.GetInfoFromOpenCL("Card", CLDeviceInfo.Name)).Error);
+            }
+
+            // Platform 0 has no GPU, as a CPU-only runtime beside the GPU's platform 1.
+            using (World.Use("GPU_STANDIN", Device(0, "opencl_platform = 1\nopencl_name = Card\n")))
+            {
+                Assert.Equal("Card", OpenCLWrapper.GetInfoFromOpenCL("Card", CLDeviceInfo.Name));
             }
         }
 

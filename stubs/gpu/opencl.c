@@ -1,9 +1,12 @@
 /*
  * OpenCL part of the GPU stand-in; see gpustandin.c for the file format.
  *
- * There is one platform. Its devices are the sections that carry opencl_index, in its order, all
- * of type CL_DEVICE_TYPE_GPU. clGetDeviceInfo answers these queries from these keys, as OpenCL
- * reports them; a query without its key, or any other query, fails with CL_INVALID_VALUE:
+ * The platforms are numbered 0 up to the highest opencl_platform of a device (0 when none gives
+ * one). A platform's devices are the sections that carry opencl_index and its number as
+ * opencl_platform (0 when absent), in opencl_index order, all of type CL_DEVICE_TYPE_GPU; a
+ * platform without one has no GPU, as a CPU-only runtime. clGetDeviceInfo answers these queries
+ * from these keys, as OpenCL reports them; a query without its key, or any other query, fails
+ * with CL_INVALID_VALUE:
  *   CL_DEVICE_NAME                 opencl_name                 string, e.g. Ellesmere
  *   CL_DEVICE_VENDOR_ID            opencl_vendor_id            cl_uint, PCI vendor id, e.g. 0x1002
  *   CL_DEVICE_MAX_CLOCK_FREQUENCY  opencl_max_clock_frequency  cl_uint, MHz
@@ -34,6 +37,7 @@
 #define CL_DEVICE_TYPE_ALL 0xFFFFFFFFULL
 
 #define CL_MAX_DEVICES 64
+#define CL_MAX_PLATFORMS 8
 
 typedef int32_t cl_int;
 typedef uint32_t cl_uint;
@@ -55,25 +59,43 @@ static const struct {
     { 0x4008, "opencl_pci_bus_id_nv", 0 },
 };
 
-/* The platform's handle: any address that is not NULL and is the stand-in's own. */
-static const char cl_platform = 0;
+/* The platforms' handles: addresses that are not NULL and are the stand-in's own. */
+static const char cl_platforms[CL_MAX_PLATFORMS];
+static int cl_platform_count;
+
+/* The platform number of section gpu: its opencl_platform, 0 when absent. */
+static long long cl_platform_of(int gpu)
+{
+    long long number;
+    return standin_int(gpu, "opencl_platform", &number) ? number : 0;
+}
 
 cl_int clGetPlatformIDs(cl_uint num_entries, void **platforms, cl_uint *num_platforms)
 {
+    int gpus[CL_MAX_DEVICES], count, i;
     if ((num_entries == 0 && platforms != NULL) || (platforms == NULL && num_platforms == NULL)) return CL_INVALID_VALUE;
     standin_load();
-    if (platforms != NULL) platforms[0] = (void *)&cl_platform;
-    if (num_platforms != NULL) *num_platforms = 1;
+    count = standin_list("opencl_index", gpus, CL_MAX_DEVICES);
+    for (cl_platform_count = 1, i = 0; i < count; i++) {
+        long long number = cl_platform_of(gpus[i]);
+        if (number >= cl_platform_count && number < CL_MAX_PLATFORMS) cl_platform_count = (int)number + 1;
+    }
+    for (i = 0; platforms != NULL && i < cl_platform_count && i < (int)num_entries; i++) platforms[i] = (void *)&cl_platforms[i];
+    if (num_platforms != NULL) *num_platforms = cl_platform_count;
     return CL_SUCCESS;
 }
 
 cl_int clGetDeviceIDs(void *platform, cl_device_type type, cl_uint num_entries, void **devices, cl_uint *num_devices)
 {
-    int gpus[CL_MAX_DEVICES], count, i;
-    if (platform != &cl_platform) return CL_INVALID_PLATFORM;
+    int gpus[CL_MAX_DEVICES], listed, count, i;
+    uintptr_t number = (uintptr_t)platform - (uintptr_t)cl_platforms;
+    if (number >= (uintptr_t)cl_platform_count) return CL_INVALID_PLATFORM;
     if (type != CL_DEVICE_TYPE_ALL && (type == 0 || (type & ~CL_DEVICE_TYPE_KNOWN) != 0)) return CL_INVALID_DEVICE_TYPE;
     if ((num_entries == 0 && devices != NULL) || (devices == NULL && num_devices == NULL)) return CL_INVALID_VALUE;
-    count = standin_list("opencl_index", gpus, CL_MAX_DEVICES);
+    listed = standin_list("opencl_index", gpus, CL_MAX_DEVICES);
+    for (count = i = 0; i < listed; i++) {
+        if (cl_platform_of(gpus[i]) == (long long)number) gpus[count++] = gpus[i];
+    }
     /* Every device is a GPU; the default device is the first. */
     if (type != CL_DEVICE_TYPE_ALL && (type & CL_DEVICE_TYPE_GPU) == 0) count = (type & CL_DEVICE_TYPE_DEFAULT) != 0 && count > 0 ? 1 : 0;
     if (count == 0) return CL_DEVICE_NOT_FOUND;

@@ -153,8 +153,9 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             CLError result = OpenCL.clGetDeviceIDs(platform, devType, 0, IntPtr.Zero, ref numDevice);
             LOG.Debug(string.Format("clGetDeviceIDs: {0}.", result));
 
-            // Check if the call fails.
-            if (result != CLError.Success)
+            // Check if the call fails. DeviceNotFound only says that the platform has no device of
+            // that type, such as a CPU-only runtime asked for GPUs, and the count stays 0.
+            if (result != CLError.Success && result != CLError.DeviceNotFound)
             {
                 throw new OpenCLException(result);
             }
@@ -517,8 +518,8 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
         /// <exception cref="OpenCLException">If some problem occurred when querying devices.</exception>
         public static List<CLDeviceID> GetDevices()
         {
-            // Throws OpenCLException when the platform query fails, and also when any platform has
-            // no GPU, because GetDevices(platform, type) throws in that case.
+            // Throws OpenCLException when the platform query fails, and DeviceNotFound when no
+            // platform has a GPU; a platform without one is skipped.
             CLPlatformID[] platforms = GetPlatforms();
             List<CLDeviceID> devices = new List<CLDeviceID>();
             // Only GPU devices are collected. Their order follows platform order, then device
@@ -534,8 +535,14 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                 return devices;
             }
 
-            // Returns null instead of an empty list when nothing is found; callers fall back to an
-            // empty list with ??.
+            // No platform has a GPU: the search fails as the query of a platform without one does.
+            if (platforms.Length > 0)
+            {
+                throw new OpenCLException(CLError.DeviceNotFound);
+            }
+
+            // Returns null instead of an empty list when there is no platform; callers fall back to
+            // an empty list with ??.
             return null;
         }
 
