@@ -18,7 +18,7 @@ namespace GraphicsAnalytics.Tests
         [Fact]
         public void DeviceIsTheFirstOfTheNameThenOfTheVendorAndOneThatCannotTellIsSkipped()
         {
-            string gpus = Device(0, "opencl_name = Card\nopencl_vendor_id = 0x10DE\nopencl_max_clock_frequency = 1000\n")
+            string gpus = Device(0, "opencl_name = Card\nopencl_vendor_id = 0x10DE\nopencl_max_clock_frequency = 1000\nopencl_double_fp_config = 0x3F\n")
                 + Device(1, "opencl_name = Card\nopencl_max_clock_frequency = 1050\n")
                 + Device(2, "opencl_name = Card\nopencl_vendor_id = 0x1002\nopencl_max_clock_frequency = 1100\n")
                 + Device(3, "opencl_name = Other\nopencl_vendor_id = 0x1002\n");
@@ -31,6 +31,8 @@ namespace GraphicsAnalytics.Tests
                 // The matching device has no such value: its error skips it too, and nothing is found.
                 Assert.Equal(typeof(object), OpenCLWrapper.GetInfoFromOpenCL("Other", CLDeviceInfo.MaxClockFrequency, "1002").GetType());
                 Assert.Equal(typeof(object), OpenCLWrapper.GetInfoFromOpenCL("Card", CLDeviceInfo.Name, "8086").GetType());
+                // A value the wrapper does not decode is no value: nothing is found.
+                Assert.Equal(typeof(object), OpenCLWrapper.GetInfoFromOpenCL("Card", CLDeviceInfo.DoubleFPConfig).GetType());
             }
         }
 

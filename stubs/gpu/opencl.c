@@ -16,6 +16,7 @@
  *   CL_DEVICE_BOARD_NAME_AMD       opencl_board_name_amd       string, e.g. Radeon RX 580 Series
  *   CL_DEVICE_PCIE_ID_AMD          opencl_pcie_id_amd          cl_uint, PCIe device id
  *   CL_DEVICE_PCI_BUS_ID_NV        opencl_pci_bus_id_nv        cl_uint, PCI bus number
+ *   CL_DEVICE_DOUBLE_FP_CONFIG     opencl_double_fp_config     cl_device_fp_config, 64-bit bit field
  * Strings are returned NUL-terminated; sizes follow OpenCL (param_value NULL asks the size only,
  * a buffer too small is CL_INVALID_VALUE). The file is read again at clGetPlatformIDs.
  */
@@ -47,6 +48,7 @@ static const struct {
     cl_uint param;
     const char *key;
     int string;
+    int wide;
 } cl_queries[] = {
     { 0x102B, "opencl_name", 1 },
     { 0x1001, "opencl_vendor_id", 0 },
@@ -57,6 +59,7 @@ static const struct {
     { 0x4038, "opencl_board_name_amd", 1 },
     { 0x4034, "opencl_pcie_id_amd", 0 },
     { 0x4008, "opencl_pci_bus_id_nv", 0 },
+    { 0x1032, "opencl_double_fp_config", 0, 1 },
 };
 
 /* The platforms' handles: addresses that are not NULL and are the stand-in's own. */
@@ -109,6 +112,7 @@ cl_int clGetDeviceInfo(void *device, cl_uint param_name, size_t param_value_size
     int gpu = standin_gpu(device);
     long long number;
     cl_uint value;
+    uint64_t value64;
     const char *text;
     const void *answer;
     size_t i, size;
@@ -124,8 +128,9 @@ cl_int clGetDeviceInfo(void *device, cl_uint param_name, size_t param_value_size
     } else {
         if (!standin_int(gpu, cl_queries[i].key, &number)) return CL_INVALID_VALUE;
         value = (cl_uint)number;
-        answer = &value;
-        size = sizeof value;
+        value64 = (uint64_t)number;
+        answer = cl_queries[i].wide ? (const void *)&value64 : &value;
+        size = cl_queries[i].wide ? sizeof value64 : sizeof value;
     }
     if (param_value != NULL) {
         if (param_value_size < size) return CL_INVALID_VALUE;

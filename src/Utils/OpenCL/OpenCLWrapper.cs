@@ -667,8 +667,9 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                     }
                     #endregion
 
-                    // Retrieve the requested info.
-                    object result = GetDeviceInfo(device, info);
+                    // Retrieve the requested info. A null (an info kind with no decoding here, or a
+                    // zero-size answer) gives the empty object that stands for nothing found.
+                    object result = GetDeviceInfo(device, info) ?? new object();
 
                     // Validate if string ends with "\0".
                     if (result.ToString().EndsWith("\0"))
