@@ -53,6 +53,17 @@ namespace GraphicsAnalytics.Tests
         }
 
         [Fact]
+        public void OpenCLVersionIsThatOfTheDeviceOnTheNvidiaBusId()
+        {
+            string gpus = Device(0, "opencl_name = Card\nopencl_pci_bus_id_nv = 2\nopencl_c_version = OpenCL C 1.2\n")
+                + Device(1, "opencl_name = Card\nopencl_pci_bus_id_nv = 3\nopencl_c_version = OpenCL C 3.0\n");
+            using (World.Use("GPU_STANDIN", gpus))
+            {
+                Assert.Equal("OpenCL C 3.0", OpenCLWrapper.GetOpenCLSupportedVersion(3, CLDeviceInfo.NVIDIA_PCI_BUS_ID, "Card"));
+            }
+        }
+
+        [Fact]
         public void FailedCallsThrowTheirErrorAndNoGpuOnAnyPlatformFailsTheSearch()
         {
             using (World.Use("GPU_STANDIN", Device(0, "opencl_name = Card\n")))

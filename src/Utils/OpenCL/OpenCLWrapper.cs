@@ -491,8 +491,9 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                         psRes = Marshal.ReadInt32(res);
                         break;
                     case CLDeviceInfo.CL_DEVICE_PCIE_ID_AMD:
-                        // This value is boxed as an int, which is what the (int) cast in
-                        // GetDevicePCIBusID expects when this info is passed as the topology.
+                    case CLDeviceInfo.NVIDIA_PCI_BUS_ID:
+                        // These values are boxed as an int, which is what the (int) cast in
+                        // GetDevicePCIBusID expects when either info is passed as the topology.
                         psRes = Marshal.ReadInt32(res);
                         break;
                 }
