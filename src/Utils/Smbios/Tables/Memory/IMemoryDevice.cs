@@ -10,13 +10,13 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
     {
         public enum MEMORY_SIZE_UNITS
         {
-            KILOBYTES = 0x0,
-            MEGABYTES = 0x01
+            KILOBYTES = 0x01,
+            MEGABYTES = 0x0
         }
 
         /// <summary>
         /// Bit 15 of the size word selects the unit and the low 15 bits hold the amount; for
-        /// example 0x8010 is 16 of the larger unit.
+        /// example 0x8010 is 16 kilobytes and 0x0010 is 16 megabytes.
         /// </summary>
         public enum MEMORY_SIZE : int
         {
