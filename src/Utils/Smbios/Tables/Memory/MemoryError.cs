@@ -3,7 +3,7 @@ using System;
 namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
 {
     /// <summary>
-    /// Type 18 - 32-bit Memory Error Information.
+    /// Type 33 - 64-bit Memory Error Information.
     /// Identifes a device's detected error type and the status of the error detection procedures.
     /// </summary>
     public class MemoryError : IMemoryError
@@ -92,8 +92,7 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
         /// <returns>memory array error address</returns>
         public override UInt64 GetMemoryArrayErrorAddress()
         {
-            // Eight bytes are read here, although the class summary describes 32-bit error
-            // information.
+            // Eight bytes are read here: the 64-bit structure holds the address as a QWORD.
             return Smbiostable.GetFieldU64((int)FIELD_OFFSET.MEMORY_ARRAY_ERROR_ADDRESS_OFFSET);
         }
 
