@@ -101,6 +101,12 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                 result = OpenCL.clGetPlatformInfo(platform, info, length, res, ref length);
                 LOG.Debug(string.Format("GetPlatformInfo: {0}.", result));
 
+                // Check if the call fails, before the buffer is decoded.
+                if (result != CLError.Success)
+                {
+                    throw new OpenCLException(result);
+                }
+
                 // Convert the result according to the desired info.
                 switch (info)
                 {
@@ -223,6 +229,12 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             {
                 // If the size is complying, get the content of info.
                 result = OpenCL.clGetDeviceInfo(device, info, length, res, ref length);
+
+                // Check if the call fails, before the buffer is decoded.
+                if (result != CLError.Success)
+                {
+                    throw new OpenCLException(result);
+                }
 
                 // Convert the result according to the desire info.
                 switch (info)
@@ -505,7 +517,7 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                 res = IntPtr.Zero;
             }
 
-            // This logs the result of the second query, which was never checked above.
+            // This logs the result of the second query.
             LOG.Debug(string.Format("GetDeviceInfo: {0}.", result));
 
             // Return the result.
