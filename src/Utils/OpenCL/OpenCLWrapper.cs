@@ -49,6 +49,12 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             result = OpenCL.clGetPlatformIDs2(numPlatforms, platforms, ref numPlatforms);
             LOG.Debug(string.Format("GetPlatforms: {0}.", result));
 
+            // Check if the call fails.
+            if (result != CLError.Success)
+            {
+                throw new OpenCLException(result);
+            }
+
             // Return the list with all platforms.
             return platforms;
         }
@@ -178,6 +184,12 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             // Retrieve all devices.
             result = OpenCL.clGetDeviceIDs2(platform, devType, numDevice, device, ref numDevice);
             LOG.Debug(string.Format("GetDevices: {0}.", result));
+
+            // Check if the call fails.
+            if (result != CLError.Success)
+            {
+                throw new OpenCLException(result);
+            }
 
             // Return the list with all devices.
             return device;
