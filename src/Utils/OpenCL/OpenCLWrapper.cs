@@ -457,8 +457,10 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                         psRes = Marshal.ReadInt64(res);
                         break;
                     case CLDeviceInfo.CL_DEVICE_TOPOLOGY_AMD:
-                        // The topology info is decoded as text here, not as a structure.
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        // The topology is a structure (cl_device_topology_amd): a 4-byte type, 17
+                        // unused bytes, then the PCIe bus, device and function bytes. Its bus is
+                        // boxed as an int, for GetDevicePCIBusID.
+                        psRes = (int)Marshal.ReadByte(res, 21);
                         break;
                     case CLDeviceInfo.CL_DEVICE_BOARD_NAME_AMD:
                         psRes = Marshal.PtrToStringAnsi(res, (int)length);
