@@ -92,8 +92,8 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
             // is kept whole until both have been read.
             rawMemoryDevicesize = Smbiostable.GetFieldU16((int)FIELD_OFFSET.MEMORY_DEVICE_SIZE);
 
-            // The test compares the full word, so 0x7FFF matches only with bit 15 clear; 0xFFFF is
-            // instead read as 32767 kilobytes.
+            // The test compares the full word, so 0x7FFF matches only with bit 15 clear; 0xFFFF
+            // means an unknown size and is left at zero below.
             if (rawMemoryDevicesize == MAX_MEMORY_SIZE_MASK)
             {
                 // An unreadable extended field leaves size at zero, so the code falls back to the
@@ -117,7 +117,7 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
                 // turns them into bytes, e.g. 16384 MB gives 16384 << 20 = 17179869184 bytes.
                 memoryDevicesizeMegabytes = ((UInt64)size & MAX_EXTENDED_MEMORY_SIZE_MASK) << memoryDevicesShit;
             }
-            else
+            else if (rawMemoryDevicesize != 0xFFFF)
             {
                 /*
                  * If bit 15 is 0, then the size is in megabytes; if the bit is 1, then the size is in kilobytes. (if its 1 this is confirmed)
@@ -129,7 +129,8 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
                 memoryDevicesizeMegabytes = ((UInt64)rawMemoryDevicesize & MAX_MEMORY_SIZE_MASK) << memoryDevicesShit;
             }
 
-            // A raw value of zero yields zero, and so does 0x7FFF whose extended read fails.
+            // A raw value of zero yields zero, and so do 0xFFFF (unknown) and 0x7FFF whose
+            // extended read fails.
             return memoryDevicesizeMegabytes;
         }
 
