@@ -175,14 +175,14 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
             // separately.
             UInt16 typeDetail = Smbiostable.GetFieldU16((int)FIELD_OFFSET.MEMORY_DEVICE_TYPE_DETAIL);
             // UNAVAILABLE is the starting value, so it is returned unchanged when none of bits
-            // 1-14 are set.
+            // 1-15 are set.
             IMemoryDevice.ADDITIONAL_TYPE_DETAIL typeDetails = IMemoryDevice.ADDITIONAL_TYPE_DETAIL.UNAVAILABLE;
 
             // POR EACH BIT, CHECK IF SET AND ADD TO INFO LIST
             UInt16 mask = 0x0002;
-            // Fourteen passes move the mask from 0x0002 up to 0x4000, so bit 0 and bit 15 are
-            // never copied.
-            for (int i = 1; i < 15; i++)
+            // Fifteen passes move the mask from 0x0002 up to 0x8000, so only bit 0, which is
+            // reserved, is never copied.
+            for (int i = 1; i < 16; i++)
             {
                 if ((typeDetail & mask) != 0)
                 {
