@@ -31,15 +31,18 @@ namespace GraphicsAnalytics.Tests
             Assert.Equal(serials, Serials<GraphicsTemperaturesModel>(nvapiBuses, nvmlBuses));
         }
 
-        [Theory]
-        // Nothing is paired: the one NVAPI GPU (bus 1) takes NVML's first handle (bus 2).
-        [InlineData("1", "2 1", "GPU-2")]
-        // NVAPI's second GPU has no NVML handle at its index: its slot stays empty.
-        [InlineData("1 2", "1", "GPU-1 null")]
-        public void WhenTheCountsDifferModelsFollowNvapiAndTakeTheNvmlHandleAtTheirIndex(string nvapiBuses, string nvmlBuses, string serials)
+        [Fact]
+        public void WhenTheCountsDifferNothingIsCollectedUntilTheyAgree()
         {
-            Assert.Equal(serials, Serials<GraphicsTemperaturesModel>(nvapiBuses, nvmlBuses));
-            Assert.Equal(serials, Serials<GraphicsCardModel>(nvapiBuses, nvmlBuses));
+            Nvidia nvidia;
+            // NVAPI lists one GPU (bus 1), NVML two (buses 2 and 1).
+            using (World.Use("GPU_STANDIN", Gpus("1", "2 1")))
+            {
+                nvidia = new Nvidia();
+                Assert.Equal(new[] { 0, 0, 0, 0 }, StandIn.Counts(nvidia));
+            }
+            // The tests' machine, two GPUs in both lists: the next collection initializes again.
+            Assert.Equal(new[] { 2, 2, 2, 2 }, StandIn.Counts(nvidia));
         }
 
         [Fact]
@@ -125,17 +128,24 @@ namespace GraphicsAnalytics.Tests
 
         /// <summary>
         /// Describes GPUs on the given buses, listed by NVAPI and NVML in the given bus orders, each
-        /// named after its bus (UUID "GPU-bus"), and returns the UUIDs of the models of the given
-        /// type in order ("null" for an empty slot).
+        /// named after its bus (UUID "GPU-bus").
         /// </summary>
-        private static string Serials<TModel>(string nvapiBuses, string nvmlBuses)
+        private static string Gpus(string nvapiBuses, string nvmlBuses)
         {
             string[] nvapi = nvapiBuses.Split(' '), nvml = nvmlBuses.Split(' ');
-            string gpus = string.Concat(nvapi.Union(nvml).Select(bus => "[gpu]\nbus = " + bus + "\nname = GPU on bus " + bus
+            return string.Concat(nvapi.Union(nvml).Select(bus => "[gpu]\nbus = " + bus + "\nname = GPU on bus " + bus
                 + "\nuuid = GPU-" + bus + "\npci_domain = 0\npci_device = 0\npci_device_id = 0x1\npci_subsystem_id = 0x1\n"
                 + (nvapi.Contains(bus) ? "nvapi_index = " + Array.IndexOf(nvapi, bus) + "\n" : "")
                 + (nvml.Contains(bus) ? "nvml_index = " + Array.IndexOf(nvml, bus) + "\n" : "")));
-            using (World.Use("GPU_STANDIN", gpus))
+        }
+
+        /// <summary>
+        /// Collects the models of the given type on the GPUs Gpus describes and returns their UUIDs
+        /// in order ("null" for an empty slot).
+        /// </summary>
+        private static string Serials<TModel>(string nvapiBuses, string nvmlBuses)
+        {
+            using (World.Use("GPU_STANDIN", Gpus(nvapiBuses, nvmlBuses)))
             {
                 var models = new Nvidia().CollectGraphicsData<TModel>();
                 return string.Join(" ", models.Select(m => m?.GraphicsCardSN ?? "null"));

@@ -107,7 +107,8 @@ namespace HPGraphicsAnalytics.Nvidia
             }
 
             // Pairing NVML and NVAPI handles by index is only possible when both lists have the
-            // same length. On a mismatch no handles are linked and false is returned.
+            // same length. On a mismatch no handles are linked, the wrappers are dropped so that
+            // the next collection tries again, and false is returned.
             if (NVAPIWrapper.NumberOfGpus == NVMLWrapper.NVMLHandles.Length)
             {
                 // Need to find the proper link between NVML and NVAPI handles
@@ -117,6 +118,8 @@ namespace HPGraphicsAnalytics.Nvidia
             else
             {
                 LOG.Warn("Number of GPUs do not match");
+                nvmlWrapper = null;
+                nvapiWrapper = null;
                 return false;
             }
 
