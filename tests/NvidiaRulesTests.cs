@@ -46,16 +46,20 @@ namespace GraphicsAnalytics.Tests
         }
 
         [Fact]
-        public void SdramMemoryClockIsNotDividedAndAnUnnamedMemoryTypeThrows()
+        public void SdramMemoryClockIsNotDividedAndAnUnknownMemoryTypeGivesZero()
         {
             var nvapi = Nvapi("ram_type = 1\nram_bus_width_bits = 128\nclock_base_memory_khz = 3500000", out var gpu);
             // SDRAM moves one word a clock and multiplies by 1: 3500 MHz; 3500 * 128 / 8 * 1 / 1000 = 56.
             Assert.Equal(3500.0, (double)nvapi.GetMemoryClock<double>(gpu));
             Assert.Equal(56.0, (double)nvapi.GetMemoryBandwidth<double>(gpu), 6);
 
-            // NV_GPU_RAM_TYPE 11 has no name in NvRamType.
-            nvapi = Nvapi("ram_type = 11\nclock_base_memory_khz = 3500000", out gpu);
-            Assert.Throws<ArgumentOutOfRangeException>(() => { nvapi.GetMemoryClock<double>(gpu); });
+            // NV_GPU_RAM_TYPE 11 has no name in NvRamType; without ram_type the query fails.
+            foreach (string ramType in new[] { "ram_type = 11\n", "" })
+            {
+                nvapi = Nvapi(ramType + "ram_bus_width_bits = 128\nclock_base_memory_khz = 3500000", out gpu);
+                Assert.Equal(0.0, (double)nvapi.GetMemoryClock<double>(gpu));
+                Assert.Equal(0.0, (double)nvapi.GetMemoryBandwidth<double>(gpu));
+            }
         }
 
         [Fact]

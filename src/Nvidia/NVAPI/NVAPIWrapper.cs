@@ -565,7 +565,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
 
         /// <summary>
         /// Gives the data transfers per clock for a memory type: 1 for SDRAM and 2 for the listed
-        /// double-rate types. Any other type throws.
+        /// double-rate types. Any other type gives 0.
         /// </summary>
         private int GetBitsPerClockByMemoryType(NvRamType ramType)
         {
@@ -587,7 +587,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                 case NvRamType.GDDR6X:
                     return 2;
                 default:
-                    throw new ArgumentOutOfRangeException("ramType");
+                    return 0;
             }
         }
 
@@ -608,11 +608,11 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             }
             else
             {
-                // The memory type name is parsed back into NvRamType before the clock is known to
-                // be valid, so an unknown type throws here through GetBitsPerClockByMemoryType,
-                // and a null type name throws in Enum.Parse.
-                int MemoryBitsPerClock = GetBitsPerClockByMemoryType((NvRamType)Enum.Parse(typeof(NvRamType), this.NvAPI_GPU_GetRamType(gpuHandle)));
-                if (currentMemoryClock != null && currentMemoryClock > 0)
+                // The memory type name is parsed back into NvRamType. A null type name parses as
+                // Unknown, and a type with no transfers per clock gives 0 as an invalid clock does.
+                Enum.TryParse(this.NvAPI_GPU_GetRamType(gpuHandle), out NvRamType ramType);
+                int MemoryBitsPerClock = GetBitsPerClockByMemoryType(ramType);
+                if (currentMemoryClock != null && currentMemoryClock > 0 && MemoryBitsPerClock > 0)
                 {
                     // The reported memory clock is divided by the bits moved per clock, so 3500 on
                     // a double-rate type becomes 1750. With memoryBoostClock set this division is
@@ -639,9 +639,9 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
 
             double? gpuRamBusWidth = NvAPI_GPU_GetRamBusWidth(gpuHandle);
 
-            // The memory type name is parsed as a GDDRMultiplier member, so a type with no
-            // matching member, or a null type, throws here instead of returning 0.
-            int memoryMultiplier = (int)Enum.Parse(typeof(GDDRMultiplier), this.NvAPI_GPU_GetRamType(gpuHandle));
+            // The memory type name is parsed as a GDDRMultiplier member; a type with no matching
+            // member, or a null type, gives a multiplier of 0 and so a bandwidth of 0.
+            int memoryMultiplier = Enum.TryParse(this.NvAPI_GPU_GetRamType(gpuHandle), out GDDRMultiplier multiplier) ? (int)multiplier : 0;
             int convUnitPart1 = 8; // To convert bit numbers to byte number.
             int convUnitPart2 = 1000; // To convert from MB to GB.
 
@@ -678,8 +678,8 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             NvStatus result = NVAPI.NvAPI_GPU_GetRamType(gpuHandle, out ramType);
             LOG.Debug(String.Format("NvAPI_GPU_GetRamType: {0}.", result));
 
-            // An enum value with no name, for example 0, formats as "0". That value is turned into
-            // null here, which Enum.Parse later rejects.
+            // A failed query gives null, which the memory clock and bandwidth take as a type with
+            // no transfers per clock.
             if (result == NvStatus.OK && !ramType.ToString().Equals("") && !ramType.ToString().Equals("0"))
                 return ramType.ToString();
 
