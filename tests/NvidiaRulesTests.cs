@@ -98,13 +98,8 @@ namespace GraphicsAnalytics.Tests
         [Fact]
         public void NvmlCallsThatFailGiveEmptyZeroOrNull()
         {
-            // A GPU that reports nothing but two throttle reasons at once.
-            NVMLWrapper nvml;
-            using (World.Use("GPU_STANDIN", "[gpu]\nnvml_index = 0\nclocks_throttle_reasons = 0x5\n"))
-            {
-                nvml = new NVMLWrapper();
-            }
-            nvmlDevice_t gpu = NVMLWrapper.NVMLHandles[0];
+            // A GPU that reports nothing.
+            NVMLWrapper nvml = Nvml(string.Empty, out nvmlDevice_t gpu);
 
             Assert.Equal(string.Empty, nvml.nvmlDeviceGetUUID(gpu));
             Assert.Null(nvml.nvmlDeviceGetCudaComputeCapability(gpu));
@@ -114,7 +109,6 @@ namespace GraphicsAnalytics.Tests
             Assert.Equal(0.0, nvml.GetMemoryUse(gpu));
             Assert.Equal(0.0, nvml.nvmlDeviceGetEncoderUtilization(gpu));
             Assert.Equal(0.0, nvml.nvmlDeviceGetDecoderUtilization(gpu));
-            // 0x5 reads "ReasonGpuIdle, ReasonSwPowerCap": the comma fails the pattern.
             Assert.Equal(string.Empty, nvml.nvmlDeviceGetCurrentClocksThrottleReasons(gpu));
 
             // A UUID call that throws gives way to the BIOS serial number from WMI.
@@ -128,6 +122,17 @@ namespace GraphicsAnalytics.Tests
             {
                 NVML.nvmlDeviceGetUUID = getUuid;
             }
+        }
+
+        [Fact]
+        public void NvmlNamesEveryThrottleReasonAndGivesThePcieReadThroughput()
+        {
+            var nvml = Nvml("clocks_throttle_reasons = 0x5\npcie_tx_kb_s = 300\npcie_rx_kb_s = 700", out var gpu);
+
+            // Two reasons at once: 0x1 | 0x4.
+            Assert.Equal("ReasonGpuIdle, ReasonSwPowerCap", nvml.nvmlDeviceGetCurrentClocksThrottleReasons(gpu));
+            // Read is RX; TX is write.
+            Assert.Equal(700, nvml.nvmlDeviceGetPcieThroughput(gpu));
         }
 
         /// <summary>
@@ -153,6 +158,19 @@ namespace GraphicsAnalytics.Tests
             {
                 var models = new Nvidia().CollectGraphicsData<TModel>();
                 return string.Join(" ", models.Select(m => m?.GraphicsCardSN ?? "null"));
+            }
+        }
+
+        /// <summary>
+        /// Describes one GPU that only NVML lists, with the given keys, and enumerates it.
+        /// </summary>
+        private static NVMLWrapper Nvml(string keys, out nvmlDevice_t gpu)
+        {
+            using (World.Use("GPU_STANDIN", "[gpu]\nnvml_index = 0\n" + keys + "\n"))
+            {
+                var nvml = new NVMLWrapper();
+                gpu = NVMLWrapper.NVMLHandles[0];
+                return nvml;
             }
         }
 

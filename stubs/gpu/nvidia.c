@@ -30,6 +30,7 @@
  *   nvmlDeviceGetEncoderUtilization  encoder_utilization_percent, encoder_sampling_period_us
  *   nvmlDeviceGetDecoderUtilization  decoder_utilization_percent, decoder_sampling_period_us
  *   nvmlDeviceGetCurrentClocksThrottleReasons  clocks_throttle_reasons  NVML bit mask
+ *   nvmlDeviceGetPcieThroughput, by counter, KB/s: pcie_tx_kb_s (0), pcie_rx_kb_s (1)
  *
  *   NvAPI_EnumPhysicalGPUs       nvapi_index            position in NVAPI's list
  *   NvAPI_GPU_GetBusId           bus
@@ -239,6 +240,13 @@ nvmlReturn_t nvmlDeviceGetCurrentClocksThrottleReasons(nvmlDevice_t device, unsi
     if (!standin_int(gpu, "clocks_throttle_reasons", &value)) return NVML_ERROR_NOT_SUPPORTED;
     *clocksThrottleReasons = (unsigned long long)value;
     return NVML_SUCCESS;
+}
+
+nvmlReturn_t nvmlDeviceGetPcieThroughput(nvmlDevice_t device, int counter, unsigned int *value)
+{
+    static const char *const keys[] = { "pcie_tx_kb_s", "pcie_rx_kb_s" };
+    if (counter < 0 || counter > 1) return NVML_ERROR_INVALID_ARGUMENT;
+    return nvml_uints(device, keys[counter], value, NULL, NULL);
 }
 
 /* ---------------------------------------------------------------- NVAPI */

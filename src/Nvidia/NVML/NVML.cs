@@ -423,14 +423,14 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// <returns>PCI Express read bandwidth (kbps).</returns>
             public int nvmlDeviceGetPcieThroughput(nvmlDevice_t device)
             {
-                // The same variable receives both counters, so the TX reading overwrites the RX
-                // one. Only the return code of the second call is logged.
+                // The same variable receives both counters, TX first, so the RX reading, the read
+                // bandwidth, is the one returned. Only the return code of the RX call is logged.
                 int nvmlLinkGeneration = 0;
                 nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetPcieThroughput(device, 
-                    nvmlPcieUtilCounter_t.NVML_PCIE_UTIL_RX_BYTES, 
+                    nvmlPcieUtilCounter_t.NVML_PCIE_UTIL_TX_BYTES, 
                     ref nvmlLinkGeneration);
                 nvmlReturn = NVML.nvmlDeviceGetPcieThroughput(device,
-                    nvmlPcieUtilCounter_t.NVML_PCIE_UTIL_TX_BYTES,
+                    nvmlPcieUtilCounter_t.NVML_PCIE_UTIL_RX_BYTES,
                     ref nvmlLinkGeneration);
 
                 LOG.Debug(string.Format("nvmlDeviceGetPcieThroughput: {0}.", nvmlReturn));
@@ -650,8 +650,8 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
                     result = pClocksThrottleReasons.ToString();
                     result = result.Trim();
                     // The pattern needs a letter first and at least two characters in total, using
-                    // only letters, digits and spaces.
-                    if (System.Text.RegularExpressions.Regex.Match(result, @"^[a-zA-Z][a-zA-Z0-9 ]{1,}$").Success)
+                    // only letters, digits, spaces and the commas between several reasons.
+                    if (System.Text.RegularExpressions.Regex.Match(result, @"^[a-zA-Z][a-zA-Z0-9, ]{1,}$").Success)
                     {
                         return result;
                     }
