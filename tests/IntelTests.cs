@@ -1,6 +1,7 @@
 using HPGraphicsAnalytics.Intel;
 using IXVEVO.TouchpointAnalyticsClient.Commons.TouchpointGraphicDataModel;
 using System;
+using System.IO;
 using Xunit;
 
 namespace GraphicsAnalytics.Tests
@@ -34,6 +35,26 @@ namespace GraphicsAnalytics.Tests
             Assert.Equal("DDR4", card.MemoryType);
             // 1066.5 MHz * 64 bits / 8 * 2 transfers per clock = 17064 MB/s.
             Assert.Equal(17.064, card.MemoryBandwidth.Value, 6);
+        }
+
+        [Fact]
+        public void Ddr3MemoryMovesTwoWordsAClockAsDdr4Does()
+        {
+            // The tests' SODIMM as DDR3: SMBIOS memory type 0x18 in place of 0x1A.
+            string wmi = File.ReadAllText(Path.Combine(StandIn.Folder, "data", "wmi-intel.xml"));
+            using (World.Use("WMI_STANDIN", wmi.Replace("01 02 1A 80", "01 02 18 80")))
+            {
+                // A fresh domain, so that the SMBIOS tables are read from this repository.
+                var card = (object[])StandIn.InFreshDomain(() =>
+                {
+                    var model = (GraphicsCardModel)new Intel().CollectGraphicsData<GraphicsCardModel>()[0];
+                    StandIn.Result(new object[] { model.MemoryType, model.MemoryBandwidth });
+                });
+
+                Assert.Equal("DDR3", card[0]);
+                // 1066.5 MHz * 64 bits / 8 * 2 transfers per clock = 17064 MB/s.
+                Assert.Equal(17.064, (double)card[1], 6);
+            }
         }
 
         [Fact]

@@ -385,8 +385,8 @@ namespace HPGraphicsAnalytics.Intel
         }
 
         /// <summary>
-        /// Bits transferred per clock by memory type: 1 for older types and 2 for DDR4 and the
-        /// LPDDR family; used as a multiplier in bandwidth and texture rate.
+        /// Bits transferred per clock by memory type: 1 for older types and 2 for the DDR and
+        /// LPDDR families; used as a multiplier in bandwidth and texture rate.
         /// </summary>
         private int GetBitsPerClockByMemoryType(IMemoryDevice.MEMORY_TYPE ramType)
         {
@@ -407,12 +407,12 @@ namespace HPGraphicsAnalytics.Intel
                 case IMemoryDevice.MEMORY_TYPE.THREE_DRAM:
                 case IMemoryDevice.MEMORY_TYPE.SDRAM:
                 case IMemoryDevice.MEMORY_TYPE.RDRAM:
+                    return 1;
                 case IMemoryDevice.MEMORY_TYPE.DDR:
                 case IMemoryDevice.MEMORY_TYPE.DDR2:
                 case IMemoryDevice.MEMORY_TYPE.DDR2_FB_DIMM:
                 case IMemoryDevice.MEMORY_TYPE.DDR3:
                 case IMemoryDevice.MEMORY_TYPE.FBD2:
-                    return 1;
                 case IMemoryDevice.MEMORY_TYPE.DDR4:
                 case IMemoryDevice.MEMORY_TYPE.LPDDR:
                 case IMemoryDevice.MEMORY_TYPE.LPDDR2:
