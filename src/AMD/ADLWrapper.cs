@@ -69,7 +69,7 @@ namespace HPGraphicsAnalytics.AMD
                     var size = Marshal.SizeOf(info);
 
                     // This buffer comes from AllocCoTaskMem, so it is held in unmanaged memory
-                    // until Marshal.FreeCoTaskMem is called on it.
+                    // until Marshal.FreeCoTaskMem is called on it, once the entries are read.
                     info_ptr = Marshal.AllocCoTaskMem(size);
                     Marshal.StructureToPtr(info, info_ptr, false);
 
@@ -111,6 +111,8 @@ namespace HPGraphicsAnalytics.AMD
                             }
                         }
                     }
+
+                    Marshal.FreeCoTaskMem(info_ptr);
                 }
                 else
                 {
