@@ -127,7 +127,7 @@ namespace GraphicsAnalytics.Tests
         }
 
         [Fact]
-        public void PnpStringGivesDeviceAndSubsystemAndAFailedParseLeavesTheRestUnset()
+        public void PnpStringGivesDeviceAndSubsystemAndAFailedParseKeepsBusAndIndex()
         {
             string gpus = Adapter(0, 1, pnp: @"PCI\VEN_1002&DEV_67DF&SUBSYS_E3871DA2&REV_E7\4&1CF2F0C2&0&0008")
                 + Adapter(1, 2, pnp: @"ROOT\BasicDisplay\0000")
@@ -142,8 +142,8 @@ namespace GraphicsAnalytics.Tests
                     new object[] { "67DF", "E387-1DA2", 1, 0 },
                     // Not a PCI id: empty ids.
                     new object[] { "", "", 2, 1 },
-                    // No SUBSYS part: parsing throws after the device id; bus and index stay 0.
-                    new object[] { "6FDF", null, 0, 0 },
+                    // No SUBSYS part: parsing throws after the device id; bus and index are kept.
+                    new object[] { "6FDF", null, 3, 2 },
                 }, handles);
             }
         }

@@ -140,19 +140,19 @@ namespace HPGraphicsAnalytics.AMD
 
             var info = new AMDGpu();
 
-            // Any parsing error leaves the remaining fields at their defaults, and the partly
-            // filled object is still returned and added.
+            // Bus and adapter index are set before the PNP string is parsed; a parsing error leaves
+            // only the ids after it at their defaults, and the object is still returned and added.
             try
             {
                 info.AdapterName = device.AdapterName;
                 info.VendorId = device.VendorID.ToString();
+                info.BusId = device.BusNumber;
+                info.AdapterIndex = device.AdapterIndex;
                 // Index 1 of the '&'-split PNP string is the DEV_ field and index 2 is the SUBSYS_
                 // field, e.g. "PCI\VEN_1002&DEV_67DF&SUBSYS_E3871DA2" gives "67DF" and
                 // "E387-1DA2".
                 info.DeviceId = ParseDeviceId(device.PNPString, 1);
                 info.SubsystemId = ParseDeviceId(device.PNPString, 2);
-                info.BusId = device.BusNumber;
-                info.AdapterIndex = device.AdapterIndex;
             }
             catch (Exception ex)
             {
