@@ -207,9 +207,9 @@ adl_od5_temperature = 64700
                 var adl = new ADLWrapper();
                 var gpu = ADLWrapper.ADLHandles[0];
 
-                // 3221225471 B / 2^20 = 3071.99 MB; 130047 MB/s / 1024 = 126.99 GB/s: both truncated.
+                // 3221225471 B / 2^20 = 3071.99 MB, truncated; 130047 MB/s / 1024 = 126.999 GB/s.
                 Assert.Equal(3071, adl.GetMemorySize(gpu));
-                Assert.Equal(126, adl.GetMemoryBandwidth(gpu));
+                Assert.Equal(126.999, adl.GetMemoryBandwidth(gpu).Value, 3);
                 // 134050 * 10 kHz = 1340.5 MHz; 50 * 10 kHz = 0.5 MHz; 7 % = 0.07.
                 Assert.Equal(1340.5, adl.GPUClock(gpu));
                 Assert.Equal(0.5, adl.MemoryClock(gpu));

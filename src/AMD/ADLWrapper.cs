@@ -421,9 +421,9 @@ namespace HPGraphicsAnalytics.AMD
 
             if (result == ADLResult.ADL_OK && info.MemoryBandwidth > 0)
             {
-                // The division is done in integer or long arithmetic before the cast, so the
-                // fraction is dropped: 256000/1024 gives 250, and 1023 gives 0.
-                memoryBandwidth = (double)(info.MemoryBandwidth / 1024);
+                // The division is done in floating point, so the fraction is kept: 256000/1024
+                // gives 250, and 1023 gives about 0.999.
+                memoryBandwidth = info.MemoryBandwidth / 1024.0;
             }
 
             return memoryBandwidth;
