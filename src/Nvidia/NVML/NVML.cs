@@ -14,7 +14,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             public delegate nvmlReturn_t nvmlDeviceGetDecoderUtilization_Delegate(nvmlDevice_t device, ref int utilization, ref int samplePeriod);
             public delegate nvmlReturn_t nvmlDeviceGetEncoderUtilization_Delegate(nvmlDevice_t device, ref int utilization, ref int samplePeriod);
             public delegate nvmlReturn_t nvmlDeviceGetHandleByIndex_Delegate(int index, ref nvmlDevice_t device);
-            public delegate nvmlReturn_t nvmlDeviceGetHandleByPciBusId_Delegate(ref StringBuilder pciBusId, ref nvmlDevice_t device);
+            public delegate nvmlReturn_t nvmlDeviceGetHandleByPciBusId_Delegate(StringBuilder pciBusId, ref nvmlDevice_t device);
             public delegate nvmlReturn_t nvmlDeviceGetIndex_Delegate(nvmlDevice_t device, ref int index);
             public delegate nvmlReturn_t nvmlDeviceGetMaxClockInfo_Delegate(nvmlDevice_t device, nvmlClockType_t type, ref int clock);
             public delegate nvmlReturn_t nvmlDeviceGetMaxPcieLinkGeneration_Delegate(nvmlDevice_t device, ref int maxLinkGen);
@@ -233,7 +233,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// <param name="device"></param>
             public nvmlDevice_t nvmlDeviceGetHandleByPciBusId(System.Text.StringBuilder pciBusId, ref nvmlDevice_t device)
             {
-                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetHandleByPciBusId(ref pciBusId, ref device);
+                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetHandleByPciBusId(pciBusId, ref device);
                 LOG.Debug(string.Format("nvmlDeviceGetHandleByPciBusId: {0}.", nvmlReturn));
                 return device;
             }
