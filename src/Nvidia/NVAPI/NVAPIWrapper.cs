@@ -825,10 +825,10 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             NvStatus result = NVAPI.NvAPI_SYS_GetDriverAndBranchVersion(out driverVersion, branchVersion);
             LOG.Debug(String.Format("NvAPI_SYS_GetDriverAndBranchVersion: {0}.", result));
 
-            // The driver version is divided by 100 and a decimal comma is replaced with a point,
-            // so 47214 becomes "472.14" in any culture.
+            // The driver version is divided by 100 and written with two decimals, a decimal comma
+            // replaced with a point, so 47214 becomes "472.14" and 47210 "472.10".
             if (result == NvStatus.OK && driverVersion > 0)
-                return (driverVersion / 100.0).ToString().Replace(",", ".");
+                return (driverVersion / 100.0).ToString("F2").Replace(",", ".");
 
             return string.Empty;
         }
