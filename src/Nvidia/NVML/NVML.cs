@@ -154,6 +154,23 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             }
 
             /// <summary>
+            /// Each instance initialized NVML once, so each shuts it down once when it is
+            /// collected; NVML counts the two and shuts down at the last. The catch keeps a
+            /// library that did not load from throwing out of the finalizer thread.
+            /// </summary>
+            ~NVMLWrapper()
+            {
+                try
+                {
+                    nvmlShutdown();
+                }
+                catch (Exception ex)
+                {
+                    LOG.Debug(ex.Message);
+                }
+            }
+
+            /// <summary>
             /// Initialize NVML, but don't initialize any GPUs yet.
             /// </summary>
             static void nvmlInit()
