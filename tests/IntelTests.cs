@@ -37,12 +37,14 @@ namespace GraphicsAnalytics.Tests
             Assert.Equal(17.064, card.MemoryBandwidth.Value, 6);
         }
 
-        [Fact]
-        public void Ddr3MemoryMovesTwoWordsAClockAsDdr4Does()
+        [Theory]
+        [InlineData("18", "DDR3")]
+        [InlineData("22", "DDR5")]
+        public void OtherDdrMemoryMovesTwoWordsAClockAsDdr4Does(string type, string name)
         {
-            // The tests' SODIMM as DDR3: SMBIOS memory type 0x18 in place of 0x1A.
+            // The tests' SODIMM with another SMBIOS memory type in place of 0x1A (DDR4).
             string wmi = File.ReadAllText(Path.Combine(StandIn.Folder, "data", "wmi-intel.xml"));
-            using (World.Use("WMI_STANDIN", wmi.Replace("01 02 1A 80", "01 02 18 80")))
+            using (World.Use("WMI_STANDIN", wmi.Replace("01 02 1A 80", "01 02 " + type + " 80")))
             {
                 // A fresh domain, so that the SMBIOS tables are read from this repository.
                 var card = (object[])StandIn.InFreshDomain(() =>
@@ -51,7 +53,7 @@ namespace GraphicsAnalytics.Tests
                     StandIn.Result(new object[] { model.MemoryType, model.MemoryBandwidth });
                 });
 
-                Assert.Equal("DDR3", card[0]);
+                Assert.Equal(name, card[0]);
                 // 1066.5 MHz * 64 bits / 8 * 2 transfers per clock = 17064 MB/s.
                 Assert.Equal(17.064, (double)card[1], 6);
             }

@@ -419,6 +419,8 @@ namespace HPGraphicsAnalytics.Intel
                 case IMemoryDevice.MEMORY_TYPE.LPDDR3:
                 case IMemoryDevice.MEMORY_TYPE.LPDDR4:
                 case IMemoryDevice.MEMORY_TYPE.LOGICAL_NON_VOLATILE:
+                case IMemoryDevice.MEMORY_TYPE.DDR5:
+                case IMemoryDevice.MEMORY_TYPE.LPDDR5:
                     return 2;
                 default:
                     throw new ArgumentOutOfRangeException("ramType");

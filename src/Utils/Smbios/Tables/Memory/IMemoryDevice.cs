@@ -26,7 +26,7 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
 
 
         /// <summary>
-        /// The numbering has a gap after 0x14; codes not listed cast to unnamed values.
+        /// The numbering has gaps after 0x14 and 0x1F; codes not listed cast to unnamed values.
         /// </summary>
         public enum MEMORY_TYPE
         {
@@ -57,7 +57,9 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
             LPDDR2 = 0x1C,
             LPDDR3 = 0x1D,
             LPDDR4 = 0x1E,
-            LOGICAL_NON_VOLATILE = 0x1F
+            LOGICAL_NON_VOLATILE = 0x1F,
+            DDR5 = 0x22,
+            LPDDR5 = 0x23
         }
 
         /// <summary>
