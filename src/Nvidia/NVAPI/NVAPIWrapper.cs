@@ -639,8 +639,9 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
 
             double? gpuRamBusWidth = NvAPI_GPU_GetRamBusWidth(gpuHandle);
 
-            // The memory type name is parsed as a GDDRMultiplier member; a type with no matching
-            // member, or a null type, gives a multiplier of 0 and so a bandwidth of 0.
+            // The memory type name is parsed as a GDDRMultiplier member; a name with no matching
+            // member, or a null type, gives a multiplier of 0 and so a bandwidth of 0. An unnamed
+            // type (its number) has a memory clock of 0 above, with the same result.
             int memoryMultiplier = Enum.TryParse(this.NvAPI_GPU_GetRamType(gpuHandle), out GDDRMultiplier multiplier) ? (int)multiplier : 0;
             int convUnitPart1 = 8; // To convert bit numbers to byte number.
             int convUnitPart2 = 1000; // To convert from MB to GB.
