@@ -1,8 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using HPGraphicsAnalytics.Utils;
-using HPGraphicsAnalytics.Utils.OpenCL;
-using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 
 namespace HPGraphicsAnalytics.AMD
 {
@@ -292,7 +289,7 @@ namespace HPGraphicsAnalytics.AMD
         LIQUID,
         PLX,
         HOTSPOT
-    } ;
+    }
 
     /// <summary>
     /// An AMD GPU as ADLWrapper keeps it: the adapter's identity from ADL and its overdrive
