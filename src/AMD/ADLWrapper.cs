@@ -65,23 +65,22 @@ namespace HPGraphicsAnalytics.AMD
                     // A blank fixed-size array struct is marshalled into native memory so the
                     // library can fill every adapter entry in one call.
                     var info = new ADLAdapterInfoArray();
-                    var info_ptr = IntPtr.Zero;
                     var size = Marshal.SizeOf(info);
 
                     // This buffer comes from AllocCoTaskMem, so it is held in unmanaged memory
                     // until Marshal.FreeCoTaskMem is called on it, once the entries are read.
-                    info_ptr = Marshal.AllocCoTaskMem(size);
-                    Marshal.StructureToPtr(info, info_ptr, false);
+                    var infoPtr = Marshal.AllocCoTaskMem(size);
+                    Marshal.StructureToPtr(info, infoPtr, false);
 
                     // The entry point may be null when the library did not load; in that case the
                     // list stays empty and the logged result is the count call's status.
                     if (ADL.ADL_Adapter_AdapterInfo_Get != null)
                     {
-                        result = ADL.ADL_Adapter_AdapterInfo_Get(info_ptr, size);
+                        result = ADL.ADL_Adapter_AdapterInfo_Get(infoPtr, size);
 
                         if (result == ADLResult.ADL_OK)
                         {
-                            info = (ADLAdapterInfoArray)Marshal.PtrToStructure(info_ptr, info.GetType());
+                            info = (ADLAdapterInfoArray)Marshal.PtrToStructure(infoPtr, info.GetType());
 
                             // The loop covers the whole array, so entries past NumberOfAdapters
                             // are visited too; the vendor check below drops those whose VendorID
@@ -112,7 +111,7 @@ namespace HPGraphicsAnalytics.AMD
                         }
                     }
 
-                    Marshal.FreeCoTaskMem(info_ptr);
+                    Marshal.FreeCoTaskMem(infoPtr);
                 }
                 else
                 {
@@ -262,7 +261,7 @@ namespace HPGraphicsAnalytics.AMD
 
         private int GetNumberOfROPs(AMDGpu adlHandle)
         {
-            int ROPs = -1;
+            int rops = -1;
             var info = new ADLGraphicCoreInfo();
             var result = ADL.ADL2_Adapter_Graphic_Core_Info_Get(ADL.ADLContextHandle, adlHandle.AdapterIndex, ref info);
 
@@ -272,10 +271,10 @@ namespace HPGraphicsAnalytics.AMD
 
             if (result == ADLResult.ADL_OK)
             {
-                ROPs = info.NumROPs;
+                rops = info.NumROPs;
             }
 
-            return ROPs;
+            return rops;
         }
 
         private ADLResult ADL_ADLPMActivity_Get(AMDGpu adlHandle, ref ADLPMActivity activity)
@@ -302,16 +301,16 @@ namespace HPGraphicsAnalytics.AMD
         {
             // Both values start at -1 so that a call that fails without writing them is seen as
             // negative and reported as null.
-            int minClock = -1; int maxClock = -1;
+            int coreClock = -1; int memoryClock = -1;
 
-            ADL.ADL_Adapter_ObservedClockInfo_Get(adlHandle.AdapterIndex, ref minClock, ref maxClock);
-            if (minClock >= 0)
+            ADL.ADL_Adapter_ObservedClockInfo_Get(adlHandle.AdapterIndex, ref coreClock, ref memoryClock);
+            if (coreClock >= 0)
             {
                 LOG.Debug(string.Format("GetGPUClock: {0}.", ADLResult.ADL_OK));
                 // The first output of the observed-clock call is used as the core clock, and
                 // GetMemoryClock uses the second, so both methods depend on the call's output
                 // order.
-                return minClock;
+                return coreClock;
             }
             else
             {
@@ -322,13 +321,13 @@ namespace HPGraphicsAnalytics.AMD
 
         public int? GetMemoryClock(AMDGpu adlHandle)
         {
-            int minVal = -1; int maxVal = -1;
+            int coreClock = -1; int memoryClock = -1;
 
-            ADL.ADL_Adapter_ObservedClockInfo_Get(adlHandle.AdapterIndex, ref minVal, ref maxVal);
-            if (maxVal >= 0)
+            ADL.ADL_Adapter_ObservedClockInfo_Get(adlHandle.AdapterIndex, ref coreClock, ref memoryClock);
+            if (memoryClock >= 0)
             {
                 LOG.Debug(string.Format("GetMemoryClock: {0}.", ADLResult.ADL_OK));
-                return maxVal;
+                return memoryClock;
             }
             else
             {
@@ -434,8 +433,7 @@ namespace HPGraphicsAnalytics.AMD
         /// </summary>
         public double GetMemoryBandwidthMonitor(AMDGpu adlHandle)
         {
-            double? memBandwidth = null;
-            memBandwidth = GetMemoryBandwidth(adlHandle);
+            double? memBandwidth = GetMemoryBandwidth(adlHandle);
             if (memBandwidth == null)
             {
                 return 0.0;
@@ -521,20 +519,20 @@ namespace HPGraphicsAnalytics.AMD
         /// <returns>crossfire support</returns>
         public bool GetCrossfire(AMDGpu adlHandle)
         {
-            var CrossfireSupport = false;
-            var info = new ADLCrossfireComb();
-            var info2 = new ADLCrossfireInfo();
-            var result = ADL.ADL_Adapter_CrossFire_Get(adlHandle.AdapterIndex, ref info, ref info2);
+            var crossfireSupport = false;
+            var crossfireComb = new ADLCrossfireComb();
+            var crossfireInfo = new ADLCrossfireInfo();
+            var result = ADL.ADL_Adapter_CrossFire_Get(adlHandle.AdapterIndex, ref crossfireComb, ref crossfireInfo);
 
             LOG.Debug(string.Format("GetCrossfire: {0}.", result));
 
             if (result == ADLResult.ADL_OK)
             {
                 // Only Supported equal to 1 counts as support; any failed call reports false.
-                CrossfireSupport = info2.Supported == 1;
+                crossfireSupport = crossfireInfo.Supported == 1;
             }
 
-            return CrossfireSupport;
+            return crossfireSupport;
         }
 
         /// <summary>
@@ -596,24 +594,18 @@ namespace HPGraphicsAnalytics.AMD
         {
             double? result = null;
             // Uses the value GetGPUClock reads, which is taken as MHz here.
-            var clock = GetGPUClock(adlHandle);
-            var clock2 = clock != null ? (double)clock : (double)0;
+            double clockMHz = GetGPUClock(adlHandle) ?? 0;
 
-            if (clock2 > 0)
+            if (clockMHz > 0)
             {
-                var factor2 = Math.Pow(10, 6);
-                var clockPart = clock2 * factor2;
-                var factor = GetNumberOfROPs(adlHandle);
+                var clockHz = clockMHz * Math.Pow(10, 6);
+                var rops = GetNumberOfROPs(adlHandle);
 
-                if (factor > 0)
+                if (rops > 0)
                 {
                     // Pixels per second = clock in Hz times ROP count, then divided by 10^9 for
                     // gigapixels. For example, 1340 MHz * 32 ROPs = 42.88.
-                    var pixelRate = clockPart * factor;
-                    result = pixelRate;
-                    
-                    var factor3 = Math.Pow(10, 9);
-                    result = result / factor3;
+                    result = clockHz * rops / Math.Pow(10, 9);
 
                     LOG.Debug(string.Format("GetPixelFillRateMax: {0}.", ADLResult.ADL_OK));
                 }
@@ -638,16 +630,16 @@ namespace HPGraphicsAnalytics.AMD
             {
                 if (eccSupport != 0)
                 {
-                    int eccState, eccCurrentBlock, eccCurrentFail;
+                    int eccDefaultMode, eccCurrentMode, eccDesiredMode;
 
-                    if (ADL.ADL2_Workstation_ECC_Get(ADL.ADLContextHandle, adlHandle.AdapterIndex, out eccState, out eccCurrentBlock, out eccCurrentFail) == ADLResult.ADL_OK)
+                    if (ADL.ADL2_Workstation_ECC_Get(ADL.ADLContextHandle, adlHandle.AdapterIndex, out eccDefaultMode, out eccCurrentMode, out eccDesiredMode) == ADLResult.ADL_OK)
                     {
                         //adl_mmd_ecc_state enum: 0:disabled
-                        if (eccCurrentBlock == 0)
+                        if (eccCurrentMode == 0)
                         {
                             eccSupport = 1; //Disabled
                         }
-                        else if (eccCurrentBlock == 2)
+                        else if (eccCurrentMode == 2)
                         {
                             eccSupport = 2; //Enabled
                         }
@@ -674,7 +666,7 @@ namespace HPGraphicsAnalytics.AMD
             // two requests.
             if (ADL.ADL2_Workstation_ECCData_Get(ADL.ADLContextHandle, adlHandle.AdapterIndex, ref data) == ADLResult.ADL_OK)
             {
-                return (long)data.Sec;
+                return data.Sec;
             }
             return null;
         }
@@ -689,7 +681,7 @@ namespace HPGraphicsAnalytics.AMD
             ADLECCData data = new ADLECCData();
             if (ADL.ADL2_Workstation_ECCData_Get(ADL.ADLContextHandle, adlHandle.AdapterIndex, ref data) == ADLResult.ADL_OK)
             {
-                return (long)data.Ded;
+                return data.Ded;
             }
             return null;
         }

@@ -79,7 +79,7 @@ namespace HPGraphicsAnalytics.AMD
             LOG.Debug("GraphicsTemperature collection for AMD finished.");
             // The logged count is the array length, which includes slots left null by failed
             // cards, not the number actually collected.
-            LOG.Debug(string.Format("Collected data for [{0}] AMD GraphicsTemperature.", graphicsTemperaturesList?.Length));
+            LOG.Debug(string.Format("Collected data for [{0}] AMD GraphicsTemperature.", graphicsTemperaturesList.Length));
             return graphicsTemperaturesList;
         }
 
@@ -122,7 +122,7 @@ namespace HPGraphicsAnalytics.AMD
             }
 
             LOG.Debug("GraphicsMonitor collection for AMD finished.");
-            LOG.Debug(string.Format("Collected data for [{0}] AMD graphics card.", graphicsMonitor?.Length));
+            LOG.Debug(string.Format("Collected data for [{0}] AMD graphics card.", graphicsMonitor.Length));
             return graphicsMonitor;
         }
 
@@ -206,9 +206,8 @@ namespace HPGraphicsAnalytics.AMD
                 graphicsCard.MemoryBandwidth = adlWrapper.GetMemoryBandwidth(adlDeviceHandle);
                 graphicsCard.PCILanes = adlWrapper.GetPCILanes(adlDeviceHandle);
                 graphicsCard.PixelFillRate = adlWrapper.GetPixelFillRate(adlDeviceHandle);
-                // The casts make the assigned values nullable doubles matching the model fields.
-                graphicsCard.GPUClockMax = (double?)adlWrapper.GetGPUClock(adlDeviceHandle);
-                graphicsCard.MemoryClockMax = (double?)adlWrapper.GetMemoryClock(adlDeviceHandle);
+                graphicsCard.GPUClockMax = adlWrapper.GetGPUClock(adlDeviceHandle);
+                graphicsCard.MemoryClockMax = adlWrapper.GetMemoryClock(adlDeviceHandle);
                 graphicsCard.Cores = adlWrapper.GetNumberOfCores(adlDeviceHandle);
                 // Shaders is filled from the same core count call as Cores.
                 graphicsCard.Shaders = adlWrapper.GetNumberOfCores(adlDeviceHandle);
@@ -289,7 +288,7 @@ namespace HPGraphicsAnalytics.AMD
             }
 
             LOG.Debug("GraphicsSettings collection for AMD finished.");
-            LOG.Debug(string.Format("Collected data for [{0}] AMD graphics card.", graphicsSettings?.Length));
+            LOG.Debug(string.Format("Collected data for [{0}] AMD graphics card.", graphicsSettings.Length));
             return graphicsSettings;
         }
     }
