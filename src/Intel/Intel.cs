@@ -128,7 +128,7 @@ namespace HPGraphicsAnalytics.Intel
                 graphicsCard.MemorySize = WMI.GetMemorySize(intelHandle.Name, intelHandle.DeviceId);
                 // The bus width is read from the first SMBIOS memory device entry, not from the
                 // graphics handle.
-                graphicsCard.MemoryBusWidth = (int)Smbios.GetMemoryDevice(0).GetDataWidth();
+                graphicsCard.MemoryBusWidth = Smbios.GetMemoryDevice(0).GetDataWidth();
             }
             catch (Exception e)
             {
@@ -266,7 +266,7 @@ namespace HPGraphicsAnalytics.Intel
             }
 
             LOG.Debug("GraphicsMonitor collection for Intel finished.");
-            LOG.Debug($"Collected data for [{graphicsMonitorArray?.Length}] Intel graphics card.");
+            LOG.Debug($"Collected data for [{graphicsMonitorArray.Length}] Intel graphics card.");
 
             return graphicsMonitorArray;
         }

@@ -1,8 +1,6 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Management;
-using System.Diagnostics;
 using HPGraphicsAnalytics.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
 using HPGraphicsAnalytics.Utils.OpenCL;
@@ -128,7 +126,6 @@ namespace HPGraphicsAnalytics.Intel
         {
             string result = String.Empty;
 
-            short busId = Convert.ToInt16(device.BusId);
             try
             {
                 if (OpenCLWrapper.GetOpenCLSupportedVersion(null, 0, device.Name, device.VendorId).Length > 0)
@@ -167,11 +164,11 @@ namespace HPGraphicsAnalytics.Intel
                 // negative or non-positive values to spot it.
                 if (typeof(T) == typeof(double))
                 {
-                    return (T)Convert.ChangeType((-1.0), typeof(T), CultureInfo.InvariantCulture);
+                    return (T)Convert.ChangeType(-1.0, typeof(T), CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    return (T)Convert.ChangeType((-1), typeof(T), CultureInfo.InvariantCulture);
+                    return (T)Convert.ChangeType(-1, typeof(T), CultureInfo.InvariantCulture);
                 }
             }
         }
@@ -184,7 +181,7 @@ namespace HPGraphicsAnalytics.Intel
                 LOG.Debug("GetInfoFromOpenCL: Success.");
                 return result;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 LOG.Debug("GetInfoFromOpenCL: Fail.");
                 return "-1";
@@ -199,7 +196,7 @@ namespace HPGraphicsAnalytics.Intel
                 LOG.Debug("GetInfoFromOpenCL: Success.");
                 return result;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 LOG.Debug("GetInfoFromOpenCL: Fail.");
                 return "-1";
@@ -213,21 +210,22 @@ namespace HPGraphicsAnalytics.Intel
             // A memory type outside the mapped cases throws ArgumentOutOfRangeException here, and
             // this method has no catch for it.
             int bits = GetBitsPerClockByMemoryType(Smbios.GetMemoryDevice(0).GetMemoryType());
-            int byteToBits = 8;
-            int mbtTogbt = 1000;
-            // A missing clock becomes zero, which makes membw zero and the method return null.
-            double membw = (memClock != null ? (double)memClock : 0) * bus;
+            int bitsPerByte = 8;
+            int megabytesPerGigabyte = 1000;
+            // A missing clock becomes zero, which makes memoryBandwidth zero and the method return
+            // null.
+            double memoryBandwidth = (memClock ?? 0) * bus;
 
-            if (membw > 0)
+            if (memoryBandwidth > 0)
             {
                 // Worked example: clock 1200, width 64 gives 76800; divided by 8 is 9600, times 2
                 // bits per clock for DDR4 is 19200, then /1000 gives 19.2 GB/s.
-                membw = (membw / byteToBits) * bits;
-                if (membw > 0)
+                memoryBandwidth = (memoryBandwidth / bitsPerByte) * bits;
+                if (memoryBandwidth > 0)
                 {
-                    membw = membw / mbtTogbt; //FROM MB/s TO GB/s
+                    memoryBandwidth = memoryBandwidth / megabytesPerGigabyte; //FROM MB/s TO GB/s
                     LOG.Debug("GetMemoryBandwith: Success.");
-                    return membw;
+                    return memoryBandwidth;
                 }
             }
 
@@ -278,7 +276,7 @@ namespace HPGraphicsAnalytics.Intel
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 LOG.Debug("GetTextureFillRateMax: Fail.");
             }
@@ -310,7 +308,7 @@ namespace HPGraphicsAnalytics.Intel
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 LOG.Debug("Fail: GetPixelFillRateMax.");
             }
@@ -324,7 +322,7 @@ namespace HPGraphicsAnalytics.Intel
         public double? GetGPUClock(IntelIntegratedGraphics device)
         {
             // Zero is accepted as a valid clock here; only the -1 failure sentinel yields null.
-            double result = (double)GetInfoFromOpenCL<double>(device, CLDeviceInfo.MaxClockFrequency);
+            double result = GetInfoFromOpenCL<double>(device, CLDeviceInfo.MaxClockFrequency);
             if (result >= 0)
             {
                 LOG.Debug("GetIntelGPUClock: Success.");
@@ -340,7 +338,7 @@ namespace HPGraphicsAnalytics.Intel
         /// </summary>
         public double? GetMemoryBoostClock(IntelIntegratedGraphics device)
         {
-            double result = (double)GetInfoFromOpenCL<double>(device, CLDeviceInfo.MaxClockFrequency);
+            double result = GetInfoFromOpenCL<double>(device, CLDeviceInfo.MaxClockFrequency);
             if (result >= 0)
             {
                 LOG.Debug("GetMemoryBoostClock: Success.");
@@ -357,7 +355,7 @@ namespace HPGraphicsAnalytics.Intel
         public int? GetCores(IntelIntegratedGraphics device)
         {
             // Requires a positive count, unlike GetShaders, which also accepts zero.
-            int result = (int)GetInfoFromOpenCL<int>(device, CLDeviceInfo.MaxComputeUnits);
+            int result = GetInfoFromOpenCL<int>(device, CLDeviceInfo.MaxComputeUnits);
             if (result > 0)
             {
                 LOG.Debug("GetCores: Success.");
@@ -373,7 +371,7 @@ namespace HPGraphicsAnalytics.Intel
         /// </summary>
         public int? GetShaders(IntelIntegratedGraphics device)
         {
-            int result = (int)GetInfoFromOpenCL<int>(device, CLDeviceInfo.MaxComputeUnits);
+            int result = GetInfoFromOpenCL<int>(device, CLDeviceInfo.MaxComputeUnits);
             if (result >= 0)
             {
                 LOG.Debug("GetShaders: Success.");
