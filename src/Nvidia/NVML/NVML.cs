@@ -202,7 +202,6 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
                 for (int deviceIndex = 0; deviceIndex < deviceCount; deviceIndex++)
                 {
                     nvmlDevice_t nvmlHandle = new nvmlDevice_t();
-                    nvmlHandle.deviceNumber = new IntPtr();
                     // The return code is ignored, so a failed lookup leaves a handle with a zero
                     // pointer in that slot.
                     NVML.nvmlDeviceGetHandleByIndex(deviceIndex, ref nvmlHandle);
@@ -248,7 +247,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// </summary>
             /// <param name="pciBusId"></param>
             /// <param name="device"></param>
-            public nvmlDevice_t nvmlDeviceGetHandleByPciBusId(System.Text.StringBuilder pciBusId, ref nvmlDevice_t device)
+            public nvmlDevice_t nvmlDeviceGetHandleByPciBusId(StringBuilder pciBusId, ref nvmlDevice_t device)
             {
                 nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetHandleByPciBusId(pciBusId, ref device);
                 LOG.Debug(string.Format("nvmlDeviceGetHandleByPciBusId: {0}.", nvmlReturn));
@@ -262,14 +261,14 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// <returns>Serial of the GPU</returns>
             public string nvmlDeviceGetSerial(nvmlDevice_t device)
             {
-                string serial = string.Empty; ;
+                string serial = string.Empty;
                 byte[] serialByte = new byte[NVMLConstants.NVML_DEVICE_SERIAL_BUFFER_SIZE];
                 nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetSerial(device, serialByte, NVMLConstants.NVML_DEVICE_SERIAL_BUFFER_SIZE);
                 if (nvmlReturn == nvmlReturn_t.NVML_SUCCESS)
                 {
                     // ASCII decoding of the whole fixed buffer leaves the NUL padding after the
                     // text, and Replace strips it. A failed call yields an empty string.
-                    serial = System.Text.Encoding.ASCII.GetString(serialByte).Replace("\0", "");
+                    serial = Encoding.ASCII.GetString(serialByte).Replace("\0", "");
                 }
                 LOG.Debug(string.Format("nvmlDeviceGetSerial: {0}.", nvmlReturn));
                 return serial;
@@ -288,7 +287,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
                     nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetUUID(device, uuidByte, NVMLConstants.NVML_DEVICE_UUID_BUFFER_SIZE);
                     if (nvmlReturn == nvmlReturn_t.NVML_SUCCESS)
                     {
-                        uuid = System.Text.Encoding.ASCII.GetString(uuidByte).Replace("\0", "");
+                        uuid = Encoding.ASCII.GetString(uuidByte).Replace("\0", "");
                     }
                     LOG.Debug(string.Format("nvmlDeviceGetUUID: {0}.", nvmlReturn));
                 }
@@ -311,7 +310,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
                 nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetName(device, nameByte, NVMLConstants.NVML_DEVICE_NAME_BUFFER_SIZE);
                 if (nvmlReturn == nvmlReturn_t.NVML_SUCCESS)
                 {
-                    name = System.Text.Encoding.ASCII.GetString(nameByte).Replace("\0", "");
+                    name = Encoding.ASCII.GetString(nameByte).Replace("\0", "");
                 }
                 LOG.Debug(string.Format("nvmlDeviceGetName: {0}.", nvmlReturn));
                 return name;
@@ -357,10 +356,10 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// <returns>GPU's max clockspeed (MHz).</returns>
             public int nvmlGPUMaxClock(nvmlDevice_t device)
             {
-                int pMaxCloc = 0;
-                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetMaxClockInfo(device, nvmlClockType_t.NVML_CLOCK_GRAPHICS, ref pMaxCloc);
+                int maxClock = 0;
+                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetMaxClockInfo(device, nvmlClockType_t.NVML_CLOCK_GRAPHICS, ref maxClock);
                 LOG.Debug(string.Format("nvmlGPUMaxClock: {0}.", nvmlReturn));
-                return pMaxCloc;
+                return maxClock;
             }
 
             /// <summary>
@@ -370,10 +369,10 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// <returns>GPU memory's max clockspeed (MHz).</returns>
             public int nvmlMemoryMaxClock(nvmlDevice_t device)
             {
-                int pMaxCloc = 0;
-                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetMaxClockInfo(device, nvmlClockType_t.NVML_CLOCK_MEM, ref pMaxCloc);
+                int maxClock = 0;
+                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetMaxClockInfo(device, nvmlClockType_t.NVML_CLOCK_MEM, ref maxClock);
                 LOG.Debug(string.Format("nvmlMemoryMaxClock: {0}.", nvmlReturn));
-                return pMaxCloc;
+                return maxClock;
             }
 
             /// <summary>
@@ -397,10 +396,10 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// <returns></returns>
             public int nvmlDeviceGetPciInfo(nvmlDevice_t device)
             {
-                nvmlPciInfo_t nvmlMemoryStruct = new nvmlPciInfo_t();
-                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetPciInfo(device, ref nvmlMemoryStruct);
+                nvmlPciInfo_t nvmlPciStruct = new nvmlPciInfo_t();
+                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetPciInfo(device, ref nvmlPciStruct);
                 LOG.Debug(string.Format("nvmlDeviceGetPciInfo: {0}.", nvmlReturn));
-                return nvmlMemoryStruct.bus;
+                return nvmlPciStruct.bus;
             }
 
             /// <summary>
@@ -421,10 +420,10 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             /// <param name="device"></param>
             public int nvmlDeviceGetMaxPcieLinkWidth(nvmlDevice_t device)
             {
-                int nvmlLinkGeneration = 0;
-                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetMaxPcieLinkWidth(device, ref nvmlLinkGeneration);
+                int nvmlLinkWidth = 0;
+                nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetMaxPcieLinkWidth(device, ref nvmlLinkWidth);
                 LOG.Debug(string.Format("nvmlDeviceGetMaxPcieLinkWidth: {0}.", nvmlReturn));
-                return nvmlLinkGeneration;
+                return nvmlLinkWidth;
             }
 
             /// <summary>
@@ -442,16 +441,16 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
             {
                 // The same variable receives both counters, TX first, so the RX reading, the read
                 // bandwidth, is the one returned. Only the return code of the RX call is logged.
-                int nvmlLinkGeneration = 0;
+                int throughput = 0;
                 nvmlReturn_t nvmlReturn = NVML.nvmlDeviceGetPcieThroughput(device, 
                     nvmlPcieUtilCounter_t.NVML_PCIE_UTIL_TX_BYTES, 
-                    ref nvmlLinkGeneration);
+                    ref throughput);
                 nvmlReturn = NVML.nvmlDeviceGetPcieThroughput(device,
                     nvmlPcieUtilCounter_t.NVML_PCIE_UTIL_RX_BYTES,
-                    ref nvmlLinkGeneration);
+                    ref throughput);
 
                 LOG.Debug(string.Format("nvmlDeviceGetPcieThroughput: {0}.", nvmlReturn));
-                return nvmlLinkGeneration;
+                return throughput;
             }
 
             /// <summary>
@@ -602,7 +601,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVML
                 {
                     // This converts bytes to MiB in float and rounds to two places. For example,
                     // 1610612736 bytes gives 1536.00.
-                    result = Math.Round((double)(memoryInfo.used / 1024f / 1024f), 2);
+                    result = Math.Round(memoryInfo.used / 1024f / 1024f, 2);
                 }
                 return result;
             }
