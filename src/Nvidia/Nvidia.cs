@@ -642,7 +642,7 @@ namespace HPGraphicsAnalytics.Nvidia
                         // VID and FB select the video-engine and frame-buffer domains of the
                         // dynamic P-state information. They are used for video-engine and
                         // memory-controller utilization.
-                        currentCard.VideoEngineUtilization = nvapiWrapper.NvAPI_GPU_GetDynamicPstatesInfoExDelegate(nvapiGpuHandle, GpuDynamicPStatesType.VID);
+                        currentCard.VideoEngineUtilization = nvapiWrapper.NvAPI_GPU_GetDynamicPstatesInfoEx(nvapiGpuHandle, GpuDynamicPStatesType.VID);
                     }
 
                     if (!IsDeviceInSuspendedState)
@@ -660,7 +660,7 @@ namespace HPGraphicsAnalytics.Nvidia
 
                     if (!IsDeviceInSuspendedState)
                     {
-                        currentCard.MemoryControllerUtilization = nvapiWrapper.NvAPI_GPU_GetDynamicPstatesInfoExDelegate(nvapiGpuHandle, GpuDynamicPStatesType.FB);
+                        currentCard.MemoryControllerUtilization = nvapiWrapper.NvAPI_GPU_GetDynamicPstatesInfoEx(nvapiGpuHandle, GpuDynamicPStatesType.FB);
                     }
 
                     if (!IsDeviceInSuspendedState)
@@ -743,8 +743,7 @@ namespace HPGraphicsAnalytics.Nvidia
 
                     if (!IsDeviceInSuspendedState)
                     {
-                        // Cast to long to fit the model's field type.
-                        currentCard.GPUTemperatures = (long)nvmlWrapper.nvmlDeviceGetTemperature(nvmlDeviceHandle);
+                        currentCard.GPUTemperatures = nvmlWrapper.nvmlDeviceGetTemperature(nvmlDeviceHandle);
                     }
 
                     model[i] = currentCard;

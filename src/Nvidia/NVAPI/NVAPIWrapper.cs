@@ -237,11 +237,10 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                         return deviceId.ToString("X8").Substring(0, 4); // returns value in Hex.
 
                     case PCIInfoField.SubSystemId:
-                        string temp = subSystemId.ToString("X8");
+                        string subSystemIdHex = subSystemId.ToString("X8");
                         // The eight hex digits are split into two groups of four, so 0x12345678
                         // becomes "1234-5678".
-                        temp = temp.Substring(0, 4) + "-" + temp.Substring(4, 4);
-                        return temp;
+                        return subSystemIdHex.Substring(0, 4) + "-" + subSystemIdHex.Substring(4, 4);
 
                     case PCIInfoField.RevisionId:
                         return revisionId.ToString("X2"); // returns value in Hex.
@@ -270,11 +269,11 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             return string.Empty;
         }
 
-        public string NvAPI_GPU_GetShortName(NvPhysicalGpuHandle gpuHande)
+        public string NvAPI_GPU_GetShortName(NvPhysicalGpuHandle gpuHandle)
         {
             StringBuilder gpuName = new StringBuilder(64);
 
-            NvStatus result = NVAPI.NvAPI_GPU_GetShortName(gpuHande, gpuName);
+            NvStatus result = NVAPI.NvAPI_GPU_GetShortName(gpuHandle, gpuName);
             LOG.Debug(String.Format("NvAPI_GPU_GetShortName: {0}.", result));
 
             if (result == NvStatus.OK)
@@ -318,7 +317,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                 {
                     case PCIeInfoField.TransferRate:
                         // The transfer rate is divided by 1000, so 8000 becomes 8.0.
-                        return (double)deviceInfo.PCIePerformanceStateInfos[0].TransferRate / 1000.0;
+                        return deviceInfo.PCIePerformanceStateInfos[0].TransferRate / 1000.0;
 
                     case PCIeInfoField.Version:
                         return deviceInfo.PCIePerformanceStateInfos[0].Version;
@@ -367,7 +366,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                 switch (field)
                 {
                     case ThermalSensorField.Controller:
-                        return (int)thermalSettings.Sensor[0].Controller;
+                        return thermalSettings.Sensor[0].Controller;
 
                     case ThermalSensorField.CurrentTemperature:
                         return thermalSettings.Sensor[0].CurrentTemperature;
@@ -611,13 +610,13 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                 // The memory type name is parsed back into NvRamType. A null type name parses as
                 // Unknown, and a type with no transfers per clock gives 0 as an invalid clock does.
                 Enum.TryParse(this.NvAPI_GPU_GetRamType(gpuHandle), out NvRamType ramType);
-                int MemoryBitsPerClock = GetBitsPerClockByMemoryType(ramType);
-                if (currentMemoryClock != null && currentMemoryClock > 0 && MemoryBitsPerClock > 0)
+                int memoryBitsPerClock = GetBitsPerClockByMemoryType(ramType);
+                if (currentMemoryClock != null && currentMemoryClock > 0 && memoryBitsPerClock > 0)
                 {
                     // The reported memory clock is divided by the bits moved per clock, so 3500 on
                     // a double-rate type becomes 1750. With memoryBoostClock set this division is
                     // skipped and the raw value is returned.
-                    currentMemoryClock /= MemoryBitsPerClock;
+                    currentMemoryClock /= memoryBitsPerClock;
 
                     LOG.Debug(String.Format("GetMemoryClock: {0}.", NvStatus.OK));
                     return currentMemoryClock;
@@ -643,8 +642,8 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             // member, or a null type, gives a multiplier of 0 and so a bandwidth of 0. An unnamed
             // type (its number) has a memory clock of 0 above, with the same result.
             int memoryMultiplier = Enum.TryParse(this.NvAPI_GPU_GetRamType(gpuHandle), out GDDRMultiplier multiplier) ? (int)multiplier : 0;
-            int convUnitPart1 = 8; // To convert bit numbers to byte number.
-            int convUnitPart2 = 1000; // To convert from MB to GB.
+            int bitsPerByte = 8; // To convert bit numbers to byte number.
+            int megabytesPerGigabyte = 1000; // To convert from MB to GB.
 
 
             // Bandwidth is clock times bus width, then divided by 8 for bytes, multiplied by the
@@ -654,12 +653,12 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
 
             if (memoryBandwidth > 0)
             {
-                memoryBandwidth = memoryBandwidth / convUnitPart1;
+                memoryBandwidth = memoryBandwidth / bitsPerByte;
                 memoryBandwidth = memoryBandwidth * memoryMultiplier;
 
                 if (memoryBandwidth > 0)
                 {
-                    memoryBandwidth = memoryBandwidth / convUnitPart2;
+                    memoryBandwidth = memoryBandwidth / megabytesPerGigabyte;
 
                     LOG.Debug(String.Format("GetMemoryBandwidth: {0}.", NvStatus.OK));
                     return memoryBandwidth;
@@ -751,7 +750,7 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             double convertMhzToGHz = 1000.0;
 
             double gpuClockMhz = 0;
-            int? ropCount;
+            int ropCount;
             int partitionCount = NvAPI_GPU_GetPartitionCount(gpuHandle);
 
             double? textureFillRate = null;
@@ -761,10 +760,9 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                 gpuClockMhz = this.NvAPI_GPU_GetAllClockFrequencies<double>(gpuHandle, NvClockType.BoostClock, NvClockDomain.Graphics);
                 ropCount = GetROPCount(gpuHandle);
                 
-                // ropCount is taken with .Value, and GetROPCount returns -1 on failure, so a
-                // failed ROP query gives a negative product and the method returns null through
-                // the positive check below.
-                int convertPixelsToTexels = partitionCount * ropCount.Value;
+                // GetROPCount returns -1 on failure, so a failed ROP query gives a negative product
+                // and the method returns null through the positive check below.
+                int convertPixelsToTexels = partitionCount * ropCount;
                 // Fill rate is clock times partitions times ROPs, divided by 1000. For example,
                 // 1500 MHz with 4 partitions and 16 ROPs gives 1500 * 64 / 1000 = 96.
                 textureFillRate = gpuClockMhz * convertPixelsToTexels;
@@ -777,9 +775,8 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
                 }
             }
 
-            // This assigns null and returns it. A non-positive partition count, clock or product
-            // all end up here.
-            return textureFillRate = null;
+            // A non-positive partition count, clock or product all end up here.
+            return null;
         }
 
         public int GetROPCount(NvPhysicalGpuHandle gpuHandle)
@@ -801,21 +798,21 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             // When NvAPI_GPU_GetAllClockFrequencies gives value in MHz we need to divide with 1000 to get value in GHz.
             double convertMhzToGHz = 1000.0;
 
-            double dGPUClockMHz = this.NvAPI_GPU_GetAllClockFrequencies<double>(gpuHandle, NvClockType.BoostClock, NvClockDomain.Graphics);
-            int iROPCount = GetROPCount(gpuHandle);
+            double gpuClockMhz = this.NvAPI_GPU_GetAllClockFrequencies<double>(gpuHandle, NvClockType.BoostClock, NvClockDomain.Graphics);
+            int ropCount = GetROPCount(gpuHandle);
 
             // A failed ROP query yields -1, which makes the product negative, so the positive
             // check below also covers that failure. 1500 MHz with 64 ROPs gives 96.
-            double? dPixelFillrate = dGPUClockMHz * iROPCount;
+            double? pixelFillRate = gpuClockMhz * ropCount;
 
-            if (dPixelFillrate > 0)
+            if (pixelFillRate > 0)
             {
-                dPixelFillrate /= convertMhzToGHz;
+                pixelFillRate /= convertMhzToGHz;
                 LOG.Debug(String.Format("GetPixelFillRateMax: {0}.", NvStatus.OK));
-                return dPixelFillrate;
+                return pixelFillRate;
             }
 
-            return dPixelFillrate = null;
+            return null;
         }
 
         public string NvAPI_SYS_GetDriverAndBranchVersion()
@@ -836,13 +833,13 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
 
         public bool NvAPI_D3D11_MultiGPU_GetCaps()
         {
-            NvMultiGPUCaps MultiGpuCaps = new NvMultiGPUCaps();
-            NvStatus result = NVAPI.NvAPI_D3D11_MultiGPU_GetCaps(ref MultiGpuCaps);
+            NvMultiGPUCaps multiGpuCaps = new NvMultiGPUCaps();
+            NvStatus result = NVAPI.NvAPI_D3D11_MultiGPU_GetCaps(ref multiGpuCaps);
             LOG.Debug(String.Format("NvAPI_D3D11_MultiGPU_GetCaps: {0}.", result));
 
             // Both the total GPU count and the SLI GPU count must be above one. GetMultiGPUSupport
             // needs only one SLI GPU.
-            if (result == NvStatus.OK && MultiGpuCaps.nTotalGPUs > 1 && MultiGpuCaps.nSLIGPUs > 1)
+            if (result == NvStatus.OK && multiGpuCaps.nTotalGPUs > 1 && multiGpuCaps.nSLIGPUs > 1)
                 return true;
 
             return false;
@@ -850,12 +847,12 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
 
         public bool? GetMultiGPUSupport()
         {
-            NvMultiGPUCaps MultiGpuCaps = new NvMultiGPUCaps();
+            NvMultiGPUCaps multiGpuCaps = new NvMultiGPUCaps();
 
-            NvStatus result = NVAPI.NvAPI_D3D11_MultiGPU_GetCaps(ref MultiGpuCaps);
+            NvStatus result = NVAPI.NvAPI_D3D11_MultiGPU_GetCaps(ref multiGpuCaps);
             LOG.Debug(String.Format("GetMultiGPUSupport: {0}.", result));
 
-            if (result == NvStatus.OK && MultiGpuCaps.nSLIGPUs > 0)
+            if (result == NvStatus.OK && multiGpuCaps.nSLIGPUs > 0)
                 return true;
 
             return false;
@@ -888,23 +885,23 @@ namespace HPGraphicsAnalytics.Nvidia.NVAPI
             return new PerformanceStates20Info();
         }
 
-        public double NvAPI_GPU_GetDynamicPstatesInfoExDelegate(NvPhysicalGpuHandle gpuHandle, GpuDynamicPStatesType dynamicPStatesType)
+        public double NvAPI_GPU_GetDynamicPstatesInfoEx(NvPhysicalGpuHandle gpuHandle, GpuDynamicPStatesType dynamicPStatesType)
         {
-            double iUtilization = 0;
+            double utilization = 0;
 
             NvGpuDynamicPStatesInfoEx nvDynamicPStatesInfo = new NvGpuDynamicPStatesInfoEx();
             nvDynamicPStatesInfo.Version = NVAPI.NVAPI_GPU_DYNAMIC_PSTATES_INFO_EX_VER;
 
             NvStatus result = NVAPI.NvAPI_GPU_GetDynamicPstatesInfoEx(gpuHandle, ref nvDynamicPStatesInfo);
-            LOG.Debug(String.Format("NvAPI_GPU_GetDynamicPstatesInfoExDelegate: {0}.", result));
+            LOG.Debug(String.Format("NvAPI_GPU_GetDynamicPstatesInfoEx: {0}.", result));
 
             // The utilisation type is cast to an index into the Utilization array. A failed call
             // or a non-positive value returns 0.
             if (result == NvStatus.OK)
-                iUtilization = nvDynamicPStatesInfo.Utilization[(int)dynamicPStatesType].Percentage;
+                utilization = nvDynamicPStatesInfo.Utilization[(int)dynamicPStatesType].Percentage;
 
-            if (iUtilization > 0)
-                return iUtilization;
+            if (utilization > 0)
+                return utilization;
 
             return 0;
         }
