@@ -221,8 +221,7 @@ namespace HPGraphicsAnalytics.Utils
                 catch (FormatException ex)
                 {
                     LOG.Debug("Not possible to parse Datetime: " + ex);
-                    DateTime? dt = null;
-                    return dt;
+                    return null;
                 }
             }
             return null;

@@ -34,20 +34,20 @@ namespace HPGraphicsAnalytics.Utils
 
             // Two levels are walked: each subkey of Video, then each of its subkeys; the first
             // leaf that holds fieldName and passes the filters decides the result.
-            string _driverKey = @"SYSTEM\CurrentControlSet\Control\Video\";
+            string videoKeyPath = @"SYSTEM\CurrentControlSet\Control\Video\";
 
             try
             {
                 #region Only VideoID exists
                 /* Loop through '\' */
-                using RegistryKey videoKey = Registry.LocalMachine.OpenSubKey(_driverKey);
-                foreach (string _subKeyId in videoKey.GetSubKeyNames())
+                using RegistryKey videoKey = Registry.LocalMachine.OpenSubKey(videoKeyPath);
+                foreach (string subKeyId in videoKey.GetSubKeyNames())
                 {
                     /* Loop through '\0000' */
-                    using RegistryKey adapterKey = Registry.LocalMachine.OpenSubKey(_driverKey + _subKeyId);
-                    foreach (string _subKey in adapterKey.GetSubKeyNames())
+                    using RegistryKey adapterKey = Registry.LocalMachine.OpenSubKey(videoKeyPath + subKeyId);
+                    foreach (string subKey in adapterKey.GetSubKeyNames())
                     {
-                        using RegistryKey key = Registry.LocalMachine.OpenSubKey(_driverKey + _subKeyId + @"\" + _subKey);
+                        using RegistryKey key = Registry.LocalMachine.OpenSubKey(videoKeyPath + subKeyId + @"\" + subKey);
                         if (key != null)
                         {
                             #region Searching for the FieldName - DriverVersion, HardwareInformation.MemorySize, etc.. and Vendor ID and Device ID
@@ -139,18 +139,18 @@ namespace HPGraphicsAnalytics.Utils
             try
             {
                 var locationKey = "LocationInformation";
-                string _deviceKey = @"SYSTEM\CurrentControlSet\Enum\PCI\";
+                string pciKeyPath = @"SYSTEM\CurrentControlSet\Enum\PCI\";
 
                 // Names are matched by substring, so an empty vendorId or deviceId matches every
                 // PCI device.
-                using RegistryKey pciKey = Registry.LocalMachine.OpenSubKey(_deviceKey);
+                using RegistryKey pciKey = Registry.LocalMachine.OpenSubKey(pciKeyPath);
                 var deviceKeys = pciKey.GetSubKeyNames().ToList().FindAll(key => key.Contains(vendorId) && key.Contains(deviceId));
-                foreach (string _subKeyId in deviceKeys)
+                foreach (string subKeyId in deviceKeys)
                 {
-                    using RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(_deviceKey + _subKeyId);
-                    foreach (string _subKey in deviceKey.GetSubKeyNames())
+                    using RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(pciKeyPath + subKeyId);
+                    foreach (string subKey in deviceKey.GetSubKeyNames())
                     {
-                        using RegistryKey key = Registry.LocalMachine.OpenSubKey(_deviceKey + _subKeyId + @"\" + _subKey);
+                        using RegistryKey key = Registry.LocalMachine.OpenSubKey(pciKeyPath + subKeyId + @"\" + subKey);
                         if (key != null)
                         {
                             if (!key.GetValueNames().Contains(locationKey))

@@ -48,7 +48,7 @@ namespace HPGraphicsAnalytics.Utils.DXGI
                 // not seen.
                 GetDevices();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any failure leaves DXGIAdapters null or only partly filled. GetSharedMemorySize
                 // then catches the resulting exception and returns null.
@@ -70,7 +70,7 @@ namespace HPGraphicsAnalytics.Utils.DXGI
         /// <summary>
         /// Populate all the needed data from the video drivers.
         /// </summary>
-        /// <exception cref="System.Exception"></exception>
+        /// <exception cref="Exception"></exception>
         private static void GetDevices()
         {
             LOG.Debug("Getting DXGI device handles.");
@@ -79,24 +79,22 @@ namespace HPGraphicsAnalytics.Utils.DXGI
             DXGIAdapters = new List<DXGI_ADAPTER_DESC>();
             // Index values past the last adapter simply fail EnumAdapters and are skipped.
             IDXGIAdapter currentAdapter;
-            DXGI_ADAPTER_DESC tempInfo;
+            DXGI_ADAPTER_DESC adapterDesc;
 
             // Iterate over them all.
-            for (int iterArea = 0; iterArea < MAX_ADAPTERS; iterArea++)
+            for (int adapterIndex = 0; adapterIndex < MAX_ADAPTERS; adapterIndex++)
             {
                 // Enum each adapter.
-                if (dxgiFactory.EnumAdapters(Convert.ToUInt32(iterArea), out currentAdapter) == (int)DXGIReturn.S_OK)
+                if (dxgiFactory.EnumAdapters(Convert.ToUInt32(adapterIndex), out currentAdapter) == (int)DXGIReturn.S_OK)
                 {
-                    tempInfo = new DXGI_ADAPTER_DESC();
-
                     // Get the description.
-                    if (currentAdapter.GetDesc(out tempInfo) == (int)DXGIReturn.S_OK)
+                    if (currentAdapter.GetDesc(out adapterDesc) == (int)DXGIReturn.S_OK)
                     {
                         // Validate vendor ID so we can eliminate the software emulated ones.
-                        if ((tempInfo.VendorId == 0x10DE) || (tempInfo.VendorId == 0x8086) || (tempInfo.VendorId == 0x1002))
+                        if ((adapterDesc.VendorId == 0x10DE) || (adapterDesc.VendorId == 0x8086) || (adapterDesc.VendorId == 0x1002))
                         {
                             // Add device to the list.
-                            DXGIAdapters.Add(tempInfo);
+                            DXGIAdapters.Add(adapterDesc);
                         }
                     }
                 }
@@ -128,19 +126,19 @@ namespace HPGraphicsAnalytics.Utils.DXGI
                 uint subsystemIdUint = Convert.ToUInt32(subsystemId.Replace("-", ""), 16);
 
                 // Go through all the adapters.
-                foreach (DXGI_ADAPTER_DESC DXGIAdapter in DXGIAdapters)
+                foreach (DXGI_ADAPTER_DESC adapter in DXGIAdapters)
                 {
                     // Validate if it is the correct one.
-                    if ((DXGIAdapter.VendorId == vendorIdUint) && (DXGIAdapter.DeviceId == deviceIdUint) && (DXGIAdapter.SubSysId == subsystemIdUint))
+                    if ((adapter.VendorId == vendorIdUint) && (adapter.DeviceId == deviceIdUint) && (adapter.SubSysId == subsystemIdUint))
                     {
                         // Get the info.
-                        sharedGPUMemoryInGB = (int)FileSizeConvertor.ConvertByteToGB((long)DXGIAdapter.SharedSystemMemory);
+                        sharedGPUMemoryInGB = (int)FileSizeConvertor.ConvertByteToGB((long)adapter.SharedSystemMemory);
                         LOG.Debug("GetSharedMemorySize: Success.");
                         break;
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 LOG.Debug("GetSharedMemorySize: Fail");
                 LOG.Debug(ex.Message);

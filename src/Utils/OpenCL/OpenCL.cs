@@ -41,7 +41,7 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
         static OpenCL()
         {
             // Path of the OpenCL dll in the system folder
-            dll = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "opencl.dll") ?? "";
+            dll = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "opencl.dll");
             LOG.Debug("Loading OpenCL dll.");
             CreateDelegates();
         }

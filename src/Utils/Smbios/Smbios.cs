@@ -85,9 +85,7 @@ namespace HPGraphicsAnalytics.Utils.Smbios
         {
             foreach (var m in smbios.Memory.MemoryDevices)
             {
-                // The second test always agrees with the first, because a non-empty string is
-                // never equal to "".
-                if (m.GetMemoryPartNumber().Length > 0 && !m.GetMemoryPartNumber().Equals(""))
+                if (m.GetMemoryPartNumber().Length > 0)
                 {
                     return m;
                 }

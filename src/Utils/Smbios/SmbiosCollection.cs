@@ -25,8 +25,8 @@ namespace HPGraphicsAnalytics.Utils.Smbios
         public MemoryCollection CreateNewMemoryCollection()
         {
             return new MemoryCollection(
-                SmbiosCollectionBuilder.Create<MemoryError>(GetSmbiosTablesByType(33)),
-                SmbiosCollectionBuilder.Create<MemoryDevice>(GetSmbiosTablesByType(17)));
+                SmbiosCollectionBuilder.Create<MemoryError>(GetSmbiosTablesByType((int)SmbiosTableType.MEMORY_ERROR_INFO_64BIT_TYPE)),
+                SmbiosCollectionBuilder.Create<MemoryDevice>(GetSmbiosTablesByType((int)SmbiosTableType.MEMORY_DEVICE_TYPE)));
         }
     }
 }

@@ -83,18 +83,18 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
         {
             // Size is resolved in two stages: the 16-bit size field first, and the 32-bit extended
             // size only when the 16-bit field holds 0x7FFF.
-            UInt32 size                     = 0;
-            UInt16 rawMemoryDevicesize      = 0;
-            int    memoryDevicesShit        = 0;
-            UInt64 memoryDevicesizeMegabytes = 0;
+            UInt32 size                  = 0;
+            UInt16 rawMemoryDeviceSize   = 0;
+            int    memoryDeviceSizeShift = 0;
+            UInt64 memoryDeviceSizeBytes = 0;
 
             // Bit 15 of this word selects the unit and bits 0-14 hold the count, so the raw value
             // is kept whole until both have been read.
-            rawMemoryDevicesize = Smbiostable.GetFieldU16((int)FIELD_OFFSET.MEMORY_DEVICE_SIZE);
+            rawMemoryDeviceSize = Smbiostable.GetFieldU16((int)FIELD_OFFSET.MEMORY_DEVICE_SIZE);
 
             // The test compares the full word, so 0x7FFF matches only with bit 15 clear; 0xFFFF
             // means an unknown size and is left at zero below.
-            if (rawMemoryDevicesize == MAX_MEMORY_SIZE_MASK)
+            if (rawMemoryDeviceSize == MAX_MEMORY_SIZE_MASK)
             {
                 // An unreadable extended field leaves size at zero, so the code falls back to the
                 // 16-bit path below rather than failing the whole call.
@@ -112,26 +112,25 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
             // is decoded instead.
             if (size > 0)
             {
-                memoryDevicesShit = 20;
+                memoryDeviceSizeShift = 20;
                 // The extended value counts megabytes; masking keeps bits 0-30 and the shift by 20
                 // turns them into bytes, e.g. 16384 MB gives 16384 << 20 = 17179869184 bytes.
-                memoryDevicesizeMegabytes = ((UInt64)size & MAX_EXTENDED_MEMORY_SIZE_MASK) << memoryDevicesShit;
+                memoryDeviceSizeBytes = ((UInt64)size & MAX_EXTENDED_MEMORY_SIZE_MASK) << memoryDeviceSizeShift;
             }
-            else if (rawMemoryDevicesize != 0xFFFF)
+            else if (rawMemoryDeviceSize != 0xFFFF)
             {
                 /*
                  * If bit 15 is 0, then the size is in megabytes; if the bit is 1, then the size is in kilobytes. (if its 1 this is confirmed)
                  */
-                memoryDevicesShit = ((rawMemoryDevicesize & MEGABYTE_OR_KILOBYTE_SIZE_MASK) == 0) ? 20 : 10;
-                // The result is in bytes despite the variable name, e.g. raw 0x2000 (bit 15 clear)
-                // gives 8192 << 20 = 8589934592 bytes, and raw 0x8200 gives 512 << 10 = 524288
-                // bytes.
-                memoryDevicesizeMegabytes = ((UInt64)rawMemoryDevicesize & MAX_MEMORY_SIZE_MASK) << memoryDevicesShit;
+                memoryDeviceSizeShift = ((rawMemoryDeviceSize & MEGABYTE_OR_KILOBYTE_SIZE_MASK) == 0) ? 20 : 10;
+                // The result is in bytes, e.g. raw 0x2000 (bit 15 clear) gives 8192 << 20 =
+                // 8589934592 bytes, and raw 0x8200 gives 512 << 10 = 524288 bytes.
+                memoryDeviceSizeBytes = ((UInt64)rawMemoryDeviceSize & MAX_MEMORY_SIZE_MASK) << memoryDeviceSizeShift;
             }
 
             // A raw value of zero yields zero, and so do 0xFFFF (unknown) and 0x7FFF whose
             // extended read fails.
-            return memoryDevicesizeMegabytes;
+            return memoryDeviceSizeBytes;
         }
 
         /// <summary>
@@ -178,7 +177,7 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
             // 1-15 are set.
             IMemoryDevice.ADDITIONAL_TYPE_DETAIL typeDetails = IMemoryDevice.ADDITIONAL_TYPE_DETAIL.UNAVAILABLE;
 
-            // POR EACH BIT, CHECK IF SET AND ADD TO INFO LIST
+            // FOR EACH BIT, CHECK IF SET AND ADD TO INFO LIST
             UInt16 mask = 0x0002;
             // Fifteen passes move the mask from 0x0002 up to 0x8000, so only bit 0, which is
             // reserved, is never copied.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Generic;
 
 namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
 {
@@ -116,13 +115,12 @@ namespace HPGraphicsAnalytics.Utils.Smbios.Tables.Memory
 
                     // Blocks are keyed by SPD starting offset, and Dictionary.Add throws if two
                     // blocks share the same starting offset.
-                    spdDataBlocks.Add((int)spdDataStartingOffset, spdByteBlock);
-                    // The next header starts right after the previous block's data; the "+ 0x08 -
-                    // 0x06" and "+ 0x09 - 0x06" steps shift the first header's field offsets down
-                    // to that position.
-                    spdDataStartingOffset           = Smbiostable.GetFieldU16((byte)(offsetDataPointer + 0x06 - 0x06));
-                    spdDataLength                   = Smbiostable.GetFieldU8((byte)(offsetDataPointer + 0x08 - 0x06));
-                    contDataPointer = (byte)(offsetDataPointer + 0x09 - 0x06);
+                    spdDataBlocks.Add(spdDataStartingOffset, spdByteBlock);
+                    // The next header starts right after the previous block's data, so each field
+                    // of the first header is read at its distance from SPD_DATA_STARTING_OFFSET_1.
+                    spdDataStartingOffset           = Smbiostable.GetFieldU16(offsetDataPointer);
+                    spdDataLength                   = Smbiostable.GetFieldU8((byte)(offsetDataPointer + FIELD_OFFSET.SPD_DATA_LENGTH_1 - FIELD_OFFSET.SPD_DATA_STARTING_OFFSET_1));
+                    contDataPointer = (byte)(offsetDataPointer + FIELD_OFFSET.SPD_DATA_DATA_BLOCK_1 - FIELD_OFFSET.SPD_DATA_STARTING_OFFSET_1);
                     offsetDataPointer = contDataPointer;
                 }
             }
