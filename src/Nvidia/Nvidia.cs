@@ -165,15 +165,13 @@ namespace HPGraphicsAnalytics.Nvidia
                     // Only a bus id equal to the NVAPI one is taken as the same GPU.
                     if (busIdFromNvApi != tempBusIdFromNvMl) continue;
 
-                    {
-                        // Found that the NVML device with bus Id j has the same bus Id as the NVAPI device with bus Id
-                        // i, therefore swap the current i handle with the j handle.
-                        var tempHandle = NVMLWrapper.NVMLHandles[i];
-                        NVMLWrapper.NVMLHandles[i] = NVMLWrapper.NVMLHandles[j];
-                        NVMLWrapper.NVMLHandles[j] = tempHandle;
+                    // Found that the NVML device with bus Id j has the same bus Id as the NVAPI device with bus Id
+                    // i, therefore swap the current i handle with the j handle.
+                    var tempHandle = NVMLWrapper.NVMLHandles[i];
+                    NVMLWrapper.NVMLHandles[i] = NVMLWrapper.NVMLHandles[j];
+                    NVMLWrapper.NVMLHandles[j] = tempHandle;
 
-                        break;
-                    }
+                    break;
                 }
             }
         }

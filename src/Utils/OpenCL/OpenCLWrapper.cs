@@ -75,10 +75,10 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             SizeT length = 0;
 
             // A pointer to the memory region of the result.
-            IntPtr res = IntPtr.Zero;
+            IntPtr buffer = IntPtr.Zero;
             // Stays null when the reported size is zero or the info kind has no case below, so
             // callers must expect a null return.
-            object psRes = null;
+            object value = null;
 
             // Get the size of the info.
             result = OpenCL.clGetPlatformInfo(platform, info, 0, IntPtr.Zero, ref length);
@@ -94,17 +94,17 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             // Some situations, some function might not have a size and return zero.
             if (length < 1)
             {
-                return psRes;
+                return value;
             }
 
             // Allocate the memory to store the result and retrieve the result.
-            res = Marshal.AllocHGlobal((int)length);
+            buffer = Marshal.AllocHGlobal((int)length);
 
             // Make sure the memory will be released when finish its retrieval.
             try
             {
                 // If the size is complying, get the content of info.
-                result = OpenCL.clGetPlatformInfo(platform, info, length, res, ref length);
+                result = OpenCL.clGetPlatformInfo(platform, info, length, buffer, ref length);
                 LOG.Debug(string.Format("GetPlatformInfo: {0}.", result));
 
                 // Check if the call fails, before the buffer is decoded.
@@ -119,33 +119,33 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                     case CLPlatformInfo.Profile:
                         // The length includes the terminating null byte, so the returned string
                         // ends with "\0"; callers strip it with Replace.
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLPlatformInfo.Version:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLPlatformInfo.Name:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLPlatformInfo.Vendor:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLPlatformInfo.Extensions:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                 }
             }
             finally
             {
                 // Free the memory
-                Marshal.FreeHGlobal(res);
+                Marshal.FreeHGlobal(buffer);
                 // Clearing the pointer keeps a later accidental free from touching released
                 // memory.
-                res = IntPtr.Zero;
+                buffer = IntPtr.Zero;
             }
 
             // Return the result.
-            return psRes;
+            return value;
         }
 
         /// <summary>
@@ -211,10 +211,10 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             SizeT length = 0;
 
             // A pointer to the memory region of the result.
-            IntPtr res = IntPtr.Zero;
+            IntPtr buffer = IntPtr.Zero;
             // Stays null for DoubleFPConfig, for info kinds with no case and for a zero-size
             // answer.
-            object psRes = null;
+            object value = null;
 
             // Get the size of the info.
             result = OpenCL.clGetDeviceInfo(device, info, 0, IntPtr.Zero, ref length);
@@ -230,17 +230,17 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
             // Some situations, some function might not have a size and return zero.
             if (length < 1)
             {
-                return psRes;
+                return value;
             }
 
             // Allocate the memory to store the result and retrieve the result.
-            res = Marshal.AllocHGlobal((int)length);
+            buffer = Marshal.AllocHGlobal((int)length);
 
             // Make sure the memory will be released when finish its retrieval.
             try
             {
                 // If the size is complying, get the content of info.
-                result = OpenCL.clGetDeviceInfo(device, info, length, res, ref length);
+                result = OpenCL.clGetDeviceInfo(device, info, length, buffer, ref length);
 
                 // Check if the call fails, before the buffer is decoded.
                 if (result != CLError.Success)
@@ -254,21 +254,21 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                     case CLDeviceInfo.Type:
                         // Bitfield infos are 64-bit in OpenCL, hence ReadInt64 for Type, the FP
                         // configuration, the execution capabilities and the queue properties.
-                        psRes = (CLDeviceType)Marshal.ReadInt64(res);
+                        value = (CLDeviceType)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.VendorID:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxComputeUnits:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxWorkItemDimensions:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxWorkGroupSize:
                         // Size-typed values are read as SizeT so they follow the process bitness:
                         // 4 bytes in a 32-bit process, 8 in a 64-bit one.
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.MaxWorkItemSizes:
                         // The buffer holds one size_t per dimension, so the dimension count comes
@@ -280,262 +280,262 @@ namespace HPGraphicsAnalytics.Utils.OpenCL
                         {
                             // The stride is IntPtr.Size, which matches size_t for the current
                             // process bitness.
-                            sizes[i] = new SizeT(Marshal.ReadIntPtr(res, i * IntPtr.Size).ToInt64());
+                            sizes[i] = new SizeT(Marshal.ReadIntPtr(buffer, i * IntPtr.Size).ToInt64());
                         }
-                        psRes = sizes;
+                        value = sizes;
                         break;
                     case CLDeviceInfo.PreferredVectorWidthChar:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.PreferredVectorWidthShort:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.PreferredVectorWidthInt:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.PreferredVectorWidthLong:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.PreferredVectorWidthFloat:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.PreferredVectorWidthDouble:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxClockFrequency:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.AddressBits:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxReadImageArgs:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxWriteImageArgs:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxMemAllocSize:
-                        psRes = (UInt64)Marshal.ReadInt64(res);
+                        value = (UInt64)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.Image2DMaxWidth:
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.Image2DMaxHeight:
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.Image3DMaxWidth:
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.Image3DMaxHeight:
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.Image3DMaxDepth:
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.ImageSupport:
                         // OpenCL booleans are 32-bit values, so they are read with ReadInt32 and
                         // cast to CLBool.
-                        psRes = (CLBool)Marshal.ReadInt32(res);
+                        value = (CLBool)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MaxParameterSize:
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.MaxSamplers:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MemBaseAddrAlign:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.MinDataTypeAlignSize:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.SingleFPConfig:
-                        psRes = (CLDeviceFPConfig)Marshal.ReadInt64(res);
+                        value = (CLDeviceFPConfig)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.DoubleFPConfig:
                         //Ignore double FP config.
                         break;
                     case CLDeviceInfo.GlobalMemCacheType:
-                        psRes = (CLDeviceMemCacheType)Marshal.ReadInt32(res);
+                        value = (CLDeviceMemCacheType)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.GlobalMemCacheLineSize:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.GlobalMemCacheSize:
-                        psRes = (UInt64)Marshal.ReadInt64(res);
+                        value = (UInt64)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.GlobalMemSize:
-                        psRes = (UInt64)Marshal.ReadInt64(res);
+                        value = (UInt64)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.MaxConstantBufferSize:
-                        psRes = (UInt64)Marshal.ReadInt64(res);
+                        value = (UInt64)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.MaxConstantArgs:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.LocalMemType:
-                        psRes = (CLDeviceLocalMemType)Marshal.ReadInt32(res);
+                        value = (CLDeviceLocalMemType)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.LocalMemSize:
-                        psRes = (UInt64)Marshal.ReadInt64(res);
+                        value = (UInt64)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.ErrorCorrectionSupport:
-                        psRes = (CLBool)Marshal.ReadInt32(res);
+                        value = (CLBool)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.ProfilingTimerResolution:
-                        psRes = Marshal.PtrToStructure(res, typeof(SizeT));
+                        value = Marshal.PtrToStructure(buffer, typeof(SizeT));
                         break;
                     case CLDeviceInfo.EndianLittle:
-                        psRes = (CLBool)Marshal.ReadInt32(res);
+                        value = (CLBool)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.Available:
-                        psRes = (CLBool)Marshal.ReadInt32(res);
+                        value = (CLBool)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CompilerAvailable:
-                        psRes = (CLBool)Marshal.ReadInt32(res);
+                        value = (CLBool)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.ExecutionCapabilities:
-                        psRes = (CLDeviceExecCapabilities)Marshal.ReadInt64(res);
+                        value = (CLDeviceExecCapabilities)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.QueueProperties:
-                        psRes = (CLCommandQueueProperties)Marshal.ReadInt64(res);
+                        value = (CLCommandQueueProperties)Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.Name:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.Vendor:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.DriverVersion:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.Profile:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.Version:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.Extensions:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.Platform:
-                        psRes = Marshal.PtrToStructure(res, typeof(CLPlatformID));
+                        value = Marshal.PtrToStructure(buffer, typeof(CLPlatformID));
                         break;
                     case CLDeviceInfo.PreferredVectorWidthHalf:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.HostUnifiedMemory:
-                        psRes = (CLBool)Marshal.ReadInt32(res);
+                        value = (CLBool)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.NativeVectorWidthChar:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.NativeVectorWidthShort:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.NativeVectorWidthInt:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.NativeVectorWidthLong:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.NativeVectorWidthFloat:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.NativeVectorWidthDouble:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.NativeVectorWidthHalf:
-                        psRes = (uint)Marshal.ReadInt32(res);
+                        value = (uint)Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.OpenCLCVersion:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.CL_DEVICE_PROFILING_TIMER_OFFSET_AMD:
                         // The AMD-specific cases return signed int or long rather than uint, so
                         // callers must cast to the matching signed type.
-                        psRes = Marshal.ReadInt64(res);
+                        value = Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_TOPOLOGY_AMD:
                         // The topology is a structure (cl_device_topology_amd): a 4-byte type, 17
                         // unused bytes, then the PCIe bus, device and function bytes. Its bus is
                         // boxed as an int, for GetDevicePCIBusID.
-                        psRes = (int)Marshal.ReadByte(res, 21);
+                        value = (int)Marshal.ReadByte(buffer, 21);
                         break;
                     case CLDeviceInfo.CL_DEVICE_BOARD_NAME_AMD:
-                        psRes = Marshal.PtrToStringAnsi(res, (int)length);
+                        value = Marshal.PtrToStringAnsi(buffer, (int)length);
                         break;
                     case CLDeviceInfo.CL_DEVICE_GLOBAL_FREE_MEMORY_AMD:
-                        psRes = Marshal.ReadInt64(res);
+                        value = Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_SIMD_PER_COMPUTE_UNIT_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_SIMD_WIDTH_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_SIMD_INSTRUCTION_WIDTH_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_WAVEFRONT_WIDTH_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_GLOBAL_MEM_CHANNELS_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_GLOBAL_MEM_CHANNEL_BANKS_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_GLOBAL_MEM_CHANNEL_BANK_WIDTH_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_LOCAL_MEM_SIZE_PER_COMPUTE_UNIT_AMD:
-                        psRes = Marshal.ReadInt64(res);
+                        value = Marshal.ReadInt64(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_LOCAL_MEM_BANKS_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_THREAD_TRACE_SUPPORTED_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_GFXIP_MAJOR_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_GFXIP_MINOR_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_AVAILABLE_ASYNC_QUEUES_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_PREFERRED_WORK_GROUP_SIZE_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_MAX_WORK_GROUP_SIZE_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_PREFERRED_CONSTANT_BUFFER_SIZE_AMD:
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                     case CLDeviceInfo.CL_DEVICE_PCIE_ID_AMD:
                     case CLDeviceInfo.NVIDIA_PCI_BUS_ID:
                         // These values are boxed as an int, which is what the (int) cast in
                         // GetDevicePCIBusID expects when either info is passed as the topology.
-                        psRes = Marshal.ReadInt32(res);
+                        value = Marshal.ReadInt32(buffer);
                         break;
                 }
             }
             finally
             {
                 // Free the memory
-                Marshal.FreeHGlobal(res);
-                res = IntPtr.Zero;
+                Marshal.FreeHGlobal(buffer);
+                buffer = IntPtr.Zero;
             }
 
             // This logs the result of the second query.
             LOG.Debug(string.Format("GetDeviceInfo: {0}.", result));
 
             // Return the result.
-            return psRes;
+            return value;
         }
 
         /// <summary>
